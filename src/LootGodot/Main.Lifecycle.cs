@@ -1,0 +1,20 @@
+using Godot;
+using LootGodot.Statistics;
+using loot.Data;
+using loot.Models;
+using loot.Services;
+
+namespace LootGodot;
+
+public partial class Main
+{
+    private Control? _endOverlay;
+    private Button? _abandonButton;
+    private Control? _helpOverlay;
+    /// <summary>
+    /// Set while the game intro is playing.
+    /// </summary>
+    private bool _introducing;
+    private bool _introDealing;
+    private bool _introMarker;
+}

@@ -1,0 +1,31 @@
+using System;
+using Godot;
+using loot.Data;
+using loot.Models;
+using loot.Rules;
+using loot.Services;
+
+namespace LootGodot;
+
+public partial class Main : Control
+{
+    private GameService _games = null!;
+    private BuildingDataCollection _catalog = null!;
+    private GameState? _game;
+    private int? _slot;
+    private bool _busy;
+    private bool _hasOngoingSavedGame;
+    private Building? _selectedLoss;
+    private Action? _confirmAction;
+    private string _buildingsSignature = "";
+    private string _lootSignature = "";
+    private bool _handAuto;
+    private float _handLeave;
+    private GamePhase? _drawerPhase;
+    private bool _crisisLootNeeded;
+    private int? _drawerSlot;
+    /// <summary>
+    /// Requires a loaded game; throws when _game is null.
+    /// </summary>
+    private PlayerState Player => _game!.Players[_game.CurrentPlayerIndex];
+}
