@@ -16,7 +16,7 @@ public static class BalanceRules {
  public static void RequireV2(Game game) { if (game.BalanceVersion != 2 || game.SchemaVersion != 2) throw new InvalidOperationException("This save is not a supported Balance v2 save. Old saves are removed on load under the approved save policy; unknown future versions are not migrated."); }
 
  public static bool CheckDefeat(Game game) {
-  if (game.Outcome != GameOutcome.InProgress) return game.Outcome == GameOutcome.Defeat;
+  if (game.Outcome != GameOutcome.None) return game.Outcome == GameOutcome.Defeat;
   var p = game.GetPlayerState(game.MainPlayerId) ?? throw new InvalidOperationException("Missing active player.");
   if (p.TotalTeamTokens == 0) game.DefeatReason = DefeatReason.FinalTeamLost;
   else if (p.Food == 0 && p.LootCards.Count == 0 && p.WorkingTeamTokens == 0) game.DefeatReason = DefeatReason.SuppliesExhausted;
@@ -83,7 +83,7 @@ public static class BalanceRules {
   // A repeat call for a round already resolved returns the stored result before any phase check,
   // so a retried request never charges food or discards cards twice.
   if (game.LastUpkeepResult?.Round == expectedRound) return game.LastUpkeepResult;
-  if (game.CurrentPhase != GamePhase.Upkeep || game.Turn != expectedRound || game.Outcome != GameOutcome.InProgress) throw new InvalidOperationException("Upkeep is not available for this round.");
+  if (game.CurrentPhase != GamePhase.Upkeep || game.Turn != expectedRound || game.Outcome != GameOutcome.None) throw new InvalidOperationException("Upkeep is not available for this round.");
   var player = game.GetPlayerState(game.MainPlayerId) ?? throw new InvalidOperationException("Missing active player.");
   var cards = OwnedCards(player, selectedIds);
   var result = PreviewUpkeep(player, cards.Select(c => c.InstanceId), game.Turn);
@@ -153,7 +153,7 @@ public static class BalanceRules {
  /// <summary>
  /// Victory is checked only when the game is not lost, and it needs at least 10 points.
  /// </summary>
- public static void CompleteCrisis(Game game){ if(game.CrisisProgress.Completed)return;if(!game.CrisisProgress.BaseEffectsApplied||!game.CrisisProgress.LootResolved||!game.CrisisProgress.BuildingResolved)throw new InvalidOperationException("Crisis choices are incomplete.");var main=game.GetPlayerState(game.MainPlayerId);if(!CheckDefeat(game)&&game.Outcome==GameOutcome.InProgress&&main.Points>=10)game.Outcome=GameOutcome.Victory;foreach(var c in game.CurrentCrisisCards.Values)game.CrisisTierDiscards[c.Tier].Add(c);Statistics.RecordCrisis(game);game.CrisisProgress.Completed=true;Statistics.Observe(game); }
+ public static void CompleteCrisis(Game game){ if(game.CrisisProgress.Completed)return;if(!game.CrisisProgress.BaseEffectsApplied||!game.CrisisProgress.LootResolved||!game.CrisisProgress.BuildingResolved)throw new InvalidOperationException("Crisis choices are incomplete.");var main=game.GetPlayerState(game.MainPlayerId);if(!CheckDefeat(game)&&game.Outcome==GameOutcome.None&&main.Points>=10)game.Outcome=GameOutcome.Victory;foreach(var c in game.CurrentCrisisCards.Values)game.CrisisTierDiscards[c.Tier].Add(c);Statistics.RecordCrisis(game);game.CrisisProgress.Completed=true;Statistics.Observe(game); }
 
  /// <summary>
  /// Reconciles first so the free-team count is current. A building that is the source of a pending
@@ -196,12 +196,12 @@ public static class BalanceRules {
  }
  public static bool Raze(PS player,BD building, Game? game=null){if(!building.IsConstructed||player.Buildings.Any(b=>b.PendingUpgradeSourceId==building.Id))return false;bool removed=player.Buildings.Remove(building);if(removed&&game!=null){game.Statistics?.Add("buildings.razed",building.Id,1);Statistics.Observe(game);}return removed;}
 
- public static void PrepareCaravan(Game game){ RequireV2(game); if(game.CurrentPhase!=GamePhase.Caravan||game.Outcome!=GameOutcome.InProgress)throw new InvalidOperationException("Trade phase unavailable."); if(game.CaravanPreparedRound==game.Turn)return; new LootCardCollection().FillUniqueCaravan(game.Caravan,game.LootDeck,game.LootDiscardPile,5); game.CaravanPreparedRound=game.Turn; }
+ public static void PrepareCaravan(Game game){ RequireV2(game); if(game.CurrentPhase!=GamePhase.Caravan||game.Outcome!=GameOutcome.None)throw new InvalidOperationException("Trade phase unavailable."); if(game.CaravanPreparedRound==game.Turn)return; new LootCardCollection().FillUniqueCaravan(game.Caravan,game.LootDeck,game.LootDiscardPile,5); game.CaravanPreparedRound=game.Turn; }
  /// <summary>
  /// Idempotent per round: a repeat call in the same turn returns the stored results without drawing
  /// again. A building yields nothing in the round it was built, when not fully staffed, or once the
  /// player has no teams. Team gains are capped so the total never exceeds 7; with 6 teams and a
  /// TeamBonus of 3, only 1 is granted.
  /// </summary>
- public static List<ResourcePhaseUpdateItem> ProduceResources(Game game){ RequireV2(game);if(game.ResourceResolvedRound==game.Turn)return game.ResourceResults;if(game.CurrentPhase!=GamePhase.GetResources||game.Outcome!=GameOutcome.InProgress)throw new InvalidOperationException("Resources phase unavailable.");foreach(var p in game.PlayerStates)Reconcile(p);var loot=new LootCardCollection();var results=new List<ResourcePhaseUpdateItem>();foreach(var player in game.PlayerStates)foreach(var building in player.Buildings){if(player.TotalTeamTokens<=0||!building.IsConstructed||building.ConstructedRound==game.Turn||!building.IsFullyAssigned)continue;player.Food+=building.FoodBonus;var cards=loot.DrawCardsWithRecycle(game.LootDeck,game.LootDiscardPile,building.LootBonus);player.LootCards.AddRange(cards);var granted=Math.Min(building.TeamBonus,7-player.TotalTeamTokens);player.TotalTeamTokens+=granted;game.Statistics?.Add("food","produced",building.FoodBonus);game.Statistics?.Add("teams.received","production",granted);Statistics.Cards(game,"loot.received",cards);var gains=new List<ResourcePhaseGainItem>();if(building.FoodBonus>0)gains.Add(new(){ResourceIconSource="icon_food.png",Quantity=building.FoodBonus});if(cards.Count>0)gains.Add(new(){ResourceIconSource="icon_loot.png",Quantity=cards.Count});if(granted>0)gains.Add(new(){ResourceIconSource="icon_teams.png",Quantity=granted});if(gains.Count>0)results.Add(new(){PlayerId=player.Player.Id,BuildingImageSource=building.ImageFileName,BuildingName=building.Name,ResourceGains=gains});}Statistics.Observe(game);game.ResourceResolvedRound=game.Turn;game.ResourceResults=results;return results; }
+ public static List<ResourcePhaseUpdateItem> ProduceResources(Game game){ RequireV2(game);if(game.ResourceResolvedRound==game.Turn)return game.ResourceResults;if(game.CurrentPhase!=GamePhase.GetResources||game.Outcome!=GameOutcome.None)throw new InvalidOperationException("Resources phase unavailable.");foreach(var p in game.PlayerStates)Reconcile(p);var loot=new LootCardCollection();var results=new List<ResourcePhaseUpdateItem>();foreach(var player in game.PlayerStates)foreach(var building in player.Buildings){if(player.TotalTeamTokens<=0||!building.IsConstructed||building.ConstructedRound==game.Turn||!building.IsFullyAssigned)continue;player.Food+=building.FoodBonus;var cards=loot.DrawCardsWithRecycle(game.LootDeck,game.LootDiscardPile,building.LootBonus);player.LootCards.AddRange(cards);var granted=Math.Min(building.TeamBonus,7-player.TotalTeamTokens);player.TotalTeamTokens+=granted;game.Statistics?.Add("food","produced",building.FoodBonus);game.Statistics?.Add("teams.received","production",granted);Statistics.Cards(game,"loot.received",cards);var gains=new List<ResourcePhaseGainItem>();if(building.FoodBonus>0)gains.Add(new(){ResourceIconSource="icon_food.png",Quantity=building.FoodBonus});if(cards.Count>0)gains.Add(new(){ResourceIconSource="icon_loot.png",Quantity=cards.Count});if(granted>0)gains.Add(new(){ResourceIconSource="icon_teams.png",Quantity=granted});if(gains.Count>0)results.Add(new(){PlayerId=player.Player.Id,BuildingImageSource=building.ImageFileName,BuildingName=building.Name,ResourceGains=gains});}Statistics.Observe(game);game.ResourceResolvedRound=game.Turn;game.ResourceResults=results;return results; }
 }

@@ -36,7 +36,7 @@ public static class Statistics
  /// <summary>
  /// Once EndedUtc is set the snapshot is frozen; a finished outcome stamps the end time only once.
  /// </summary>
- public static void Observe(GameState game){var s=game.Statistics;if(s==null||s.EndedUtc!=null){return;}var total=game.PlayerStates.Sum(p=>p.Points);s.FinalScore=total;s.HighestScore=Math.Max(s.HighestScore,total);s.LowestScore=Math.Min(s.LowestScore,total);s.PeakTeams=Math.Max(s.PeakTeams,game.PlayerStates.Sum(p=>p.TotalTeamTokens));s.CurrentRound=game.Turn;s.Outcome=game.Outcome;s.DefeatReason=game.DefeatReason;if(game.Outcome!=GameOutcome.InProgress){s.EndedUtc=DateTime.UtcNow;}}
+ public static void Observe(GameState game){var s=game.Statistics;if(s==null||s.EndedUtc!=null){return;}var total=game.PlayerStates.Sum(p=>p.Points);s.FinalScore=total;s.HighestScore=Math.Max(s.HighestScore,total);s.LowestScore=Math.Min(s.LowestScore,total);s.PeakTeams=Math.Max(s.PeakTeams,game.PlayerStates.Sum(p=>p.TotalTeamTokens));s.CurrentRound=game.Turn;s.Outcome=game.Outcome;s.DefeatReason=game.DefeatReason;if(game.Outcome!=GameOutcome.None){s.EndedUtc=DateTime.UtcNow;}}
 }
 public sealed class StatisticsSummary
 {

@@ -211,7 +211,7 @@ public class GameService
         await PersistGamesAsync();
         foreach (var replaced in replacedGames)
         {
-            if (replaced.Outcome == GameOutcome.Unknown) replaced.Outcome = GameOutcome.Abandoned;
+            if (replaced.Outcome == GameOutcome.None) replaced.Outcome = GameOutcome.Abandoned;
             Statistics.Commit(replaced);
         }
         Statistics.Commit(gameState);
