@@ -246,6 +246,22 @@ public partial class BetaUpdateNotification : Control
         };
     }
 
+    private void ReleaseNotesLink(float x, float y, float width, int size)
+    {
+        // The card has no room for the notes themselves, so this link opens them in a dialog.
+        var link = new LinkButton
+        {
+            Name = "ReleaseNotes",
+            Text = "Read the release notes",
+            FocusMode = FocusModeEnum.All,
+            TooltipText = "What's new in this beta",
+        };
+        link.AddThemeFontSizeOverride("font_size", size);
+        link.AddThemeColorOverride("font_color", _accent);
+        At(link, x, y, width, size + 8);
+        link.Pressed += OpenNotes;
+    }
+
     private static StyleBoxFlat Frame()
     {
         var style = new StyleBoxFlat

@@ -15,7 +15,7 @@ public partial class Card : Control {
 	/// The image-path table is read once, when the class is first used. A missing or malformed file
 	/// fails at that point for every card.
 	/// </summary>
-	static readonly Dictionary<string,string> ImagePaths = JsonSerializer.Deserialize<Dictionary<string,string>>(FileAccess.GetFileAsString("res://Assets/image-paths.json"));
+	static readonly Dictionary<string,string> ImagePaths = JsonSerializer.Deserialize<Dictionary<string,string>>(Godot.FileAccess.GetFileAsString("res://Assets/image-paths.json"));
 	/// <summary>
 	/// The custom drawing depends on Size, so the card is redrawn whenever it is resized.
 	/// </summary>

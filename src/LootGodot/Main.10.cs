@@ -83,7 +83,7 @@ public partial class Main : Control
                 version,
                 target,
                 _settings.ShareGameplayStatistics == true,
-                null);
+                new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = StatisticsServer });
             _launchReporter = new LaunchReporter(
                 System.IO.Path.Combine(directory, "launch-statistics.json"), version, target,
                 null, null);
@@ -111,6 +111,10 @@ public partial class Main : Control
         System.Text.RegularExpressions.Regex.IsMatch(
             version, "^[0-9a-z][0-9a-z.+_-]{0,31}$",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>The statistics server that the client's relative upload paths are sent to.</summary>
+    private static Uri StatisticsServer =>
+        new(ProjectSettings.GetSetting("game_statistics/server_url", "").AsString());
 
     private void TryLaunchStatistics()
     {
@@ -148,7 +152,7 @@ public partial class Main : Control
         var version = (stats.GameVersion ?? "").ToLowerInvariant();
         // Only a still-active run may get a new identity; a finished game that lost or never had
         // one is not reported at all.
-        if (game.Outcome != GameOutcome.Active || !ValidStatisticsVersion(version))
+        if (game.Outcome != GameOutcome.None || !ValidStatisticsVersion(version))
             return null;
         // The version is taken from the run's own start version, not the running build, so a run
         // continued after an update keeps its original version.
@@ -271,7 +275,7 @@ public partial class Main : Control
 
         StatisticsClient Client(bool enabled, string version) => new(
             System.IO.Path.Combine(directory, "game-statistics.json"), version, "linux", enabled,
-            null, handler);
+            new HttpClient(handler, false) { BaseAddress = StatisticsServer });
         var client = Client(false, "1.1.0");
         try
         {
@@ -351,7 +355,7 @@ public partial class Main : Control
             for (int index = 0; index < outcomes.Length; index++)
             {
                 var outcome = outcomes[index];
-                if (_game.Outcome != GameOutcome.Active)
+                if (_game.Outcome != GameOutcome.None)
                     _game = await _games.StartNewGameAsync(new List<Player> { new() { Id = "local-only" } });
                 await Save();
                 _game.Outcome = outcome;
@@ -460,6 +464,20 @@ public partial class Main : Control
             client.Stop(); await client.Completion;
             _onlineStatistics = null;
             CloseStatisticsPrivacy();
+        }
+    }
+
+    /// <summary>
+    /// Polls every 20 ms until ready holds; gives up after 10 s so a report that never arrives
+    /// fails the check instead of hanging it.
+    /// </summary>
+    private static async Task AwaitAsync(Func<bool> ready)
+    {
+        var start = DateTime.UtcNow;
+        while (!ready())
+        {
+            if ((DateTime.UtcNow - start).TotalSeconds > 10) throw new Exception("Online statistics check timed out.");
+            await Task.Delay(20);
         }
     }
 

@@ -26,7 +26,7 @@ public partial class Main : Control
         if (files.Length < 10) throw new Exception("Help articles are missing from the export.");
         foreach (var file in files)
         {
-            using var document = JsonDocument.Parse(FileAccess.GetFileAsString($"res://Data/Help/{file}"));
+            using var document = JsonDocument.Parse(Godot.FileAccess.GetFileAsString($"res://Data/Help/{file}"));
             // Each help file is expected to be a JSON array of blocks with "kind" and "text"; for
             // image blocks the text is the asset path and must load.
             foreach (var block in document.RootElement.EnumerateArray())
@@ -85,6 +85,7 @@ public partial class Main : Control
             var row = Frame();
             row.CustomMinimumSize = new Vector2(0, 98);
             rows.AddChild(row);
+            row.SetMeta("producer_index", production.IndexOf(production1));
             var line = new HBoxContainer();
             line.AddThemeConstantOverride("separation", 18);
             row.AddChild(line);
@@ -196,7 +197,7 @@ public partial class Main : Control
     /// A briefing is due only once per round: in an ongoing game, during the Caravan phase, while
     /// the last briefed round is behind the current turn.
     /// </summary>
-    private bool NeedsRoundBriefing => _game is { Outcome: GameOutcome.Ongoing, CurrentPhase: GamePhase.Caravan } && _game.LastRoundBriefingRound < _game.Turn;
+    private bool NeedsRoundBriefing => _game is { Outcome: GameOutcome.None, CurrentPhase: GamePhase.Caravan } && _game.LastRoundBriefingRound < _game.Turn;
 
     private void RenderRoundStartState()
     {
@@ -207,38 +208,6 @@ public partial class Main : Control
             N<Control>(name).Hide();
     }
 
-    private async Task ShowRoundStart(bool preparePhase = false)
-    {
-        // Guards against opening twice or over another busy dialog. Pending is set before the
-        // await so a second call during the card draw returns early.
-        if (_busy || _roundStartPending || _game is not { Outcome: GameOutcome.Ongoing }) return;
-        _roundStartPending = true;
-        RenderRoundStartState();
-        await DrawPresentation(preparePhase ? _game.PrepareCaravanPhase() : _game.RecoverLootDeck());
-        // Busy stays set until the overlay is closed, which blocks other dialogs such as Settings.
-        _busy = true; _roundStartPending = false; RenderGame();
-        var overlay = new Control { Name = "RoundStart", ZIndex = 300 };
-        AddChild(overlay); overlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        var shade = new ColorRect { Color = new Color(0, 0, 0, .65f) }; overlay.AddChild(shade); shade.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        var box = new Control { Name = "RoundBox" }; overlay.AddChild(box);
-        const float panelWidth = 760f, panelHeight = 700f;
-        Place(box, (Size.X - panelWidth) / 2f, (Size.Y - panelHeight) / 2f, panelWidth, panelHeight);
-        AddDialogFrame(box, panelWidth, panelHeight);
-        var title = new Label { Name = "RoundStartTitle", Text = _game.Turn == 1 ? "ROUND 1 • OPEN THE CARAVAN PHASE" : $"ROUND {_game.Turn} • OPEN THE CARAVAN PHASE", HorizontalAlignment = HorizontalAlignment.Center };
-        title.AddThemeFontOverride("font", GD.Load<FontFile>("res://Assets/Fonts/BebasNeue-Regular.ttf"));
-        title.AddThemeFontSizeOverride("font_size", 43); box.AddChild(title); Place(title, 100, 14, 740 - 180, 70);
-        var text = HelpLabel("All team figures were returned to your district.\nThe Loot deck is back in front of you and you may now contribute Loot cards." + (preparePhase ? "\nThe branded sandy market tile was added to your settlement for this round." : ""), 22);
-        text.Name = "RoundStartText"; text.LineSpacing = 6; box.AddChild(text); Place(text, 110, 100, panelWidth - 220, 216);
-        var ok = new Button { Name = "Close", Text = "Open Caravan Phase" }; box.AddChild(ok); Place(ok, 135, 600, 390, 56);
-        ok.Pressed += () =>
-        {
-            overlay.QueueFree(); _busy = false; RenderGame();
-            // The environment variables only trigger autoplay: one fires on a matching turn
-            // number, the other on "1" when the phase is building placement.
-            if (OS.GetEnvironment("LOOT_AUTOPLAY_TURNS") == _game.Turn.ToString()) AutoplayPlaceReport();
-            else if (OS.GetEnvironment("LOOT_AUTOPLAY") == "1" && _game.CurrentPhase == GamePhase.BuildingPlacement) AutoplayPlaceReport();
-        };
-    }
     private void SetupSettings()
     {
         _settings = GameSettings.Load();

@@ -20,6 +20,10 @@ public partial class Main : Control
     /// </summary>
     async Task SmokeTest()
     {
+        var ui = new br { alq = this };
+        Task Shot(string name) => ui.alr(name);
+        Task Click(Button button) => ui.als(button);
+        void Require(bool condition, string message) => mf(condition, message);
         // A flag left set from startup would make the first clicks ignored, so it is cleared
         // before any scenario drives the UI.
         _busy = false;
@@ -228,7 +232,7 @@ public partial class Main : Control
         Require(_game.CurrentPhase == GamePhase.Assignments && _confirmationOverlay == null, "cancel idle team warning keeps assignments open");
         // The first basic template with a two-card recipe and victory points is used; its recipe
         // cards are moved from the deck into the hand so it can be afforded.
-        GameBuilding project = _catalog.Basic.First(template => template.RequiredLootCards.Count == 2 && template.VictoryPoints > 0);
+        GameBuilding project = _catalog.Basic.First(template => template.RequiredLootCards.Count == 2 && template.Points > 0);
         foreach (string materialId in project.RequiredLootCards)
         {
             LootCard material = _game.LootDeck.First(c => c.Id == materialId);
@@ -244,7 +248,7 @@ public partial class Main : Control
         await Click(list.GetNode<Button>("Choose_" + project.Id));
         await Shot("building-build");
         await Click(_buildingBrowser!.GetNode<Button>("Panel/BuildSelected"));
-        Require(Player.Buildings.Any(building => building.TemplateId == project.Id), "construction selected through UI");
+        Require(Player.Buildings.Any(building => building.Id == project.Id), "construction selected through UI");
         foreach (var material in project.RequiredLootCards.GroupBy(card => card))
         {
             // Free loot must equal what the hand holds of each card minus what the recipe
@@ -335,10 +339,10 @@ public partial class Main : Control
         await CompleteRoundBriefingForTest(NextPhase());
         Require(_game.CurrentPhase == GamePhase.GetResources && _game.ResourceResolvedRound == 1, "construction automatically opens first-round Resources");
         Require(_phaseTrack.PhaseIndex == 3, "Resources occupies the fourth phase slot");
-        Require(Player.Buildings.Single(building => building.TemplateId == project.Id).AssignedTeamTokens == 0 &&
-                !_game.ResourceResults.Any(item => item.DisplayName == project.DisplayName), "new construction produces nothing this round");
+        Require(Player.Buildings.Single(building => building.Id == project.Id).AssignedTeamTokens == 0 &&
+                !_game.ResourceResults.Any(item => item.BuildingName == project.Name), "new construction produces nothing this round");
         await Shot("resources-first-round");
-        Require(Player.Buildings.Any(building => building.TemplateId == project.Id), "automatic construction builds the reserved project");
+        Require(Player.Buildings.Any(building => building.Id == project.Id), "automatic construction builds the reserved project");
         Require(_game.LootDiscardPile.Count == discardedBeforeConstruction + project.RequiredLootCards.Count,
             "automatic construction consumes the recipe once");
         // The phase is rolled back to Construction before saving so resuming has to re-enter
@@ -457,7 +461,7 @@ public partial class Main : Control
         }
         // The upkeep and second-round checks only make sense while the game is still running after
         // the crisis.
-        if (_game.Outcome == GameOutcome.InProgress)
+        if (_game.Outcome == GameOutcome.None)
         {
             Require(_game.CurrentPhase == GamePhase.Upkeep, "crisis to upkeep");
             await Shot("upkeep");
@@ -541,7 +545,7 @@ public partial class Main : Control
             // screenshot and the total check; the original list is restored afterwards.
             _game.ResourceResults = _catalog.GetAllBuildings().Where(b => b.FoodBonus > 0 || b.LootBonus > 0 || b.TeamBonus > 0).Take(3).Select(building => new ResourcePhaseUpdateItem
             {
-                DisplayName = building.DisplayName, BackgroundImage = building.BackgroundImage, Prepositions = building.Prepositions,
+                PlayerId = _game.MainPlayerId, BuildingName = building.Name, BuildingImageSource = building.ImageFileName,
                 ResourceGains = new List<ResourcePhaseGainItem>
                 {
                     new() { Quantity = building.FoodBonus, ResourceIconSource = "food.png" },
@@ -599,4 +603,6 @@ public partial class Main : Control
         GD.Print("PASS: Godot menu, trade, assignments, construction, crisis, upkeep, production, save/resume, layout, UI construction/cancellation, ring clicks and stable card lists, automatic phase entry, centered settlement, and resume idempotency.");
         GetTree().Quit();
     }
+
+    private static void CollectNodes(Node node, List<Node> nodes) { nodes.Add(node); foreach (var child in node.GetChildren()) CollectNodes(child, nodes); }
 }

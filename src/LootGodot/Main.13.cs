@@ -13,6 +13,7 @@ public partial class Main : Control
 {
 	private async Task AnimationSmokeTest()
 	{
+		void Ok(bool condition, string message) => mg(condition, message);
 		_game = await _games.StartNewGameAsync([
 			new Player { Id = System.Guid.NewGuid().ToString(), Name = "Animation test" }
 		]);
@@ -137,19 +138,19 @@ public partial class Main : Control
 
 	private async Task FlowPresentationSmokeTest()
 	{
+		void Ok(bool condition, string message) => mh(condition, message);
 		// Production table: jump to the resources phase, grant the settled amount
 		// as the already-advanced real state, then verify the distribution
 		// animation keeps every producing row visible.
 		_game.CurrentPhase = GamePhase.GetResources;
 		var foodBefore = Player.Food;
-		// Eight synthetic producers each add one food, with before and after values chained from
-		// the current total.
+		// Eight synthetic producers of the main player each add one food.
 		var production = Enumerable.Range(0, 8).Select(i => new ResourcePhaseUpdateItem
 		{
-			AfterMovePosition = i,
+			PlayerId = _game.MainPlayerId,
 			ResourceGains = [new ResourcePhaseGainItem
 			{
-				ResourceIconSource = "icon_food.png", Quantity = 1, BeforeQuantity = foodBefore + i, AfterQuantity = foodBefore + i + 1, Kind = "Food"
+				ResourceIconSource = "icon_food.png", Quantity = 1
 			}]
 		}).ToList();
 		_game.ResourceResults = production;
@@ -307,6 +308,7 @@ public partial class Main : Control
 
 	private async Task RoundStartSmokeTest()
 	{
+		void Ok(bool condition, string message) => mj(condition, message);
 		// Direct new-game entry point with a fresh game.
 		_game = await _games.StartNewGameAsync([new Player { Id = System.Guid.NewGuid().ToString(), Name = "Round test" }]);
 		await PreparePhaseAsync();
@@ -327,7 +329,7 @@ public partial class Main : Control
 			var teams = Player.TotalTeamTokens;
 			var loot = Player.LootCards.Select(c => c.InstanceId).ToList();
 			var tier = BalanceRules.TierForRound(round);
-			await CompleteRoundBriefingForTest(ShowRoundStart(false), panel =>
+			await CompleteRoundBriefingForTest(ShowRoundBriefing(false), panel =>
 			{
 				Ok(panel.GetNode<Label>("Round").Text == $"ROUND {round}", "round number");
 				Ok(panel.GetNode<Label>("Level").Text == $"LEVEL {tier} OF 3", "upcoming tier even before drawing Crisis");
@@ -339,7 +341,7 @@ public partial class Main : Control
 			Ok(Player.Food == food && Player.TotalTeamTokens == teams && Player.LootCards.Select(c => c.InstanceId).SequenceEqual(loot) && _game.Turn == round,
 				"briefing changes no rules or resources");
 			// A second call for a round already acknowledged must not open the overlay again.
-			await ShowRoundStart(false);
+			await ShowRoundBriefing(false);
 			Ok(_roundStartOverlay == null, "no duplicate briefing");
 		}
 

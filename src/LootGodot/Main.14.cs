@@ -14,6 +14,7 @@ namespace LootGodot
 	{
 		private async Task InteractionSmokeTest()
 		{
+			void Assert(bool condition, string message) => mk(condition, message);
 			_game = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "Interaction test" } });
 			OpenBoard();
 			foreach (var phase in new[] { GamePhase.Assignments, GamePhase.Caravan, GamePhase.GetResources, GamePhase.Upkeep })
@@ -152,6 +153,8 @@ namespace LootGodot
 		}
 		private async Task BuildingBrowserSmokeTest()
 		{
+			Task CaptureBrowserViewAsync(string name) => SaveBrowserScreenshot(name);
+			Task FlushLayoutAsync() => WaitEightFrames();
 			_game = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "Browser test" } });
 			_game.CurrentPhase = GamePhase.Assignments;
 			_game.LastRoundBriefingRound = _game.Turn;
@@ -214,7 +217,7 @@ namespace LootGodot
 			// Play time only accrues while a run is in progress, the board is shown, the window
 			// has focus, the tree is not paused and no confirmation, help or settings overlay is
 			// open; any one of these makes the tick count as background time.
-			bool foreground = _game?.Outcome == GameOutcome.InProgress && N<Control>("Board").Visible && GetWindow().HasFocus() && !GetTree().Paused && _confirmationOverlay == null && _helpOverlay == null && _settingsOverlay == null;
+			bool foreground = _game?.Outcome == GameOutcome.None && N<Control>("Board").Visible && GetWindow().HasFocus() && !GetTree().Paused && _confirmationOverlay == null && _helpOverlay == null && _settingsOverlay == null;
 			double before = _game?.Statistics?.ActiveSeconds ?? 0;
 			_playClock.Tick(_game, foreground);
 			// The online report gets only the seconds this tick added, read as the difference in
@@ -271,7 +274,8 @@ namespace LootGodot
 			Paragraph("Question", "Would you share a few gameplay statistics to help us make the game better?", 28, 218, 78);
 			Paragraph("Explanation", "We collect your game version and platform, approximate playtime, rounds and results (including Victory Points), with random installation, session and run IDs plus start/end times. No account, name, email or location data is requested.", 24, 318, 132);
 			Paragraph("ChoiceHint", "You can change your choice anytime in Settings.\nBasic daily launch counts are separate.", 23, 452, 62);
-			Button Button(string n, string t, float x, bool primary) { var b = TextButton(t, new Vector2(360, 74)); b.Name = n; ((Control)b).FocusMode = FocusModeEnum.All; panel.AddChild(b); Place(b, x, 526, 360, 74); return b; }
+			// Pressing a choice, by mouse, keyboard or controller, records it: Share stores true.
+			Button Button(string n, string t, float x, bool primary) { var b = TextButton(t, new Vector2(360, 74)); b.Name = n; ((Control)b).FocusMode = FocusModeEnum.All; panel.AddChild(b); Place(b, x, 526, 360, 74); b.Pressed += () => { SetStatisticsChoice(primary); CloseStatisticsPrivacy(); }; return b; }
 			var no = Button("NoThanks", "NO THANKS", 140, false); var yes = Button("Share", "YES, I'LL HELP!", 590, true);
 			var footer = HelpLabel("", 23); footer.Name = "Footer"; footer.HorizontalAlignment = HorizontalAlignment.Center;
 			panel.AddChild(footer); Place(footer, 110, 658, 900, 38); footer.Text = "Your choice won't affect gameplay.";
@@ -293,25 +297,25 @@ namespace LootGodot
 				controls[i].FocusNext = controls[i].GetPathTo(controls[(i + 1) % controls.Count]); controls[i].FocusPrevious = controls[i].GetPathTo(controls[(i + controls.Count - 1) % controls.Count]);
 				controls[i].FocusNeighborLeft = controls[i].FocusPrevious; controls[i].FocusNeighborRight = controls[i].FocusNext; controls[i].FocusNeighborTop = controls[i].FocusPrevious; controls[i].FocusNeighborBottom = controls[i].FocusNext;
 			}
-			void Choose(InputEvent e)
-			{
-				bool cancel = e.IsActionPressed("ui_cancel");
-				// Only the cancel action or a left mouse press decides; releases, moves and other
-				// keys fall through to normal handling.
-				if (!cancel && (e is not InputEventMouseButton m || m.ButtonIndex != MouseButton.Left || !m.Pressed)) return;
-				// A click counts only while Share, No Thanks or the title has focus, which is why
-				// the title takes focus on open: clicking the backdrop then declines by default.
-				if (!cancel && !yes.HasFocus() && !no.HasFocus() && !title.HasFocus()) return;
-				// Cancel always stores false, and a click stores true only when Share holds focus;
-				// the choice is saved before the dialog closes so it survives even if the profile
-				// prompt that follows fails.
-				_settings.ShareGameplayStatistics = !cancel && yes.HasFocus(); SaveSettings(); CloseStatisticsPrivacy(); PromptOnlineStatisticsProfile(); AcceptEvent();
-			}
+			// Cancel dismisses without recording a choice, and arrows or Tab on the neutral title move
+			// to a choice; Enter there records nothing.
+			var keys = new StatisticsPrivacyDialog { panel = panel, main = this, title = title, no = no, yes = yes };
 			// The handler is attached to the backdrop, the title and each control, because
 			// GuiInput fires on the control under the pointer, not on its parent.
-			host.GuiInput += Choose; title.GuiInput += Choose;
-			foreach (var control in controls) control.GuiInput += Choose;
+			host.GuiInput += keys.OnInput; title.GuiInput += keys.OnInput;
+			foreach (var control in controls) control.GuiInput += keys.OnInput;
 			title.GrabFocus();
+		}
+		/// <summary>
+		/// A button showing its text at the given minimum size, with the statistics focus border so
+		/// keyboard and controller focus is visible.
+		/// </summary>
+		private static Button TextButton(string text, Vector2 size)
+		{
+			var button = new Button { Text = text, CustomMinimumSize = size };
+			button.AddThemeFontSizeOverride("font_size", 31);
+			button.AddThemeStyleboxOverride("focus", StatisticsOverview.StatisticsButtonFocus());
+			return button;
 		}
 		private async Task StatisticsSmokeTest()
 		{

@@ -69,6 +69,7 @@ public partial class Main : Control
 
 	private async Task StatisticsUiSmokeTest()
 	{
+		void Assert(bool value, string message) => mt(value, message);
 		var directory = ProjectSettings.GlobalizePath("res://../_local/statistics-design/followup/");
 		Directory.CreateDirectory(directory);
 		// The file snapshot taken here is compared at the end, proving that browsing statistics
@@ -103,11 +104,11 @@ public partial class Main : Control
 		{
 			// Indices 0–8 are victories, 9–19 failures, 20–22 abandoned and 23 ongoing. The
 			// win-rate, record and history assertions below depend on these exact counts.
-			var outcome = i < 9 ? GameOutcome.Victory : (i < 20 ? GameOutcome.Failed : (i < 23 ? GameOutcome.Abandoned : GameOutcome.Ongoing));
+			var outcome = i < 9 ? GameOutcome.Victory : (i < 20 ? GameOutcome.Defeat : (i < 23 ? GameOutcome.Abandoned : GameOutcome.None));
 			// Index 10 holds the longest run (32 rounds) and index 0 the fastest victory (14
 			// rounds). Index 8 is a victory in only 1 round but is marked Partial, so the
 			// fastest-victory assertion passes only if partial runs are kept out of records.
-			var run = new RunStatistics { GameId = "overview-" + i, Outcome = outcome, Partial = i == 8, CompletedRounds = i == 10 ? 32 : (i == 8 ? 1 : (i == 0 ? 14 : 20)), StartedUtc = DateTime.UtcNow.AddDays(-i), CurrentRound = i == 10 ? 33 : (i == 0 ? 15 : 21), FinalScore = i == 0 ? 12 : 4, GameVersion = "1.1.0", BalanceVersion = 2, ActiveSeconds = i == 0 ? 67320 : 120, EndedUtc = outcome == GameOutcome.Ongoing ? null : DateTime.UtcNow };
+			var run = new RunStatistics { GameId = "overview-" + i, Outcome = outcome, Partial = i == 8, CompletedRounds = i == 10 ? 32 : (i == 8 ? 1 : (i == 0 ? 14 : 20)), StartedUtc = DateTime.UtcNow.AddDays(-i), CurrentRound = i == 10 ? 33 : (i == 0 ? 15 : 21), FinalScore = i == 0 ? 12 : 4, GameVersion = "1.1.0", BalanceVersion = 2, ActiveSeconds = i == 0 ? 67320 : 120, EndedUtc = outcome == GameOutcome.None ? null : DateTime.UtcNow };
 			if (i == 0)
 				run.Counters = new Dictionary<string, long>{ ["buildings.built/farmplot"] = 186, ["buildings.upgraded/fort"] = 3, ["buildings.starting/camp"] = 1, ["loot.starting/wood"] = 4, ["food/starting"] = 5, ["food/upkeep"] = 3, ["teams.received/starting"] = 3, ["teams.received/production"] = 94, ["loot.received/wood"] = 1248, ["food/produced"] = 862, ["crises.averted/raid"] = 117, ["teams.lost/attack"] = 21 };
 			fixtureStore.Commit(new GameState { GameId = run.GameId, Statistics = run, Outcome = outcome, Turn = run.CurrentRound, PlayerStates = new List<PlayerState> { new PlayerState { TotalTeamTokens = 3, Buildings = new List<Building>{ new Building { Id = "fixture", Points = 4, IsConstructed = true } } } } });
@@ -291,6 +292,18 @@ public partial class Main : Control
 		Assert(_game == originalGame && originalFiles.OrderBy(p => p.Key).SequenceEqual(Snapshot().OrderBy(p => p.Key)), "navigation never changes saved game or statistics files");
 		Assert(GetViewport().GuiGetFocusOwner() == _statisticsButton, "focus returns to menu entry");
 		GD.Print("PASS: Statistics tabs, history/details, partial/ongoing/abandoned outcomes, sorting, scrolling, Back/Escape/focus, empty/large/long content, qualified records, exact render sizes and unchanged save data.");
+	}
+	private async Task Frame() => await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+	/// <summary>
+	/// Saves the drawn frame as a PNG in the statistics follow-up folder; headless runs have no
+	/// drawn frame, so they only wait the frame.
+	/// </summary>
+	private async Task Present(string name)
+	{
+		await Frame();
+		if (DisplayServer.GetName() == "headless") return;
+		await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+		GetViewport().GetTexture().GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/statistics-design/followup/") + name + ".png");
 	}
 	private void RenderTradeDecor()
 	{

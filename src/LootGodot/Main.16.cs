@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using loot.LootCatalog;
 using loot.Models;
 using loot.Rules;
 using loot.Services;
@@ -182,12 +181,37 @@ public partial class Main : Control
         }
     }
 
+    private bool WantsStep(TutorialStep step) => _game!.Tutorial.CanShow(step, _game.Turn);
+
+    /// <summary>
+    /// The only control that takes clicks through a guide: Buildings during the Trade step, whose
+    /// copy says it can be opened while the guide is visible.
+    /// </summary>
+    private Control? TutorialAllowedControl() => _tutorialStep == TutorialStep.Trade ? N<Button>("BuildingsToggle") : null;
+
+    /// <summary>
+    /// Shows a step again: the current guide closes and the step is no longer marked shown. With
+    /// closeBrowser the building browser closes too, since only the Buildings step appears over it.
+    /// </summary>
+    private void ReopenTutorialStep(TutorialStep step, bool closeBrowser)
+    {
+        CloseTutorial();
+        if (closeBrowser) CloseBuildingBrowser(false);
+        _game!.Tutorial.Shown.Remove(step);
+        QueueTutorialCheck();
+    }
+
+    private Task Until(TutorialStep step) => VerifyTutorialStep(step);
+
     /// <summary>
     /// End-to-end check of the guide. It writes files into the app data and project folders and
     /// changes settings along the way, and it relies on steps running in this order.
     /// </summary>
     private async Task TutorialSmokeTest()
     {
+        void Expect(bool ok, string message) => mx(ok, message);
+        Task shot(string name) => SaveTutorialScreenshot(name);
+        Task Ready(Control control) => ClickControl(control);
         Directory.CreateDirectory(ProjectSettings.GlobalizePath("res://../_local/tutorial-verification/"));
         Expect(_settings.ShowTutorial, "default enabled with no settings file");
         // An unknown field is seeded here to check that loading keeps it and that a missing

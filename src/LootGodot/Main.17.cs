@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
-using LootGodot.Networking;
 using loot.Models;
 using loot.Rules;
 using loot.Services;
@@ -174,6 +173,38 @@ public partial class Main : Control
         }
         GD.Print("PASS: Storage explains partial/full/zero protection for attacks and theft, averted/unrelated crises, expanded clickable/scrolled upkeep cards, shortage colors, and frame-by-frame food counters for full/partial/no-food upkeep.");
     }
+    /// <summary>
+    /// Saves the drawn frame as a PNG in the UI refinements folder; headless runs have no drawn
+    /// frame, so they only wait the frame.
+    /// </summary>
+    private async Task Screenshot(string name)
+    {
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        if (DisplayServer.GetName() == "headless") return;
+        await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+        GetViewport().GetTexture().GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/ui-refinements/") + name + ".png");
+    }
+
+    /// <summary>
+    /// A fresh game on the board with its first briefing already acknowledged.
+    /// </summary>
+    private async Task StartTestGame()
+    {
+        _game = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "UI test" } });
+        _game.LastRoundBriefingRound = _game.Turn;
+        OpenBoard();
+    }
+
+    /// <summary>
+    /// Returns the hand to the Loot deck and deals exactly count cards from its top.
+    /// </summary>
+    private void DealTestLoot(int count)
+    {
+        _game!.LootDeck.AddRange(Player.LootCards);
+        Player.LootCards.Clear();
+        foreach (var card in _game.LootDeck.Take(count).ToList()) { _game.LootDeck.Remove(card); Player.LootCards.Add(card); }
+    }
+
     private void RenderUpkeepPanel(UpkeepResult result)
     {
         TextureRect Picture(Node parent, string asset, float X, float Y, float width, float height)
@@ -192,7 +223,7 @@ public partial class Main : Control
 
         var root = new Control { Name = "UpkeepVisual", MouseFilter = MouseFilterEnum.Ignore };
 
-        void Counter(string asset, string label, int number, float X)
+        Label Counter(string asset, string label, int number, float X)
         {
             var box = new Panel { MouseFilter = MouseFilterEnum.Ignore };
             box.AddThemeStyleboxOverride("panel", BrowserOutline());
@@ -201,7 +232,7 @@ public partial class Main : Control
 
             Picture(root, asset, X + 20, 110, 66, 66);
             Text(root, label, X + 105, 115, 210, 24, 17);
-            Text(root, number.ToString(), X + 105, 139, 210, 34, 30);
+            return Text(root, number.ToString(), X + 105, 139, 210, 34, 30);
         }
 
         GetNode<Control>("Board/Center/PhasePanel").AddChild(root);
@@ -220,7 +251,7 @@ public partial class Main : Control
         Place(help, 853, 9, 75, 75);
         ConfigureHelpButton(help, "Upkeep");
 
-        Counter("icon_food.png", "FOOD AVAILABLE", result.FoodAvailable, 110);
+        Counter("icon_food.png", "FOOD AVAILABLE", result.FoodAvailable, 110).Name = "FoodCount";
         Counter("icon_teams.png", "TEAMS TO SUPPLY", result.TotalTeams, 490);
 
         var supplyStage = Text(root, result.Shortage == 0
@@ -340,7 +371,7 @@ public partial class Main : Control
         // The victory art is clipped to a bounded host so it cannot overflow the dialog.
         var pictureHost = new Control { ClipContents = true, MouseFilter = MouseFilterEnum.Ignore };
         panel.AddChild(pictureHost); Place(pictureHost, 12, 96, 1276, 530);
-        var picture = HelpImage("Nordic/victory-settlement.png");
+        var picture = HelpImage("Nordic/victory-settlement.png", 0, 0);
         // Covered stretch fills the host and crops the overflow, which the clipping host then cuts
         // off.
         picture.StretchMode = TextureRect.StretchModeEnum.KeepAspectCovered;

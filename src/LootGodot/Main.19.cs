@@ -21,7 +21,7 @@ public partial class Main : Control
 		public string style { get; set; } = "";
 	}
 
-	void kp(string asset, string title, string value, float x, string? note = null)
+	void ModernTile(string asset, string title, string value, float x, string? note = null)
 	{
 		var card = new Panel { Name = title, MouseFilter = MouseFilterEnum.Ignore };
 		_modernHeader.AddChild(card); Place(card, x, 30, 195, 98);
@@ -43,7 +43,7 @@ public partial class Main : Control
 		}
 	}
 
-	internal static void kr(VBoxContainer section, string asset, string value, bool miniature = false)
+	internal static void BrowserStat(VBoxContainer section, string asset, string value, bool miniature = false)
 	{
 		var row = new HBoxContainer(); row.AddThemeConstantOverride("separation", 18);
 		section.AddChild(row); row.AddChild(HelpImage(asset, 38, 30));
@@ -67,6 +67,8 @@ public partial class Main : Control
 		return label;
 	}
 
+	static Label AddBriefingLabel(Node panel, string name, string text, float x, float y, float w, float h, int size, bool condensed, string color) => ku(name, text, x, y, w, h, panel, size, color, condensed);
+
 	static void kv(Texture2D texture, float x, float y, float w, float h, Node panel)
 	{
 		var rect = new TextureRect{Texture=texture,ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=MouseFilterEnum.Ignore};
@@ -78,11 +80,11 @@ public partial class Main : Control
 		if (!value) throw new Exception("End-game: " + message);
 	}
 
-	void lu()
+	void OnAbandon()
 	{
 		// Abandoning is refused while no game is running or while work, a presentation or a round
 		// start is pending, so the outcome cannot change mid-operation.
-		if (_game == null || _game.Outcome != GameOutcome.Running || _busy || _presenting || _roundStartPending) return;
+		if (_game == null || _game.Outcome != GameOutcome.None || _busy || _presenting || _roundStartPending) return;
 		// EndDialogAcknowledged is reset so the end dialog shows for the abandoned game; saving
 		// comes before Render so the rendered state matches the stored one.
 		Confirm("Abandon this settlement? Your current game will end. This cannot be undone.", () => Run(async () => { _game.Outcome = GameOutcome.Abandoned; _game.EndDialogAcknowledged = false; ClearSelection(); await Save(); Render(); }));
@@ -100,7 +102,7 @@ public partial class Main : Control
 	/// </summary>
 	internal static bool ly(Building source, Building target) => target.UpgradeSources.Contains(source.Id) || source.UpgradesTo == target.Id;
 
-	Label mb(string text, int y, bool value = false)
+	Label Summary(string text, int y, bool value = false)
 	{
 		var label = new Label { Text = text, ClipText = true, HorizontalAlignment = value ? HorizontalAlignment.Right : HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, MouseFilter = MouseFilterEnum.Ignore };
 		label.AddThemeFontOverride("font", GD.Load<FontFile>("res://Assets/Fonts/BreeSerif-Regular.ttf"));
@@ -122,21 +124,23 @@ public partial class Main : Control
 	/// <summary>
 	/// Depth-first, pre-order list of all descendants, not including node itself.
 	/// </summary>
-	internal static IEnumerable<Node> mi(Node node) => node.GetChildren().SelectMany(child => new[] { child }.Concat(mi(child)));
+	internal static IEnumerable<Node> Descendants(Node node) => node.GetChildren().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
 	internal static void mj(bool condition, string message) { if (!condition) throw new Exception("Round start: " + message); }
 
 	internal static void mk(bool condition, string message) { if (!condition) throw new Exception("Interaction: " + message); }
 
-	internal static void ml(bool value, string message) { if (!value) throw new Exception("Building browser: " + message); }
+	internal static void AssertBrowser(bool value, string message) { if (!value) throw new Exception("Building browser: " + message); }
+
+	Task mm() => Frame();
 
 	/// <summary>
 	/// Building ids are recovered from button names by removing the "Choose_" prefix; buttons must
 	/// keep that naming.
 	/// </summary>
-	List<string> mo() => _buildingBrowser.GetNode<ScrollContainer>("Panel/List").GetChild<VBoxContainer>(0).GetChildren().OfType<Button>().Select(b => b.Name.ToString().Replace("Choose_", "")).ToList();
+	List<string> BrowserIds() => _buildingBrowser.GetNode<ScrollContainer>("Panel/List").GetChild<VBoxContainer>(0).GetChildren().OfType<Button>().Select(b => b.Name.ToString().Replace("Choose_", "")).ToList();
 
-	internal static void ms(bool value, string message) { if (!value) throw new Exception("Statistics smoke: " + message); }
+	internal static void AssertStatistics(bool value, string message) { if (!value) throw new Exception("Statistics smoke: " + message); }
 
 	internal static void mt(bool value, string message) { if (!value) throw new Exception("Statistics UI: " + message); }
 
@@ -144,9 +148,9 @@ public partial class Main : Control
 	/// Keyed by full file path; reads every file in the app data directory, so it can be slow with
 	/// many or large files.
 	/// </summary>
-	internal static Dictionary<string, string> mu() => Directory.GetFiles(FileSystem.AppDataDirectory).ToDictionary(p => p, File.ReadAllText);
+	internal static Dictionary<string, string> Snapshot() => Directory.GetFiles(FileSystem.AppDataDirectory).ToDictionary(p => p, File.ReadAllText);
 
-	Control? mv(string name) => _modernHeader.GetNodeOrNull<Control>(name);
+	Control? MetricTarget(string name) => _modernHeader.GetNodeOrNull<Control>(name);
 
 	internal static void mx(bool ok, string message) { if (!ok) throw new Exception("Tutorial: " + message); }
 
@@ -165,7 +169,7 @@ public partial class Main : Control
 		await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 	}
 
-	async Task nc(bool skip = false)
+	async Task Finish(bool skip = false)
 	{
 		var previous = _tutorial;
 		mx(previous != null, "tutorial exists before dismissal");
@@ -180,7 +184,7 @@ public partial class Main : Control
 		await my(() => !_tutorialTransition && !ReferenceEquals(_tutorial, previous), "dismissal / double click");
 	}
 
-	async Task nd(bool enabled)
+	async Task Start(bool enabled)
 	{
 		await ShowMenu();
 		_settings.ShowTutorial = enabled;
@@ -216,7 +220,7 @@ public partial class Main : Control
 		mx(_game.Tutorial.Enabled == enabled, "setting copied into new game");
 	}
 
-	async Task ne(GamePhase phase)
+	async Task Until(GamePhase phase)
 	{
 		_game.CurrentPhase = phase;
 		// Entering the crisis phase restarts its reveal from the first stage before the phase is
@@ -228,9 +232,9 @@ public partial class Main : Control
 		await MaybeShowTutorial();
 	}
 
-	internal static void nf(bool value, string message) { if (!value) throw new Exception("UI refinements: " + message); }
+	internal static void Check(bool value, string message) { if (!value) throw new Exception("UI refinements: " + message); }
 
-	internal static Label nh(Node parent, string value, float x, float y, float w, float h, int size = 22, string color = "302418")
+	internal static Label Text(Node parent, string value, float x, float y, float w, float h, int size = 22, string color = "302418")
 	{
 		var label = new Label { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MouseFilter = MouseFilterEnum.Ignore };
 		parent.AddChild(label);

@@ -1,8 +1,6 @@
 using loot.Models;
 using loot.Rules;
-using static LootGodot.Ui;
 using static loot.Rules.BalanceRules;
-using static loot.Rules.TurnActions;
 
 namespace LootGodot;
 

@@ -11,8 +11,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Godot;
 using loot;
-using loot.Controllers;
-using loot.Entities;
 using loot.Models;
 using loot.Services;
 using SystemEnvironment = System.Environment;

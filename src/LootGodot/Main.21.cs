@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using loot.Services;
-using loot.Console;
-using loot.Engine;
 using loot.Models;
 
 namespace LootGodot;
@@ -14,6 +12,7 @@ public partial class Main : Control
 {
     private sealed partial class br
     {
+        public Main alq = default!;
         internal async Task alr(string name)
         {
             // Sixteen frames let layout and tweens settle before the screenshot.
@@ -188,7 +187,7 @@ public partial class Main : Control
         public Godot.Control overlay = default!; public Godot.Control previousFocus = default!; public Godot.Button opener = default!;
         public Control.GuiInputEventHandler inputHandler = default!;
         internal void AddText(string text, float y, float height, int size = 24) { var child = HelpLabel(text, size); panel.AddChild(child); Place(child, 110, y, 680, height); }
-        internal void AddLink(string name, string text, string url, float y) { var link = new LinkButton { Name = name, Text = text, Uri = url, TooltipText = url }; link.AddThemeFontSizeOverride("font_size", 24); foreach (var color in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color" }) link.AddThemeColorOverride(color, new("5b351b")); link.AddThemeStyleboxOverride("focus", loot.Console.StatisticsOverview.StatisticsButtonFocus()); panel.AddChild(link); Place(link, 110, y, 680, 42); focus.Add(link); }
+        internal void AddLink(string name, string text, string url, float y) { var link = new LinkButton { Name = name, Text = text, Uri = url, TooltipText = url }; link.AddThemeFontSizeOverride("font_size", 24); foreach (var color in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color" }) link.AddThemeColorOverride(color, new("5b351b")); link.AddThemeStyleboxOverride("focus", StatisticsOverview.StatisticsButtonFocus()); panel.AddChild(link); Place(link, 110, y, 680, 42); focus.Add(link); }
         /// <summary>
         /// Closing is skipped unless this dialog is still the current about overlay, so a stale
         /// handler cannot remove a newer dialog. Focus goes back to where it was before the dialog
@@ -211,7 +210,7 @@ public partial class Main : Control
         /// Each button state gets its own tinted skin: hover is 1.12 times the base tint, pressed
         /// 0.85 and disabled 0.65, so an enabled button's hover red is 1.1 * 1.12 = 1.232.
         /// </summary>
-        internal Button AddChoice(string name, string text, float x, bool enabled) { var b = new Button { Name = name, Text = text }; panel.AddChild(b); Place(b, x, 578, 390, 72); b.AddThemeFontSizeOverride("font_size", 31); foreach (var state in new[] { "normal", "hover", "pressed", "disabled" }) { var tex = NordicSkin.Button(); var tint = enabled ? new Color(1.1f, 1.24f, 1.02f) : new Color(.78f, .78f, .75f); float mul; switch(state){case "hover":mul=1.12f;break;case "pressed":mul=.85f;break;case "disabled":mul=.65f;break;default:mul=1;break;} tex.ModulateColor = new(tint.R * mul, tint.G * mul, tint.B * mul); b.AddThemeStyleboxOverride(state, tex); } b.AddThemeStyleboxOverride("focus",loot.Console.StatisticsOverview.StatisticsButtonFocus()); b.Pressed += () => { main.SetStatisticsChoice(enabled); main.CloseStatisticsPrivacy(); }; return b; }
+        internal Button AddChoice(string name, string text, float x, bool enabled) { var b = new Button { Name = name, Text = text }; panel.AddChild(b); Place(b, x, 578, 390, 72); b.AddThemeFontSizeOverride("font_size", 31); foreach (var state in new[] { "normal", "hover", "pressed", "disabled" }) { var tex = NordicSkin.Button(); var tint = enabled ? new Color(1.1f, 1.24f, 1.02f) : new Color(.78f, .78f, .75f); float mul; switch(state){case "hover":mul=1.12f;break;case "pressed":mul=.85f;break;case "disabled":mul=.65f;break;default:mul=1;break;} tex.ModulateColor = new(tint.R * mul, tint.G * mul, tint.B * mul); b.AddThemeStyleboxOverride(state, tex); } b.AddThemeStyleboxOverride("focus",StatisticsOverview.StatisticsButtonFocus()); b.Pressed += () => { main.SetStatisticsChoice(enabled); main.CloseStatisticsPrivacy(); }; return b; }
         internal void OnInput(Godot.InputEvent input)
         {
             if (input is InputEventJoypadButton or InputEventJoypadMotion)

@@ -30,7 +30,7 @@ public partial class Main : Control
         private async Task PresentResourcePhaseResults(HashSet<string> oldLootCards)
         {
             await PresentProduction(
-                _game!.ResourceResults.Where(v => v.ResourcePhaseNumber == _game.ResourcePhaseUpdateNumber).ToList(),
+                _game!.ResourceResults.Where(v => v.PlayerId == _game.MainPlayerId).ToList(),
                 Player.LootCards.Where(c => !oldLootCards.Contains(c.InstanceId)).ToList());
             N<Control>("PhasePanel").Hide();
             bool constructed = false;

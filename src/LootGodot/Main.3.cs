@@ -31,9 +31,9 @@ public partial class Main {
     // replaced: first by a buildable base building (no upgrade sources), else by any buildable
     // one, else null.
     if (_slot is { } browseSlot && selected == null &&
-        !buildings.Where(b => _game.CanBuildOnSlot(browseSlot,b.Id)).Any(b => b.Id == _browserBuilding)) {
-      _browserBuilding = buildings.Where(b => _game.CanBuildOnSlot(browseSlot,b.Id)).FirstOrDefault(b => b.UpgradeSources.Count == 0)?.Id
-                        ?? buildings.Where(b => _game.CanBuildOnSlot(browseSlot,b.Id)).FirstOrDefault()?.Id;
+        !buildings.Where(b => BuildIssue(b,source,browseSlot).Length == 0).Any(b => b.Id == _browserBuilding)) {
+      _browserBuilding = buildings.Where(b => BuildIssue(b,source,browseSlot).Length == 0).FirstOrDefault(b => b.UpgradeSources.Count == 0)?.Id
+                        ?? buildings.Where(b => BuildIssue(b,source,browseSlot).Length == 0).FirstOrDefault()?.Id;
     }
     var candidates = buildings.Where(BuildingMatchesFilters).ToList();
     // Filters can hide the current pick; without an explicit selection it moves to the first
@@ -202,6 +202,29 @@ public partial class Main {
         var error=HelpLabel(buildError,20); error.AddThemeColorOverride("font_color",new Color("955140")); panel.AddChild(error); Place(error,480,916,1000,34);
       }
     } else { var note=HelpLabel("Planning view · Build and upgrade during Assignments.",22); note.AddThemeColorOverride("font_color",new Color("5b462e")); panel.AddChild(note); Place(note,370,914,1100,35); }
+
+    // Buttons at the foot of the panel are named by their text.
+    Button BrowseButton(string text, float x, float y, float width, Action action) {
+      var button = new Button { Name = text, Text = text }; panel.AddChild(button); Place(button, x, y, width, 58); button.Pressed += action; return button;
+    }
+    // The two list filters: All, or only what is ready to build; the active one is outlined as
+    // selected, and pressing one rebuilds the overlay with it.
+    void AddBrowseFilter(string text, bool readyOnly, float x, float width) {
+      var filter = new Button { Name = readyOnly ? "FilterReady" : "FilterAll", Text = text }; filter.AddThemeFontSizeOverride("font_size", 18);
+      foreach (var state in new[] { "normal", "hover", "pressed" }) filter.AddThemeStyleboxOverride(state, BrowserOutline(_browserReadyOnly == readyOnly));
+      foreach (var color in new[] { "font_color", "font_hover_color", "font_pressed_color" }) filter.AddThemeColorOverride(color, new Color("302418"));
+      panel.AddChild(filter); Place(filter, x, 130, width, 46); filter.Pressed += () => { _browserReadyOnly = readyOnly; OpenBuildingBrowser(); };
+    }
+    // Owned and superseded buildings never show; Ready to build keeps only buildings without an
+    // issue, and checked resources match any building providing one of them.
+    bool BuildingMatchesFilters(Building b) => BrowserCandidate(b) && (!_browserReadyOnly || BrowseIssue(b).Length == 0) && (_browserResources.Count == 0 || _browserResources.Any(r => ResourceBonus(b, r) > 0));
+    VBoxContainer BrowserSection(string heading) { var section = new VBoxContainer(); section.AddThemeConstantOverride("separation", 4); stats.AddChild(section); section.AddChild(ReferenceHeading(heading, 23)); return section; }
+    // Reserves a copy of the catalogue building on the target slot, replacing the target source for
+    // an upgrade.
+    void BrowseBuild() => Run(async () => {
+      if (target.slot is not int slot || !loot.Rules.BalanceRules.ReserveConstruction(Player, building.Clone(), slot, source, buildings)) throw new InvalidOperationException("This construction cannot be reserved. " + BrowseIssue(building));
+      CloseBuildingBrowser(); await Save(); Render();
+    });
   }
 }
 }

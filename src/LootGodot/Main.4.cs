@@ -9,8 +9,6 @@ using Godot.Collections;
 using loot;
 using loot.Models;
 using loot.Services;
-using loot.Services.AI;
-using LootGodot.Platform;
 using LootGodot.Statistics;
 
 namespace LootGodot;
@@ -27,6 +25,9 @@ public partial class Main : Control
         _confirmationOverlay.QueueFree();
         _confirmationOverlay = null;
     }
+    // The pending action is taken before closing, so it runs at most once even if Yes is pressed
+    // again, and any dialog it opens is not closed with this one.
+    private void ConfirmationYes() { var action = _confirmAction; _confirmAction = null; CloseConfirmation(); action?.Invoke(); }
     private void ShowConfirmation(string message, Action action) =>
         ShowStandardDialog("CONFIRM", message, action, true);
     private void ShowNotice(string message) =>
@@ -64,10 +65,10 @@ public partial class Main : Control
         // instead of growing the label to fit one line.
         label.Size = new Vector2(700, 228);
 
-        // The text argument is not displayed. The button shows only the sprite art.
+        // The text argument names the button but is not displayed. The button shows only the sprite art.
         void AddButton(string text, string art, float x, Action click)
         {
-            var button = new Button { FocusMode=FocusModeEnum.All, Flat=true };
+            var button = new Button { Name=text, FocusMode=FocusModeEnum.All, Flat=true };
             var sprite = new Sprite2D { Texture = GD.Load<Texture2D>("res://Art/Menu/" + art), Centered=false };
             button.AddChild(sprite); button.Pressed += () => click(); panel.AddChild(button);
             Place(button, x, 382, 190, 70);
@@ -81,11 +82,11 @@ public partial class Main : Control
     private async Task ConsentUiSmokeTest()
     {
         int checks = 0;
-        void Check(bool ok, string message) { Assert(ok, "consent-ui: " + message); checks++; }
+        void Check(bool ok, string message) => ks(ok, message, ref checks);
         var capture = new StatisticsCaptureHandler();
         string queue = Path.Combine(FileSystem.AppDataDirectory, "consent-queue.json");
         var client = new StatisticsClient(queue, (string)ProjectSettings.GetSetting("application/config/version"),
-            "macos", false, new HttpClient(capture));
+            "macos", false, new HttpClient(capture) { BaseAddress = StatisticsServer });
         try
         {
             // This check runs before the capture client is installed, so the test aborts if a real
@@ -144,7 +145,7 @@ public partial class Main : Control
                 // Focus is reset to the title after each navigation probe, so the next probe and
                 // the next window size start from the same neutral state.
                 title.GrabFocus();
-                title.EmitSignal(Control.SignalName.GuiInput, new InputEventJoypadButton { ButtonIndex = JoyButton.DPadRight, Pressed = true });
+                title.EmitSignal(Control.SignalName.GuiInput, new InputEventJoypadButton { ButtonIndex = JoyButton.DpadRight, Pressed = true });
                 Check(yes.HasFocus(), "Controller can select affirmative");
                 title.GrabFocus();
             }
@@ -213,6 +214,8 @@ public partial class Main : Control
         var result = new Control { Name = "CrisisResult", MouseFilter = MouseFilterEnum.Ignore};
         N<Panel>("PhasePanel").AddChild(result);
         Place(result, 412, 125, 470, 420);
+        Label Text(string name, string text, float x, float y, float w, float h, int size = 23, string color = "302418", bool condensed = false) => ku(name, text, x, y, w, h, result, size, color, condensed);
+        void Image(Texture2D texture, float x, float y, float w, float h) => kv(texture, x, y, w, h, result);
         var help = new Button { Name = "CrisisHelp" }; result.AddChild(help);
         Place(help, 430, -116, 70, 70); ConfigureHelpButton(help, "CrisisCards");
         if (crisis.IsEffectResolution)
@@ -303,6 +306,14 @@ public partial class Main : Control
                 else if (preview.ChooseBuilding) Text("NextInstruction", "Choose a building to raze next.", 0, crisis.HasLootCardLoss ? 402 : 380, 470, 25, 19);
             }
         }
+    }
+    /// <summary>
+    /// Waits until the next frame has been drawn, so layout read afterwards is what is on screen.
+    /// </summary>
+    private async Task PaintedAsync()
+    {
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
     }
     private PlayerState Player => _game.GetPlayerState(_game.MainPlayerId);
     private T N<T>(string name) where T : Node => GetNode<T>("%" + name);

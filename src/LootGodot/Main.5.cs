@@ -10,7 +10,7 @@ public partial class Main : Control
     public override void _Ready()
     {
         if (BlockExpiredBeta()) return;
-        Timer betaCheck = new() { WaitTime = 30, Autostart = true };
+        Godot.Timer betaCheck = new() { WaitTime = 30, Autostart = true };
         AddChild(betaCheck);
         betaCheck.Timeout += () => _ = BlockExpiredBeta();
         _games = new GameService(_data, new CaravanService());
@@ -84,7 +84,7 @@ public partial class Main : Control
         _game = await _games.StartNewGameAsync([new loot.Models.Player { Id = Guid.NewGuid().ToString(), Name = "Player", AvatarColor = "#4CAF50" }]);
         if (previous != null) ReportOnlineRun(previous, true);
         _game.Tutorial.Enabled = _settings.ShowTutorial;
-        await PreparePhaseAsync(); await Save(); await IntroduceSettlement(); await ShowRoundStart(false);
+        await PreparePhaseAsync(); await Save(); await IntroduceSettlement(); await ShowRoundBriefing(false);
     }
     private async Task ContinueGame()
     {
@@ -98,7 +98,7 @@ public partial class Main : Control
         if (_game.CurrentPhase == GamePhase.Crisis && !_game.CrisisProgress.BaseEffectsApplied) _crisisRevealStage = 0;
         await PreparePhaseAsync(); await Save(); OpenBoard();
         if (_game.CurrentPhase == GamePhase.Crisis && !_game.CrisisProgress.BaseEffectsApplied) await RevealCrisis();
-        await ShowRoundStart(false);
+        await ShowRoundBriefing(false);
     }
     private void OpenBoard() { ClearSelection(); _message = ""; N<Control>("Menu").Hide(); N<Control>("Board").Show(); Render(); }
     private async Task Save()
@@ -180,7 +180,6 @@ public partial class Main : Control
         if (N<Control>("Board").Visible && _phaseTrack.PhaseIndex != RoundFlow.Index(game.CurrentPhase)) await PhaseArrival(game.CurrentPhase);
         if (game.CurrentPhase == GamePhase.Construction)
         {
-            await Present(async () => await InsertComponent("Start of Turn", ComponentTiming.Height, 1, Modify("Resources chosen", "All Teams on buildings work. Scholars gain Food; Knights and Bishops cost Food."), 50), false);
             foreach (var playerState in game.PlayerStates)
                 foreach (var building in playerState.Buildings.Where(b => b.IsUnderConstruction).ToList())
                     BalanceRules.CompleteConstruction(game, playerState, building);
@@ -207,7 +206,7 @@ public partial class Main : Control
                 _hiddenDraws.UnionWith(Player.LootCards.Where(c => !oldCards.Contains(c.InstanceId)).Select(c => c.InstanceId));
                 Render(); ApplyDrawVisibility();
                 _resourcePresentationActive = true; _skipResourcesRequested = false;
-                try { await Present(() => InsertComponent("Gather resources", ComponentTiming.Height, 2, Modify($"Food: {foodBefore} + {Player.Food - foodBefore}", $"Teams: {availableBefore} + {Player.AvailableTeamTokens - availableBefore}"), 55), false); }
+                try { await Present(() => PresentResourcePhaseResults(oldCards), false); }
                 finally { _resourcePresentationActive = false; _skipResourcesRequested = false; }
             }
         }
@@ -223,7 +222,7 @@ public partial class Main : Control
 
     /// <summary>
     /// Applies the player's action for the current phase and advances it. Upkeep returns early
-    /// because it starts a new round through ShowRoundStart instead of PreparePhaseAsync.
+    /// because it starts a new round through ShowRoundBriefing instead of PreparePhaseAsync.
     /// </summary>
     private async Task NextPhase()
     {
@@ -241,7 +240,7 @@ public partial class Main : Control
             finally { _displayFood = null; if (PresentationAlive) RenderModernHeader(); }
             if (game.Outcome != GameOutcome.None) { ClearSelection(); await Save(); Render(); return; }
             N<Control>("PhasePanel").Hide(); _message = $"{result.Supplied} Teams supplied; {result.Exhausted} exhausted. A new round begins with Trade.";
-            ClearSelection(); await ShowRoundStart(true); return;
+            ClearSelection(); await ShowRoundBriefing(true); return;
         }
         switch (game.CurrentPhase)
         {

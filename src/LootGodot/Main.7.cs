@@ -2,7 +2,6 @@ using Godot;
 using loot.Models;
 using loot.Rules;
 using loot.Services;
-using loot.ViewModels;
 
 namespace LootGodot;
 
@@ -266,6 +265,9 @@ public partial class Main : Control
     /// </summary>
     private async Task EndGameSmokeTest()
     {
+        void Require(bool condition, string message) => lq(condition, message);
+        Task Tap(Button button) => PressAndWait(button);
+        Task Capture(string name) => SaveEndgameScreenshot(name);
         var started = await _games.StartNewGameAsync(new List<Player>
         {
             new() { Id = Guid.NewGuid().ToString(), Name = "End test" }

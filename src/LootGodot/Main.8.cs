@@ -94,10 +94,13 @@ public partial class Main
         var done = new Button { Name = "Finish", Text = "END GAME" };
         panel.AddChild(done);
         Place(done, 455, 790, 390, 54);
-        // The overlay is closed before EndGame runs, so anything EndGame triggers sees no end
-        // overlay present.
-        done.Pressed += () => { CloseEndGame(); _game.EndGame(); FinishActionWithIdle(); };
+        // The overlay is closed before the ending is acknowledged, so the save and the menu that
+        // follow see no end overlay present.
+        done.Pressed += () => { CloseEndGame(); Run(async () => { _game.EndDialogAcknowledged = true; await Save(); await ShowMenu(); }); };
     }
+
+    private static Label AddLabel(Control parent, string name, string text, int size, float x, float y, float width, float height, bool condensed = false) =>
+        ku(name, text, x, y, width, height, parent, size, "302418", condensed);
 
     private static Label ReferenceHeading(string text, int size)
     {
@@ -184,7 +187,7 @@ public partial class Main
                 var copy = new List<Building>(branch) { building };
                 // Only successors inside this group are followed. A building with none ends a
                 // path, and that path becomes one line of the heading.
-                var forward = building.SuccessorIds.Where(id => group.Any(b => b.Id == id)).ToList();
+                var forward = group.Where(b => ly(building, b)).Select(b => b.Id).ToList();
                 if (forward.Count == 0) paths.Add(string.Join(" → ", copy.Select(b => b.Name)));
                 else foreach (var id in forward) Add(group.First(b => b.Id == id), copy);
             }

@@ -1,6 +1,5 @@
 using Godot;
 using LootGodot.Statistics;
-using loot.Data;
 using loot.Models;
 using loot.Services;
 

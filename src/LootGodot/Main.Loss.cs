@@ -17,7 +17,6 @@ public partial class Main
     /// Hand order by instance id during a draw animation; empty means the default sort.
     /// </summary>
     private readonly List<string> _drawHandOrder = [];
-    private int _crisisRevealStage;
     /// <summary>
     /// Instance ids of cards chosen for payment, animated away during upkeep.
     /// </summary>

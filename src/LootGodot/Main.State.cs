@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using loot.Data;
 using loot.Models;
 using loot.Rules;
 using loot.Services;
@@ -24,8 +23,4 @@ public partial class Main : Control
     private GamePhase? _drawerPhase;
     private bool _crisisLootNeeded;
     private int? _drawerSlot;
-    /// <summary>
-    /// Requires a loaded game; throws when _game is null.
-    /// </summary>
-    private PlayerState Player => _game!.Players[_game.CurrentPlayerIndex];
 }

@@ -46,6 +46,23 @@ public static partial class NordicSkin
         };
     }
 
+    /// <summary>
+    /// Parchment panel: light is the paper inside panel.png's frame, dark the whole framed canvas.
+    /// Both share one cached texture; margin is the content margin on every side.
+    /// </summary>
+    public static StyleBoxTexture Panel(bool dark = false, int margin = 18)
+    {
+        if (_canvas == null)
+        {
+            _canvas = GD.Load<Texture2D>("res://Assets/UI/Nordic/panel.png");
+            // The same paper region the statistics view shows as its parchment.
+            _paper = new AtlasTexture { Atlas = _canvas, Region = new Rect2(105, 139, 1326, 747) };
+        }
+        var style = new StyleBoxTexture { Texture = dark ? _canvas : _paper };
+        style.SetContentMarginAll(margin);
+        return style;
+    }
+
     public static StyleBoxTexture DarkWoodFrame()
     {
         if (_darkWoodFrame == null)

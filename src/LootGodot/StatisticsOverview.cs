@@ -407,7 +407,7 @@ public partial class StatisticsOverview : Control
             }
             Field(StatisticsOverviewData.Date(game.StartedUtc), 20, 290); Field(StatisticsOverviewData.Outcome(game.Outcome), 330, 220);
             Field(StatisticsOverviewData.RunRounds(game), 570, 170);
-            Field((game.Outcome == StatisticsGameOutcome.Ongoing ? "Current: " : "Final: ") + StatisticsOverviewData.Number(game.FinalScore), 770, 190, 25);
+            Field((game.Outcome == GameOutcome.None ? "Current: " : "Final: ") + StatisticsOverviewData.Number(game.FinalScore), 770, 190, 25);
             Field(game.Partial && game.ActiveSeconds == 0 ? "—" : StatisticsOverviewData.Time(game.ActiveSeconds), 970, 200, 25);
             Field(game.Partial ? "Partial statistics" : "", 1190, 235, 24);
             button.SetMeta("game_id", game.GameId);
@@ -453,14 +453,14 @@ public partial class StatisticsOverview : Control
             (run.Partial ? "Tracking started (local)" : "Started (local)", StatisticsOverviewData.Date(run.StartedUtc)),
             ("Ended (local)", StatisticsOverviewData.Date(run.EndedUtc)),
             ("Completed rounds", StatisticsOverviewData.RunRounds(run)),
-            (run.Outcome == StatisticsGameOutcome.Ongoing ? "Current round" : "Round at end", run.CurrentRound > 0 ? StatisticsOverviewData.Exact(run.CurrentRound) : "—"),
+            (run.Outcome == GameOutcome.None ? "Current round" : "Round at end", run.CurrentRound > 0 ? StatisticsOverviewData.Exact(run.CurrentRound) : "—"),
             ("Active time" + (run.Partial ? " (recorded)" : ""), run.Partial && run.ActiveSeconds == 0 ? "—" : StatisticsOverviewData.Time(run.ActiveSeconds)),
             ("Game version", string.IsNullOrWhiteSpace(run.GameVersion) ? "—" : run.GameVersion),
             ("Rule version", run.BalanceVersion > 0 ? run.BalanceVersion.ToString() : "—")
         });
         Section("Points & population", new[]
         {
-            (run.Outcome == StatisticsGameOutcome.Ongoing ? "Current score" : "Final score", StatisticsOverviewData.Exact(run.FinalScore)),
+            (run.Outcome == GameOutcome.None ? "Current score" : "Final score", StatisticsOverviewData.Exact(run.FinalScore)),
             (run.Partial ? "Highest observed score" : "Highest score", StatisticsOverviewData.Exact(run.HighestScore)),
             (run.Partial ? "Lowest observed score" : "Lowest score", StatisticsOverviewData.Exact(run.LowestScore)),
             ("Peak concurrent Teams" + (run.Partial ? " (observed)" : ""), run.Partial && run.PeakTeams == 0 ? "—" : StatisticsOverviewData.Exact(run.PeakTeams))

@@ -16,7 +16,7 @@ public sealed class StatisticsOverviewData
     /// for a stable order.
     /// </summary>
     public IReadOnlyList<RunStatistics> History =>
-        Runs.OrderBy(r => r.Outcome == GameOutcome.InProgress ? 0 : 1)
+        Runs.OrderBy(r => r.Outcome == GameOutcome.None ? 0 : 1)
             .ThenByDescending(r => r.StartedUtc)
             .ThenBy(r => r.GameId, StringComparer.Ordinal)
             .ToArray();

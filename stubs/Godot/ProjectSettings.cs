@@ -6,8 +6,8 @@ public static class ProjectSettings
     /// <summary>res:// maps to the project folder and user:// to the user data folder; other paths pass through.</summary>
     public static string GlobalizePath(string path)
     {
-        if (path.StartsWith("res://")) return Path.Combine(StandIn.ProjectDirectory, path["res://".Length..]);
-        if (path.StartsWith("user://")) return Path.Combine(StandIn.UserDirectory, path["user://".Length..]);
+        if (path.StartsWith("res://")) return Path.GetFullPath(Path.Combine(StandIn.ProjectDirectory, path["res://".Length..]));
+        if (path.StartsWith("user://")) return Path.GetFullPath(Path.Combine(StandIn.UserDirectory, path["user://".Length..]));
         return path;
     }
 

@@ -41,7 +41,7 @@ public sealed class StatisticsClient
         {
             AllowAutoRedirect=false,
             UseCookies=false
-        });
+        }) { BaseAddress=new Uri(Godot.ProjectSettings.GetSetting("game_statistics/server_url").AsString()) };
         _http.Timeout=TimeSpan.FromSeconds(10);
         _http.MaxResponseContentBufferSize=8192;
         _worker=Task.Run(WorkAsync);
@@ -69,6 +69,11 @@ public sealed class StatisticsClient
     }
 
     public Guid InstallationId { get { lock(_gate) return _enabled&&_loaded?_state.InstallationId:Guid.Empty; } }
+
+    /// <summary>
+    /// Enabled, with its state loaded and not stopped, so it is collecting and sending reports.
+    /// </summary>
+    public bool Active { get { lock(_gate) return _enabled&&_loaded&&!_stopping; } }
 
     public void Observe(RunObservation observation,bool snapshot=false)
     {
@@ -321,8 +326,8 @@ public sealed class StatisticsClient
                     foreach(var entry in _state.Pending.Where(x=>x.Revision>
                             x.AcknowledgedRevision&&x.NextAttempt<=now))
                     {
-                        pending.Add(new(entry.Session.SessionId,entry.Session,
-                            StatisticsJson.CloneRuns(entry.Runs),entry.Revision,_generation));
+                        pending.Add(new(entry.Session.SessionId,entry.Revision,entry.Session,
+                            StatisticsJson.CloneRuns(entry.Runs),_generation));
                         break;
                     }
                 }
@@ -360,16 +365,13 @@ public sealed class StatisticsClient
     /// </summary>
     private static bool Valid(StatisticsState? state)=>state is {
         Version:1,
-        InstallationId:not Guid.Empty,
         Pending:not null
-    }&&state.Pending.Count<=MaxSessions&&state.Pending.All(x=>x?.Session is {
-        SessionId:not Guid.Empty
-    }&&x.Session.InstallationId==state.InstallationId&&
+    }&&state.InstallationId!=Guid.Empty&&state.Pending.Count<=MaxSessions&&state.Pending.All(x=>
+        x?.Session!=null&&x.Session.SessionId!=Guid.Empty&&x.Session.InstallationId==state.InstallationId&&
        double.IsFinite(x.CapturedActiveSeconds)&&x.CapturedActiveSeconds>=0&&
        x.Runs!=null&&x.Runs.All(r=>r!=null&&r.InstallationId==state.InstallationId&&
         r.SessionId==x.Session.SessionId))&&state.Pending.Sum(x=>x.Runs.Count)<=MaxRuns&&
-       (state.Run==null||state.Run is {
-        Id:not Guid.Empty,
+       (state.Run==null||state.Run.Id!=Guid.Empty&&state.Run is {
         Status:"active" or "won" or "lost" or "abandoned"
     }&&double.IsFinite(state.Run.ActiveSeconds)&&state.Run.ActiveSeconds>=0&&
        state.Run.Progress>=0);

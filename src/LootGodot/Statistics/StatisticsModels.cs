@@ -51,7 +51,7 @@ internal sealed class PendingSession
 }
 
 internal sealed record Upload(Guid SessionId, long Revision, SessionReport Session, RunReport[] Runs, int Generation);
-internal sealed record UploadResult(bool Success, bool Retry, string Code, TimeSpan RetryAfter, bool Changed, bool Pause = false, bool GlobalBackoff = false);
+internal sealed record UploadResult(bool Success, bool Changed, string Code = "", TimeSpan RetryAfter = default, bool GlobalBackoff = false, bool Retry = false, bool Pause = false);
 
 public readonly record struct RunObservation(Guid Id, string Version, DateTimeOffset Started, int Round, double ActiveSeconds,
     string Status, int? Score, DateTimeOffset? Finished, string? EndReason);
@@ -76,4 +76,41 @@ internal static class StatisticsJson
     /// naming scheme.
     /// </summary>
     internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+
+    internal static string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
+
+    /// <summary>
+    /// A missing, unreadable or malformed file gives null, which the client replaces with empty state.
+    /// </summary>
+    internal static async Task<StatisticsState?> LoadAsync(string path, string version, string platform)
+    {
+        try { return JsonSerializer.Deserialize<StatisticsState>(await File.ReadAllTextAsync(path).ConfigureAwait(false), Options); }
+        catch (Exception) { return null; }
+    }
+
+    /// <summary>
+    /// Writes a temp file and moves it over the real one, so a crash never leaves half a file;
+    /// false when the write fails.
+    /// </summary>
+    internal static async Task<bool> PersistAsync(string path, StatisticsState state)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            await File.WriteAllTextAsync(path + ".tmp", Serialize(state)).ConfigureAwait(false);
+            File.Move(path + ".tmp", path, true);
+            return true;
+        }
+        catch (Exception) { return false; }
+    }
+
+    /// <summary>
+    /// A JSON round trip gives a detached copy, so the worker can write it outside the lock.
+    /// </summary>
+    internal static StatisticsState CloneState(StatisticsState state) => JsonSerializer.Deserialize<StatisticsState>(Serialize(state), Options)!;
+
+    /// <summary>
+    /// Reports are immutable records, so copying the list is enough.
+    /// </summary>
+    internal static RunReport[] CloneRuns(List<RunReport> runs) => runs.ToArray();
 }
