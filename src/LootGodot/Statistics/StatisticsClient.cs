@@ -41,7 +41,7 @@ public sealed class StatisticsClient
         {
             AllowAutoRedirect=false,
             UseCookies=false
-        }) { BaseAddress=new Uri(Godot.ProjectSettings.GetSetting("game_statistics/server_url").AsString()) };
+        });
         _http.Timeout=TimeSpan.FromSeconds(10);
         _http.MaxResponseContentBufferSize=8192;
         _worker=Task.Run(WorkAsync);
