@@ -37,8 +37,14 @@ public static class StandIn
     public static string ProjectDirectory { get; set; } = FindProjectDirectory();
 
     /// <summary>The per-user data folder that user:// names.</summary>
-    public static string UserDirectory { get; set; } = System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Godot", "app_userdata", "Loot Empire");
+    public static string UserDirectory
+    {
+        // As the engine on Linux: ~/.local/share/godot/app_userdata/<application/config/name>.
+        get => _userDirectory ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "godot", "app_userdata", ProjectSettings.GetSetting("application/config/name", "Unnamed project").AsString());
+        set => _userDirectory = value;
+    }
+    static string? _userDirectory;
 
     /// <summary>Command-line arguments of the process, as the engine would have received them.</summary>
     public static string[] CommandLine { get; set; } = System.Environment.GetCommandLineArgs().Skip(1).ToArray();
