@@ -83,7 +83,7 @@ public partial class Main : Control
                 version,
                 target,
                 _settings.ShareGameplayStatistics == true,
-                new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = StatisticsServer });
+                null);
             _launchReporter = new LaunchReporter(
                 System.IO.Path.Combine(directory, "launch-statistics.json"), version, target,
                 null, null);
@@ -111,10 +111,6 @@ public partial class Main : Control
         System.Text.RegularExpressions.Regex.IsMatch(
             version, "^[0-9a-z][0-9a-z.+_-]{0,31}$",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-
-    /// <summary>The statistics server that the client's relative upload paths are sent to.</summary>
-    private static Uri StatisticsServer =>
-        new(ProjectSettings.GetSetting("game_statistics/server_url", "").AsString());
 
     private void TryLaunchStatistics()
     {
@@ -275,7 +271,7 @@ public partial class Main : Control
 
         StatisticsClient Client(bool enabled, string version) => new(
             System.IO.Path.Combine(directory, "game-statistics.json"), version, "linux", enabled,
-            new HttpClient(handler, false) { BaseAddress = StatisticsServer });
+            new HttpClient(handler, false) { BaseAddress = StatisticsClient.Server });
         var client = Client(false, "1.1.0");
         try
         {

@@ -86,7 +86,7 @@ public partial class Main : Control
         var capture = new StatisticsCaptureHandler();
         string queue = Path.Combine(FileSystem.AppDataDirectory, "consent-queue.json");
         var client = new StatisticsClient(queue, (string)ProjectSettings.GetSetting("application/config/version"),
-            "macos", false, new HttpClient(capture) { BaseAddress = StatisticsServer });
+            "macos", false, new HttpClient(capture) { BaseAddress = StatisticsClient.Server });
         try
         {
             // This check runs before the capture client is installed, so the test aborts if a real

@@ -31,6 +31,11 @@ public sealed class StatisticsClient
     private CancellationTokenSource? _request;
     private TaskCompletionSource<bool>? _flush;
 
+    /// <summary>
+    /// The statistics server that the relative upload paths are sent to (project setting).
+    /// </summary>
+    internal static Uri Server=>new(Godot.ProjectSettings.GetSetting("game_statistics/server_url","").AsString());
+
     public StatisticsClient(string path, string version, string platform, bool enabled, HttpClient? http = null)
     {
         _path = path;
@@ -41,7 +46,7 @@ public sealed class StatisticsClient
         {
             AllowAutoRedirect=false,
             UseCookies=false
-        });
+        }) { BaseAddress=Server };
         _http.Timeout=TimeSpan.FromSeconds(10);
         _http.MaxResponseContentBufferSize=8192;
         _worker=Task.Run(WorkAsync);
