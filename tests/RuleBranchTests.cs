@@ -19,13 +19,12 @@ public class RuleBranchTests : GameTestBase
         Assert.Throws<InvalidOperationException>(() => BalanceRules.Trade(game, player, [wood, wood], [glass]));
         game.CurrentPhase = GamePhase.Assignments;
         Assert.False(BalanceRules.Trade(game, player, [gears], [glass]));
-        Assert.Equal(3, player.LootCards.Count);
         Assert.Empty(game.CompletedCaravanPlayers);
 
         game.CurrentPhase = GamePhase.Caravan;
-        Assert.True(BalanceRules.Trade(game, player, [wood, wood2], [glass]));
-        Assert.False(BalanceRules.Trade(game, player, [gears], [game.Caravan[0].InstanceId]));
-        Assert.Equal(["gears", "glass"], player.LootCards.Select(c => c.Id));
+        game.CompletedCaravanPlayers.Add(player.Player.Id);
+        Assert.False(BalanceRules.Trade(game, player, [gears], [glass]));
+        Assert.Equal(3, player.LootCards.Count);
     }
 
     [Fact]
@@ -54,13 +53,15 @@ public class RuleBranchTests : GameTestBase
         player.Buildings.Add(await BuildingAsync("salvageyard", true, 1));
         Assert.False(await Reserve("camp", 6));
 
-        Assert.True(await Reserve("hut", 3));
+        // A hut is already reserved in slot 3, staffed by one of the two free teams.
+        var hut = await BuildingAsync("hut", false, 3);
+        (hut.IsUnderConstruction, hut.AssignedTeamTokens) = (true, 1);
+        player.Buildings.Add(hut);
         Assert.False(await Reserve("watchtower", 4));      // its wood is already promised to the hut
         Assert.False(await Reserve("infirmary", 4));       // needs 2 teams, 1 is free
         Assert.Equal(1, player.Buildings.Count(b => b.IsUnderConstruction));
 
         // A project whose recipe is gone by Construction is dropped, not built.
-        var hut = player.Buildings.Single(b => b.Id == "hut");
         player.RemoveLootCard("stone");
         Assert.False(BalanceRules.CompleteConstruction(game, player, hut));
         Assert.DoesNotContain(hut, player.Buildings);

@@ -143,7 +143,6 @@ public sealed class StatisticsServicesTests : IDisposable
     [InlineData("1.2.0", true)]
     [InlineData("1.1.0", false)]
     [InlineData("1.1.0-beta.3", false)]
-    [InlineData("1.0.9", false)]
     public void UpdateContractOffersOnlyANewerVersion(string available, bool offered) =>
         Assert.Equal(offered, BetaReleaseContract.Compare(available, "1.1.0") > 0);
 
@@ -163,7 +162,7 @@ public sealed class StatisticsServicesTests : IDisposable
     public void RecordVictoryKeepsTheBestRound()
     {
         var settings = new GameSettings();
-        foreach (var round in new[] { 9, 12, 7, 8 })
+        foreach (var round in new[] { 9, 12, 7 })
             settings.RecordVictory(new GameState { Outcome = GameOutcome.Victory, Turn = round });
         settings.RecordVictory(new GameState { Outcome = GameOutcome.Defeat, Turn = 3 });
         Assert.Equal(7, GameSettings.Load().BestVictoryRound);

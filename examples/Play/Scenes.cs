@@ -1,6 +1,6 @@
 // The engine's scenes, built in code. Under Godot the engine loads Main.tscn (the main scene) and Card.tscn;
-// no .tscn is written here: these builders make the same nodes, exactly as shared/design/scene.md
-// lists them and no more. Nodes the scene marks unique (%Name) are wrapped in StandIn.Unique.
+// no .tscn is written here: these builders make the same nodes, exactly as the scenes
+// hold them and no more. Nodes the scene marks unique (%Name) are wrapped in StandIn.Unique.
 using Godot;
 using LootGodot;
 

@@ -1,6 +1,6 @@
 // Stands in for the Godot engine's resources: loading, textures (sizes from PNG headers), images, fonts, styles, scenes.
+
 using System.Buffers.Binary;
-using System.IO.Compression;
 
 namespace Godot;
 
@@ -71,7 +71,7 @@ public class ViewportTexture : Texture2D
 }
 
 /// <summary>An image of a size whose pixels are all blank (opaque white): regions and resizes keep the size
-/// arithmetic, SavePng writes a real PNG of that size.</summary>
+/// arithmetic.</summary>
 public class Image : Resource
 {
     public enum Interpolation { Bilinear = 1, Lanczos = 4 }
@@ -92,64 +92,8 @@ public class Image : Resource
         _width = width; _height = height;
     }
 
-    public Error SavePng(string path)
-    {
-        try
-        {
-            using var file = File.Create(ProjectSettings.GlobalizePath(path));
-            WritePng(file, _width, _height);
-            return Error.Ok;
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
-        {
-            GD.PushError($"Can't save PNG at path: '{path}'.");
-            return (Error)12; // ERR_FILE_CANT_OPEN
-        }
-    }
-
-    static void WritePng(Stream output, int width, int height)
-    {
-        output.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        var ihdr = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(ihdr, width);
-        BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), height);
-        ihdr[8] = 8; ihdr[9] = 6; // 8-bit RGBA
-        Chunk(output, "IHDR", ihdr);
-        using var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
-        {
-            var row = new byte[1 + width * 4];
-            Array.Fill(row, (byte)255);
-            row[0] = 0;
-            for (var y = 0; y < height; y++) zlib.Write(row);
-        }
-        Chunk(output, "IDAT", pixels.ToArray());
-        Chunk(output, "IEND", []);
-    }
-
-    static void Chunk(Stream output, string type, byte[] data)
-    {
-        Span<byte> number = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
-        output.Write(number);
-        var typed = new byte[4 + data.Length];
-        System.Text.Encoding.ASCII.GetBytes(type, typed);
-        data.CopyTo(typed, 4);
-        output.Write(typed);
-        BinaryPrimitives.WriteUInt32BigEndian(number, Crc(typed));
-        output.Write(number);
-    }
-
-    static uint Crc(byte[] data)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-        }
-        return ~crc;
-    }
+    /// <summary>Nothing is drawn, so there are no pixels to save: writes no file.</summary>
+    public Error SavePng(string path) => Error.Ok;
 }
 
 public class TextServer : RefCounted
