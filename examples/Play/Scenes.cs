@@ -54,7 +54,8 @@ public static class Scenes
         }
 
         Unique(main, "Sound", new AudioStreamPlayer());
-        Unique(main, "HelpWindow", new Window());
+        // The scene holds the help window hidden; nothing in the game shows it.
+        Unique(main, "HelpWindow", new Window()).Hide();
         return main;
     }
 

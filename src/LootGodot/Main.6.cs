@@ -38,7 +38,7 @@ public partial class Main : Control
         N<Control>("Settlement").Visible = true;
         // During resource collection the panel stays hidden until resources for this round are
         // resolved, so it never shows figures from the previous round.
-        N<Control>("PhasePanel").Visible = game.CurrentPhase is not (GamePhase.Setup or GamePhase.Upkeep) && !choosingLoss && (game.CurrentPhase != GamePhase.GetResources || game.ResourceResolvedRound == game.Turn);
+        N<Control>("PhasePanel").Visible = game.CurrentPhase is not GamePhase.Setup && !choosingLoss && (game.CurrentPhase != GamePhase.GetResources || game.ResourceResolvedRound == game.Turn);
         N<Button>("Trade").Visible = game.CurrentPhase == GamePhase.Caravan;
         // Trading requires at least one card on each side, with offered value at least the
         // requested value; equal totals are allowed.
