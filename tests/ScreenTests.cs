@@ -45,6 +45,14 @@ public sealed class Screen : IDisposable
         Await("ShowMenu");
     }
 
+    /// <summary>A new game with the tutorial off and its first crisis one that takes a food and asks nothing.</summary>
+    public void StartGame()
+    {
+        Get<GameSettings>("_settings").ShowTutorial = false;
+        Await("NewGame");
+        Game.CurrentCrisisCards[Game.MainPlayerId] = Get<List<Crisis>>("_helpCrises").Single(c => c.Id == "t1-severe-storm");
+    }
+
     public GameState Game => Get<GameState>("_game");
     public PlayerState Player => Game.PlayerStates.Single();
 
@@ -132,14 +140,11 @@ public class ScreenTests
     public void ARoundGoesFromTradeThroughUpkeepIntoTheNext()
     {
         using var s = new Screen();
-        s.Get<GameSettings>("_settings").ShowTutorial = false;
-        s.Await("NewGame");
+        s.StartGame();
         Assert.Equal(["Begin", "BeginRound"], s.Pressed);
         Assert.Equal("TRADE", s.Visible<Label>("PhaseHeading").Text);
         s.Visible<Button>("SkipTrade");
         s.Visible<Button>("Trade");
-        // A crisis that takes one food and nothing the player must choose.
-        s.Game.CurrentCrisisCards[s.Game.MainPlayerId] = s.Get<List<Crisis>>("_helpCrises").Single(c => c.Id == "t1-severe-storm");
 
         foreach (var (phase, control) in new[] { (GamePhase.Assignments, "Next"), (GamePhase.GetResources, "ConfirmResources"), (GamePhase.Crisis, "CrisisOk"), (GamePhase.Upkeep, "ConfirmSupplies") })
         {
@@ -161,8 +166,7 @@ public class ScreenTests
     public void TheBuildingBrowserFiltersAndReservesForAnEmptyRing()
     {
         using var s = new Screen();
-        s.Get<GameSettings>("_settings").ShowTutorial = false;
-        s.Await("NewGame");
+        s.StartGame();
         s.Await("NextPhase");
         // The hut's recipe, wood and stone, from the deck into the hand.
         foreach (var id in new[] { "wood", "stone" })
@@ -205,9 +209,8 @@ public class ScreenTests
     {
         using (var s = new Screen())
         {
-            s.Get<GameSettings>("_settings").ShowTutorial = false;
-            s.Await("NewGame");
-            // Ten points of buildings, then a crisis that spares them: the victory is checked once it is over.
+            s.StartGame();
+            // Ten points of buildings, and a crisis that spares them: the victory is checked once it is over.
             var catalog = s.Get<BuildingDataCollection>("_catalog");
             foreach (var (id, slot) in new[] { ("cathedral", 5), ("observatory", 6), ("academy", 7) })
             {
@@ -215,7 +218,6 @@ public class ScreenTests
                 (building.IsConstructed, building.SettlementSlotIndex) = (true, slot);
                 s.Player.Buildings.Add(building);
             }
-            s.Game.CurrentCrisisCards[s.Game.MainPlayerId] = s.Get<List<Crisis>>("_helpCrises").Single(c => c.Id == "t1-severe-storm");
             while (s.Game.CurrentPhase != GamePhase.Crisis) s.Await("NextPhase");
             s.Await("NextPhase");
             Assert.Equal(GameOutcome.Victory, s.Game.Outcome);
@@ -223,9 +225,7 @@ public class ScreenTests
         }
         using (var s = new Screen())
         {
-            s.Get<GameSettings>("_settings").ShowTutorial = false;
-            s.Await("NewGame");
-            s.Game.CurrentCrisisCards[s.Game.MainPlayerId] = s.Get<List<Crisis>>("_helpCrises").Single(c => c.Id == "t1-severe-storm");
+            s.StartGame();
             while (s.Game.CurrentPhase != GamePhase.Upkeep) s.Await("NextPhase");
             // Nothing left to feed the teams with.
             s.Player.Food = 0;
