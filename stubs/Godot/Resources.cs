@@ -1,5 +1,4 @@
 // Stands in for the Godot engine's resources: loading, textures (sizes from PNG headers), images, fonts, styles, scenes.
-
 using System.Buffers.Binary;
 
 namespace Godot;
