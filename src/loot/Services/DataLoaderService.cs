@@ -65,13 +65,13 @@ public class DataLoaderService
                 {
                     string json = await reader.ReadToEndAsync();
                     var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                    _crisisCache = JsonSerializer.Deserialize<List<Crisis>>(json, jsonOptions);
+                    var loaded = JsonSerializer.Deserialize<List<Crisis>>(json, jsonOptions);
                     
                     // An empty crisis list counts as a failure, just like a null result.
-                    if (_crisisCache == null || _crisisCache.Count == 0)
+                    if (loaded == null || loaded.Count == 0)
                         throw new InvalidOperationException("Failed to deserialize Crisis.json or no crisis cards found");
 
-                    return _crisisCache;
+                    return _crisisCache = loaded;
                 }
             }
         }
@@ -94,14 +94,14 @@ public class DataLoaderService
                 {
                     string json = await reader.ReadToEndAsync();
                     var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                    _lootCardsCache = JsonSerializer.Deserialize<List<LootCard>>(json, jsonOptions);
+                    var loaded = JsonSerializer.Deserialize<List<LootCard>>(json, jsonOptions);
                     
                     // An empty loot list is rejected, so every game always has at least one card
                     // to shuffle.
-                    if (_lootCardsCache == null || _lootCardsCache.Count == 0)
+                    if (loaded == null || loaded.Count == 0)
                         throw new InvalidOperationException("Failed to deserialize LootCards.json or no loot cards found");
 
-                    return _lootCardsCache;
+                    return _lootCardsCache = loaded;
                 }
             }
         }
