@@ -27,8 +27,9 @@ public sealed class StatisticsServicesTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    /// <summary>Records every address asked for and can answer with another status.</summary>
-    sealed class Server(HttpStatusCode? status = null) : DelegatingHandler(new StatisticsCaptureHandler())
+    /// <summary>Records every address asked for and can answer with another status, or hold each request
+    /// until it is cancelled.</summary>
+    sealed class Server(HttpStatusCode? status = null, bool hold = false) : DelegatingHandler(new StatisticsCaptureHandler())
     {
         public readonly ConcurrentQueue<string> Uris = new();
         public StatisticsCaptureHandler Capture => (StatisticsCaptureHandler)InnerHandler!;
@@ -36,6 +37,7 @@ public sealed class StatisticsServicesTests : IDisposable
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
             Uris.Enqueue(request.RequestUri!.ToString());
+            if (hold) await Task.Delay(Timeout.Infinite, token);
             var response = await base.SendAsync(request, token);
             return status is { } code ? new HttpResponseMessage(code) : response;
         }
@@ -93,11 +95,29 @@ public sealed class StatisticsServicesTests : IDisposable
         var client = Client(server);
         await Until(() => server.Uris.Count == 1);
         client.Observe(new RunObservation(Guid.NewGuid(), "1.1.0", DateTimeOffset.UtcNow, 1, 0, "active", null, null, null), true);
+        // Paused, the worker neither retries nor writes the state again once the run is stored.
+        await Until(() => Stored().GetProperty("run").ValueKind == JsonValueKind.Object);
+        var written = File.GetLastWriteTimeUtc(StatePath);
         await Task.Delay(300);
+        Assert.Equal(written, File.GetLastWriteTimeUtc(StatePath));
         client.Stop();
         await client.Completion;
         Assert.Single(server.Uris);
         Assert.Equal(1, Stored().GetProperty("pending").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task StoppingDuringAnUploadSavesTheStateAndLeavesTheSessionUnacknowledged()
+    {
+        var server = new Server(hold: true);
+        var client = Client(server);
+        await Until(() => server.Uris.Count == 1);
+        client.Tick(30, true);
+        client.Stop();
+        await client.Completion;
+        var session = Stored().GetProperty("pending")[0];
+        Assert.Equal(30, session.GetProperty("capturedActiveSeconds").GetDouble());
+        Assert.True(session.GetProperty("acknowledgedRevision").GetInt64() < session.GetProperty("revision").GetInt64());
     }
 
     [Fact]
@@ -118,8 +138,10 @@ public sealed class StatisticsServicesTests : IDisposable
         var server = new Server();
         var path = Path.Combine(_folder, "launch-statistics.json");
         var evening = new DateTimeOffset(2026, 3, 1, 22, 0, 0, TimeSpan.Zero);
+        // One client of the caller's serves every launch.
+        var http = new HttpClient(server, false);
         Task Launch(DateTimeOffset now) =>
-            new LaunchReporter(path, "1.1.0", "linux", new HttpClient(server, false), () => now).TryReportAsync(true);
+            new LaunchReporter(path, "1.1.0", "linux", http, () => now).TryReportAsync(true);
         await Launch(evening);
         await Launch(evening.AddHours(1));
         await Launch(evening.AddHours(3));

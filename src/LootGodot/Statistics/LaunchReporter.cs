@@ -130,13 +130,11 @@ public sealed class LaunchReporter
             }
 
             token.ThrowIfCancellationRequested();
-            using HttpClient http = _http ?? new HttpClient(
+            HttpClient http = _http ?? new HttpClient(
                 new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }
-            );
-            // Setting Timeout on a shared, already-used HttpClient throws; the empty catch
-            // swallows that, so nothing is sent.
-            http.Timeout = TimeSpan.FromSeconds(5);
-            http.MaxResponseContentBufferSize = 8192;
+            ) { Timeout = TimeSpan.FromSeconds(5), MaxResponseContentBufferSize = 8192 };
+            // A client handed in is the caller's: it is neither reconfigured nor disposed here.
+            using HttpClient? owned = _http is null ? http : null;
             LaunchReport report = new(
                 "loot-empire",
                 _version,

@@ -306,9 +306,12 @@ public sealed class StatisticsClient
             }
             if(!_loaded&&_enabled)
             {
-                _state=await StatisticsJson.LoadAsync(_path,_version,_platform);
+                int generation=_generation;
+                var loaded=await StatisticsJson.LoadAsync(_path,_version,_platform);
                 lock(_gate)
                 {
+                    // A SetEnabled during the load has reset the state, which the file must not undo.
+                    if(_generation==generation)_state=loaded!;
                     _loaded=true;
                     // A file that fails validation is replaced by empty state, which gives a new
                     // installation id at session start.
@@ -326,7 +329,7 @@ public sealed class StatisticsClient
             {
                 var now=StatisticsJson.Now();
                 if(_state.NextUploadUtc>now)wait=(_state.NextUploadUtc-now).TotalSeconds;
-                if(_enabled&&!_stopping)
+                if(_enabled&&!_stopping&&!_uploadsBlocked)
                 {
                     foreach(var entry in _state.Pending.Where(x=>x.Revision>
                             x.AcknowledgedRevision&&x.NextAttempt<=now))
@@ -350,15 +353,17 @@ public sealed class StatisticsClient
             if(done)break;
             lock(_gate)
             {
-                if(_writePending||_state.Pending.Any(x=>x.Revision>
-                      x.AcknowledgedRevision))wait=0;
+                if(_writePending||!_uploadsBlocked&&_state.Pending.Any(x=>x.Revision>
+                      x.AcknowledgedRevision&&x.NextAttempt<=StatisticsJson.Now()))wait=0;
                 else if(_state.NextUploadUtc>StatisticsJson.Now())
                     wait=(_state.NextUploadUtc-StatisticsJson.Now()).TotalSeconds;
-                else if(_state.Pending.Count>0)wait=0;
+                else if(_state.Pending.Count>0)wait=1;
                 else wait=300+Random.Shared.NextDouble()*900;
             }
             await _wake.WaitAsync(TimeSpan.FromSeconds(wait));
         }
+        // Stop ends the loop at once; a state change it has not written yet is written now.
+        await PersistAsync();
         TaskCompletionSource<bool>? flush;
         lock(_gate)flush=_flush;
         flush?.TrySetResult(true);
@@ -500,9 +505,10 @@ public sealed class StatisticsClient
         CancellationTokenSource cts;
         lock(_gate)
         {
-            // Cancelled or outdated requests report success with no change so callers stop without
-            // scheduling retries.
-            if(_stopping||!_enabled||_generation!=generation)return new(true,false);
+            // Outdated requests report success with no change so callers stop without scheduling
+            // retries; after Stop the request is left unsent and retried later.
+            if(_stopping)return new(false,true,"stopped",TimeSpan.Zero,false,true,false);
+            if(!_enabled||_generation!=generation)return new(true,false);
             if(_uploadsBlocked)return new(false,false,"paused",TimeSpan.Zero,false,false,true);
             var now=StatisticsJson.Now();
             // A global backoff window from an earlier 429 applies to every request until it
@@ -547,7 +553,7 @@ public sealed class StatisticsClient
             }
             return result;
         }
-        catch(OperationCanceledException) when(cts.IsCancellationRequested){return new(true,false);}
+        catch(OperationCanceledException) when(cts.IsCancellationRequested){return new(false,true,"cancelled",TimeSpan.Zero,false,true,false);}
         catch(OperationCanceledException){return new(false,true,"transport",TimeSpan.Zero,false,true,false);}
         catch(IOException){return new(false,true,"transport",TimeSpan.Zero,false,true,false);}
         catch(HttpRequestException){return new(false,true,"transport",TimeSpan.Zero,false,true,false);}
