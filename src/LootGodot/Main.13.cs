@@ -45,7 +45,8 @@ public partial class Main : Control
 		var cancelledOnExit = false;
 		try
 		{
-			await Present(async () => await Task.CompletedTask);
+			// The sequence takes the node out of the tree while a pause is pending.
+			await Present(async () => { host.RemoveChild(this); await Pause(); });
 		}
 		catch (System.OperationCanceledException)
 		{

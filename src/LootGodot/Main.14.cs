@@ -126,7 +126,7 @@ namespace LootGodot
 				var lootIds = Player.LootCards.Select(card => card.InstanceId).ToArray();
 				var button = GetNode<Button>("Board/Center/PhasePanel/ResourcesVisual/ConfirmResources");
 				var revealedStages = new HashSet<int>();
-				bool staged = true;
+				bool staged = false;
 				void RecordStage()
 				{
 					if (_presenting && _resourcePresentationActive) staged = true;

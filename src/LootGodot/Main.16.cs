@@ -78,7 +78,7 @@ public partial class Main : Control
             // mark is undone and the dialog closed, so the step can be offered again next time.
             try { await Save(); } catch { progress.Shown.Remove(step.Value); CloseTutorial(); throw; }
             RenderTutorialState(); dialog.Panel.Modulate = Colors.Transparent;
-            await Motion(0.16, t => dialog.Panel.Modulate = new Color(1, 1, 1, t));
+            await Motion(0.16, t => { if (GodotObject.IsInstanceValid(dialog)) dialog.Panel.Modulate = new Color(1, 1, 1, t); });
             // The dialog may have been freed during the fade, for example by returning to the
             // menu, so it is checked before its buttons are touched.
             if (GodotObject.IsInstanceValid(dialog)) { dialog.ContinueButton.Disabled = dialog.SkipButton.Disabled = false; dialog.ContinueButton.GrabFocus(); }
@@ -119,7 +119,7 @@ public partial class Main : Control
         finally { _tutorialTransition = false; }
         // This runs after the flag is cleared, so the next step in the same phase can follow
         // straight away, for example Trade right after Goal.
-        await MaybeShowTutorial();
+        CheckTutorial();
     }
 
     private (string Title, string Body, string Progress) TutorialCopy(TutorialStep step)

@@ -154,9 +154,9 @@ public partial class Main : Control
             int previous = food; bool monotonic = true; var shown = new HashSet<int>();
             void Sample() { var label = GetNode<Label>("Board/Center/PhasePanel/UpkeepVisual/FoodCount");
                 // Reads the displayed food back from the label's width, not its text: 11 px per
-                // digit-step past the minimum width and a 46 px margin, floored at 1. The sample
+                // digit-step past the minimum width and a 46 px margin, floored at 0. The sample
                 // must track the width-driven counter animation frame by frame.
-                int value = (int)Math.Max(1, (label.Size.X - label.CustomMinimumSize.X - 46) / 11);
+                int value = (int)Math.Max(0, (label.Size.X - label.CustomMinimumSize.X - 46) / 11);
                 shown.Add(value); if (value > previous) monotonic = false; previous = value; }
             // The handler must be detached in the finally block, or it keeps sampling through
             // later scenarios and test steps after a failure.

@@ -204,8 +204,8 @@ namespace LootGodot
 			await MaybeShowTutorial();
 			// my waits until the condition holds, using the step name as the failure message. mx
 			// then asserts the same condition once it has been reached.
-			await my(() => _tutorial != null && !_tutorial.ContinueButton.Disabled, step.ToString());
-			mx(_tutorial != null && !_tutorial.ContinueButton.Disabled, "step is interactive");
+			await my(() => _tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, step.ToString());
+			mx(_tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, "step is interactive");
 			// One more frame lets the panel's layout update before its rect is measured.
 			await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 			// Only the left and bottom edges are checked. A panel at X = 0 with a bottom at

@@ -142,9 +142,9 @@ public partial class Main {
     hero.AddChild(HelpImage(building.ImageFileName, 230, 230));
     var stats = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; stats.AddThemeConstantOverride("separation",7); hero.AddChild(stats);
     var outputs = BrowserSection("PRODUCTION PER ROUND");
-    if (building.FoodBonus != 0) BrowserStat(outputs,"icon_food.png",$"+{building.FoodBonus} Food");
-    if (building.LootBonus != 0) BrowserStat(outputs,"icon_loot.png",$"+{building.LootBonus} Loot");
-    if (building.TeamBonus != 0) BrowserStat(outputs,"icon_teams.png",$"+{building.TeamBonus} Teams");
+    if (building.FoodBonus != 0) BrowserStat(outputs,"icon_food.png",$"{building.FoodBonus:+0;-0} Food");
+    if (building.LootBonus != 0) BrowserStat(outputs,"icon_loot.png",$"{building.LootBonus:+0;-0} Loot");
+    if (building.TeamBonus != 0) BrowserStat(outputs,"icon_teams.png",$"{building.TeamBonus:+0;-0} Teams");
     if (building.DefenseBonus != 0) BrowserStat(outputs,"icon_defense.png",$"Defense {building.DefenseBonus}");
     if (building.LootStorageBonus != 0) BrowserStat(outputs,"icon_storage.png",$"Storage {building.LootStorageBonus}");
     if (building.Points != 0) BrowserStat(outputs,"icon_points.png",$"VP {building.Points}");

@@ -145,11 +145,10 @@ public partial class Main : Control
             // control focused before opening.
             overlay.TreeExiting += () =>
             {
-                if (!GodotObject.IsInstanceValid(opener))
+                if (GodotObject.IsInstanceValid(opener))
                 {
-                    return;
+                    opener.GrabFocus();
                 }
-                opener.GrabFocus();
                 if (GetViewport().GuiGetFocusOwner() != opener &&
                     previousFocus is Control previous &&
                     GodotObject.IsInstanceValid(previous) &&
