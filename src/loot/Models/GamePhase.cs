@@ -1,8 +1,8 @@
 namespace loot.Models;
 
 /// <summary>
-/// Setup runs once; the turn then cycles through the later phases in declared order, so reordering
-/// members changes the phase sequence.
+/// Setup runs once; the turn then cycles through the later phases in the order RoundFlow.Phases
+/// gives. Saves store the numeric values, so members keep their order.
 /// </summary>
 public enum GamePhase
 {
@@ -12,22 +12,22 @@ public enum GamePhase
     Setup,
 
     /// <summary>
-    /// Turn step 1 — gather resources from loot/building triggers.
+    /// Turn step 4 — gather resources from loot/building triggers.
     /// </summary>
     GetResources,
 
     /// <summary>
-    /// Turn step 2 — adventurers explore shared caravan loot cards.
+    /// Turn step 1 — adventurers explore shared caravan loot cards.
     /// </summary>
     Caravan,
 
     /// <summary>
-    /// Turn step 3 — assign team tokens to buildings and special actions.
+    /// Turn step 2 — assign team tokens to buildings and special actions.
     /// </summary>
     Assignments,
 
     /// <summary>
-    /// Turn step 4 — use teams for land rights and/or construction build actions.
+    /// Turn step 3 — use teams for land rights and/or construction build actions.
     /// </summary>
     Construction,
 

@@ -67,7 +67,7 @@ namespace loot.Models
             // Only balance version 2 relies on the recorded outcome; every other version treats 10
             // points as a win.
             if (BalanceVersion != 2)
-                return PlayerStates.Any(ps => ps.Points >= 10);
+                return PlayerStates.Any(ps => ps.Points >= GameConstants.WINNING_POINTS);
             return Outcome == GameOutcome.Victory;
         }
 
@@ -78,7 +78,7 @@ namespace loot.Models
             int maxPoints = PlayerStates.Where(ps => ps.TotalTeamTokens > 0).Select(ps => ps.Points).DefaultIfEmpty(0).Max();
             // Even under version 2 with a Victory outcome, nobody is returned unless the top
             // eligible score reaches 10.
-            return maxPoints >= 10 ? PlayerStates.Where(ps => ps.TotalTeamTokens > 0 && ps.Points == maxPoints).ToList() : new List<PlayerState>();
+            return maxPoints >= GameConstants.WINNING_POINTS ? PlayerStates.Where(ps => ps.TotalTeamTokens > 0 && ps.Points == maxPoints).ToList() : new List<PlayerState>();
         }
     }
 }

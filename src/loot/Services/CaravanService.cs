@@ -15,7 +15,7 @@ public class CaravanService
         var collection = new LootCardCollection();
         var caravan = new List<LootCard>();
         // The empty list stands for an empty discard pile at setup.
-        collection.FillUniqueCaravan(caravan, lootDeck, [], 5);
+        collection.FillUniqueCaravan(caravan, lootDeck, [], GameConstants.CARAVAN_LOOT_CARDS);
         return Task.FromResult(caravan);
     }
 
@@ -27,7 +27,7 @@ public class CaravanService
     public Task RefillCaravanAsync(List<LootCard> caravan, List<LootCard> lootDeck, List<LootCard> lootDiscardPile)
     {
         // Fills the caravan list in place, so callers keep their own reference.
-        new LootCardCollection().FillUniqueCaravan(caravan, lootDeck, lootDiscardPile, 5);
+        new LootCardCollection().FillUniqueCaravan(caravan, lootDeck, lootDiscardPile, GameConstants.CARAVAN_LOOT_CARDS);
         return Task.CompletedTask;
     }
 

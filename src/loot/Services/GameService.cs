@@ -148,9 +148,9 @@ public class GameService
             var playerState = new PlayerState
             {
                 Player = player,
-                Food = 5,
-                LootCards = lootCardData.DrawCards(lootDeck, 4),
-                TotalTeamTokens = 3,
+                Food = GameConstants.STARTING_FOOD,
+                LootCards = lootCardData.DrawCards(lootDeck, GameConstants.STARTING_LOOT_CARDS),
+                TotalTeamTokens = GameConstants.STARTING_TEAM_TOKENS,
                 Buildings = []
             };
 
