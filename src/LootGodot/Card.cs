@@ -61,13 +61,13 @@ public partial class Card : Control {
 		rings.SetAnchorAndOffset(Side.Left, .30f, 0f); rings.SetAnchorAndOffset(Side.Top, .34f, 0f);
 		rings.SetAnchorAndOffset(Side.Right, .70f, 0f); rings.SetAnchorAndOffset(Side.Bottom, .66f, 0f);
 		rings.Alignment = BoxContainer.AlignmentMode.Center;
-		var build_ = Ring(0, false, build); build_.CustomMinimumSize = new Vector2(108, 42);
-		rings.AddChild(build_); build_.Visible = build != null;
-		build_.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-		build_.Text = "Build";
-		build_.AddThemeFontSizeOverride("font_size", 22);
-		foreach (string state in new[]{"normal","hover","pressed","disabled"}) build_.AddThemeStyleboxOverride(state, NordicSkin.Button());
-		build_.GetChild<TextureRect>(0).Hide();
+		var buildButton = Ring(0, false, build); buildButton.CustomMinimumSize = new Vector2(108, 42);
+		rings.AddChild(buildButton); buildButton.Visible = build != null;
+		buildButton.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+		buildButton.Text = "Build";
+		buildButton.AddThemeFontSizeOverride("font_size", 22);
+		foreach (string state in new[]{"normal","hover","pressed","disabled"}) buildButton.AddThemeStyleboxOverride(state, NordicSkin.Button());
+		buildButton.GetChild<TextureRect>(0).Hide();
 		// With no build action, the hit area is disabled and the Build ring is hidden, so the slot
 		// is display only.
 		GetNode<Button>("HitArea").Disabled = build == null;

@@ -8,7 +8,6 @@ using loot.Models;
 using loot.Rules;
 using loot.Services;
 using Godot;
-using GameDocument = loot.Models.GameState;
 
 namespace LootGodot;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using loot.Models;
 using loot.Services;
 using Godot;
-using GameDocument = loot.Models.GameState;
 
 namespace LootGodot;
 

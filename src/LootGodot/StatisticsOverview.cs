@@ -330,8 +330,7 @@ public partial class StatisticsOverview : Control
             box.ModulateColor = state switch { "hover" => new(1.15f, 1.08f, .9f), "pressed" => new(.7f, .65f, .5f), _ => new(.92f, .78f, .62f) };
             button.AddThemeStyleboxOverride(state, box);
         }
-        var focus = StatisticsButtonFocus();
-        button.AddThemeStyleboxOverride("focus", focus);
+        button.AddThemeStyleboxOverride("focus", StatisticsButtonFocus());
         button.AddThemeFontOverride("font", _serif); button.AddThemeFontSizeOverride("font_size", size);
         Panel.AddChild(button); Rect(button, x, y, width, height);
         return button;

@@ -12,9 +12,9 @@ public partial class TutorialDialog : Control {
     public PanelContainer Panel { get; private set; } = null!;
     public Button ContinueButton { get; private set; } = null!;
     public Button SkipButton { get; private set; } = null!;
-    public IReadOnlyList<Rect2> HighlightRects => _targets;
+    public IReadOnlyList<Rect2> HighlightRects => _highlightRects;
     public bool Closing { get; set; }
-    private readonly List<Rect2> _targets = [];
+    private readonly List<Rect2> _highlightRects = [];
     private Rect2? _allowed;
     private bool _pressed;
     public void Configure(string title, string text, string progress) {
@@ -87,12 +87,12 @@ public partial class TutorialDialog : Control {
     private Rect2 Local(Control target) =>
         GetGlobalTransformWithCanvas().AffineInverse() * target.GetGlobalTransformWithCanvas() * new Rect2(Vector2.Zero, target.Size);
     public override void _Process(double delta) {
-        _targets.Clear();
+        _highlightRects.Clear();
         // Skips freed, hidden or zero-width targets, so layouts that are not ready yet draw no
         // empty frame.
         foreach (Control target in Targets())
             if (GodotObject.IsInstanceValid(target) && target.IsVisibleInTree() && target.Size.X > 0)
-                _targets.Add(Local(target).Grow(6));
+                _highlightRects.Add(Local(target).Grow(6));
         Control? allowed = AllowedControl();
         // While closing, or when the allowed control is gone or hidden, nothing is let through and
         // the whole screen blocks clicks.
@@ -105,8 +105,8 @@ public partial class TutorialDialog : Control {
         float y = Mathf.Min(280, Size.Y - Panel.Size.Y - 24);
         // If the default spot near the top right would cover a highlight, the panel moves below
         // the lowest highlight, kept between 180 and the bottom margin.
-        if (_targets.Any(rect => rect.Intersects(new(new(x, y), Panel.Size))))
-            y = Mathf.Clamp(_targets.Max(r => r.End.Y) + 24, 180, Mathf.Max(180, Size.Y - Panel.Size.Y - 24));
+        if (_highlightRects.Any(rect => rect.Intersects(new(new(x, y), Panel.Size))))
+            y = Mathf.Clamp(_highlightRects.Max(r => r.End.Y) + 24, 180, Mathf.Max(180, Size.Y - Panel.Size.Y - 24));
         // The final top edge is never above 170, even when the screen is too short for the panel
         // to fit.
         Panel.Position = new(x, Mathf.Max(170, y));
@@ -120,9 +120,9 @@ public partial class TutorialDialog : Control {
             return rect.GetCenter() + direction * scale;
         }
         Color gold = new("edc576");
-        foreach (Rect2 rect in _targets) DrawStyleBox(new StyleBoxFlat { BgColor = Colors.Transparent, BorderColor = gold, BorderWidthLeft = 3, BorderWidthRight = 3, BorderWidthTop = 3, BorderWidthBottom = 3, CornerRadiusTopLeft = 7, CornerRadiusTopRight = 7, CornerRadiusBottomLeft = 7, CornerRadiusBottomRight = 7 }, rect);
-        if (_targets.Count == 0) return;
-        Rect2 first = _targets[0], panel = Panel.GetRect();
+        foreach (Rect2 rect in _highlightRects) DrawStyleBox(new StyleBoxFlat { BgColor = Colors.Transparent, BorderColor = gold, BorderWidthLeft = 3, BorderWidthRight = 3, BorderWidthTop = 3, BorderWidthBottom = 3, CornerRadiusTopLeft = 7, CornerRadiusTopRight = 7, CornerRadiusBottomLeft = 7, CornerRadiusBottomRight = 7 }, rect);
+        if (_highlightRects.Count == 0) return;
+        Rect2 first = _highlightRects[0], panel = Panel.GetRect();
         Vector2 between = first.GetCenter() - panel.GetCenter();
         // When the panel and the first target share a center there is no direction to point, so no
         // arrow is drawn.

@@ -284,7 +284,7 @@ public sealed class StatisticsClient
         while(!_stopping)
         {
             double wait=1;
-            StatisticsState? saved=null!;
+            StatisticsState? saved=null;
             long revision=0;
             lock(_gate)
             {
@@ -540,7 +540,7 @@ public sealed class StatisticsClient
                 409=>new(true,false),
                 429=>new(false,true,"rate",response.Headers.RetryAfter is { Delta:{} d }?d:TimeSpan.FromSeconds(30),true,true,false),
                 >=500 =>new(false,true,"server",TimeSpan.Zero,false,true,false),
-                _=>new(false,false,status==400?code(body):"http error")
+                _=>new(false,false,status==400?ErrorCode(body):"http error")
             };
             lock(_gate)
             {
@@ -574,7 +574,7 @@ public sealed class StatisticsClient
             cts.Dispose();
         }
 
-        static string code(string body)
+        static string ErrorCode(string body)
         {
             try{using var document=System.Text.Json.JsonDocument.Parse(body);
                 return document.RootElement.TryGetProperty("error",out var value)&&
