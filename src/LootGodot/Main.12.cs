@@ -20,10 +20,10 @@ public partial class Main : Control
     /// </summary>
     async Task SmokeTest()
     {
-        var ui = new br { alq = this };
-        Task Shot(string name) => ui.alr(name);
-        Task Click(Button button) => ui.als(button);
-        void Require(bool condition, string message) => mf(condition, message);
+        var ui = new SmokeTestDriver { main = this };
+        Task Shot(string name) => ui.SaveScreenshot(name);
+        Task Click(Button button) => ui.PressAndComplete(button);
+        void Require(bool condition, string message) => AssertSmoke(condition, message);
         // A flag left set from startup would make the first clicks ignored, so it is cleared
         // before any scenario drives the UI.
         _busy = false;

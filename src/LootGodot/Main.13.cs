@@ -13,7 +13,7 @@ public partial class Main : Control
 {
 	private async Task AnimationSmokeTest()
 	{
-		void Ok(bool condition, string message) => mg(condition, message);
+		void Ok(bool condition, string message) => AssertAnimation(condition, message);
 		_game = await _games.StartNewGameAsync([
 			new Player { Id = System.Guid.NewGuid().ToString(), Name = "Animation test" }
 		]);
@@ -139,7 +139,7 @@ public partial class Main : Control
 
 	private async Task FlowPresentationSmokeTest()
 	{
-		void Ok(bool condition, string message) => mh(condition, message);
+		void Ok(bool condition, string message) => AssertFlowPresentation(condition, message);
 		// Production table: jump to the resources phase, grant the settled amount
 		// as the already-advanced real state, then verify the distribution
 		// animation keeps every producing row visible.
@@ -309,7 +309,7 @@ public partial class Main : Control
 
 	private async Task RoundStartSmokeTest()
 	{
-		void Ok(bool condition, string message) => mj(condition, message);
+		void Ok(bool condition, string message) => AssertRoundStart(condition, message);
 		// Direct new-game entry point with a fresh game.
 		_game = await _games.StartNewGameAsync([new Player { Id = System.Guid.NewGuid().ToString(), Name = "Round test" }]);
 		await PreparePhaseAsync();

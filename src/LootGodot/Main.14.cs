@@ -14,7 +14,7 @@ namespace LootGodot
 	{
 		private async Task InteractionSmokeTest()
 		{
-			void Assert(bool condition, string message) => mk(condition, message);
+			void Assert(bool condition, string message) => AssertInteraction(condition, message);
 			_game = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "Interaction test" } });
 			OpenBoard();
 			foreach (var phase in new[] { GamePhase.Assignments, GamePhase.Caravan, GamePhase.GetResources, GamePhase.Upkeep })

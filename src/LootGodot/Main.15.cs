@@ -69,7 +69,7 @@ public partial class Main : Control
 
 	private async Task StatisticsUiSmokeTest()
 	{
-		void Assert(bool value, string message) => mt(value, message);
+		void Assert(bool value, string message) => AssertStatisticsUi(value, message);
 		var directory = ProjectSettings.GlobalizePath("res://../_local/statistics-design/followup/");
 		Directory.CreateDirectory(directory);
 		// The file snapshot taken here is compared at the end, proving that browsing statistics

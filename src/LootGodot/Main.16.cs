@@ -209,7 +209,7 @@ public partial class Main : Control
     /// </summary>
     private async Task TutorialSmokeTest()
     {
-        void Expect(bool ok, string message) => mx(ok, message);
+        void Expect(bool ok, string message) => AssertTutorial(ok, message);
         Task shot(string name) => SaveTutorialScreenshot(name);
         Task Ready(Control control) => ClickControl(control);
         Directory.CreateDirectory(ProjectSettings.GlobalizePath("res://../_local/tutorial-verification/"));

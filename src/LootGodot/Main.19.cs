@@ -50,14 +50,14 @@ public partial class Main : Control
 		var label = HelpLabel(value, 20); label.SizeFlagsVertical = SizeFlags.ShrinkCenter; row.AddChild(label);
 	}
 
-	static void ks(bool value, string message, ref int checks)
+	static void AssertConsentUi(bool value, string message, ref int checks)
 	{
 		// Counts every check, including the one that fails, before throwing.
 		checks++;
 		if (!value) throw new Exception("Consent UI: " + message);
 	}
 
-	static Label ku(string name, string text, float x, float y, float w, float h, Node panel, int size = 23, string color = "302418", bool condensed = false)
+	static Label AddCenteredLabel(string name, string text, float x, float y, float w, float h, Node panel, int size = 23, string color = "302418", bool condensed = false)
 	{
 		var label = new Label { Name = name, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MouseFilter = MouseFilterEnum.Ignore };
 		label.AddThemeFontSizeOverride("font_size", size); label.AddThemeColorOverride("font_color", new Color(color));
@@ -67,15 +67,15 @@ public partial class Main : Control
 		return label;
 	}
 
-	static Label AddBriefingLabel(Node panel, string name, string text, float x, float y, float w, float h, int size, bool condensed, string color) => ku(name, text, x, y, w, h, panel, size, color, condensed);
+	static Label AddBriefingLabel(Node panel, string name, string text, float x, float y, float w, float h, int size, bool condensed, string color) => AddCenteredLabel(name, text, x, y, w, h, panel, size, color, condensed);
 
-	static void kv(Texture2D texture, float x, float y, float w, float h, Node panel)
+	static void AddFittedImage(Texture2D texture, float x, float y, float w, float h, Node panel)
 	{
 		var rect = new TextureRect{Texture=texture,ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=MouseFilterEnum.Ignore};
 		panel.AddChild(rect); Place(rect,x,y,w,h);
 	}
 
-	internal static void lq(bool value, string message)
+	internal static void AssertEndGame(bool value, string message)
 	{
 		if (!value) throw new Exception("End-game: " + message);
 	}
@@ -94,13 +94,13 @@ public partial class Main : Control
 	/// Same steps as the confirmed abandon, but with no state guard or confirmation; the caller
 	/// must make sure a game exists.
 	/// </summary>
-	void lv() { Run(async () => { _game.Outcome = GameOutcome.Abandoned; _game.EndDialogAcknowledged = false; ClearSelection(); await Save(); Render(); }); }
+	void AbandonWithoutConfirmation() { Run(async () => { _game.Outcome = GameOutcome.Abandoned; _game.EndDialogAcknowledged = false; ClearSelection(); await Save(); Render(); }); }
 
 	/// <summary>
 	/// Either side may declare the upgrade link: the target's source list or the source's single
 	/// upgrade target.
 	/// </summary>
-	internal static bool ly(Building source, Building target) => target.UpgradeSources.Contains(source.Id) || source.UpgradesTo == target.Id;
+	internal static bool IsUpgradeLink(Building source, Building target) => target.UpgradeSources.Contains(source.Id) || source.UpgradesTo == target.Id;
 
 	Label Summary(string text, int y, bool value = false)
 	{
@@ -112,27 +112,25 @@ public partial class Main : Control
 		_menuStatisticsSummary.AddChild(label); Place(label, value ? 190 : 50, y, value ? 110 : 135, 40); return label;
 	}
 
-	internal static void mf(bool condition, string message)
+	internal static void AssertSmoke(bool condition, string message)
 	{
 		if (!condition) throw new Exception("Smoke test: " + message);
 	}
 
-	internal static void mg(bool condition, string message) { if (!condition) throw new Exception("Animation smoke: " + message); }
+	internal static void AssertAnimation(bool condition, string message) { if (!condition) throw new Exception("Animation smoke: " + message); }
 
-	internal static void mh(bool condition, string message) { if (!condition) throw new Exception("Flow presentation: " + message); }
+	internal static void AssertFlowPresentation(bool condition, string message) { if (!condition) throw new Exception("Flow presentation: " + message); }
 
 	/// <summary>
 	/// Depth-first, pre-order list of all descendants, not including node itself.
 	/// </summary>
 	internal static IEnumerable<Node> Descendants(Node node) => node.GetChildren().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
-	internal static void mj(bool condition, string message) { if (!condition) throw new Exception("Round start: " + message); }
+	internal static void AssertRoundStart(bool condition, string message) { if (!condition) throw new Exception("Round start: " + message); }
 
-	internal static void mk(bool condition, string message) { if (!condition) throw new Exception("Interaction: " + message); }
+	internal static void AssertInteraction(bool condition, string message) { if (!condition) throw new Exception("Interaction: " + message); }
 
 	internal static void AssertBrowser(bool value, string message) { if (!value) throw new Exception("Building browser: " + message); }
-
-	Task mm() => Frame();
 
 	/// <summary>
 	/// Building ids are recovered from button names by removing the "Choose_" prefix; buttons must
@@ -142,7 +140,7 @@ public partial class Main : Control
 
 	internal static void AssertStatistics(bool value, string message) { if (!value) throw new Exception("Statistics smoke: " + message); }
 
-	internal static void mt(bool value, string message) { if (!value) throw new Exception("Statistics UI: " + message); }
+	internal static void AssertStatisticsUi(bool value, string message) { if (!value) throw new Exception("Statistics UI: " + message); }
 
 	/// <summary>
 	/// Keyed by full file path; reads every file in the app data directory, so it can be slow with
@@ -152,9 +150,9 @@ public partial class Main : Control
 
 	Control? MetricTarget(string name) => _modernHeader.GetNodeOrNull<Control>(name);
 
-	internal static void mx(bool ok, string message) { if (!ok) throw new Exception("Tutorial: " + message); }
+	internal static void AssertTutorial(bool ok, string message) { if (!ok) throw new Exception("Tutorial: " + message); }
 
-	async Task my(Func<bool> ready, string message)
+	async Task WaitUntilTutorial(Func<bool> ready, string message)
 	{
 		var start = DateTime.UtcNow;
 		while (!ready())
@@ -172,7 +170,7 @@ public partial class Main : Control
 	async Task Finish(bool skip = false)
 	{
 		var previous = _tutorial;
-		mx(previous != null, "tutorial exists before dismissal");
+		AssertTutorial(previous != null, "tutorial exists before dismissal");
 		var button = skip ? previous!.SkipButton : previous!.ContinueButton;
 		button.EmitSignal(BaseButton.SignalName.Pressed);
 		// The second press is deliberate: dismissal must ignore a repeated click, so the wait
@@ -181,7 +179,7 @@ public partial class Main : Control
 		button.EmitSignal(BaseButton.SignalName.Pressed);
 		// Completes only when no transition is running and _tutorial no longer refers to the
 		// dismissed instance.
-		await my(() => !_tutorialTransition && !ReferenceEquals(_tutorial, previous), "dismissal / double click");
+		await WaitUntilTutorial(() => !_tutorialTransition && !ReferenceEquals(_tutorial, previous), "dismissal / double click");
 	}
 
 	async Task Start(bool enabled)
@@ -197,7 +195,7 @@ public partial class Main : Control
 		bool welcome = false, briefing = false;
 		// Each overlay is pressed at most once, tracked by the two flags, because the condition is
 		// re-evaluated on every poll while the overlay may still be present.
-		await my(() =>
+		await WaitUntilTutorial(() =>
 		{
 			if (_welcomeOverlay != null && !welcome)
 			{
@@ -217,7 +215,7 @@ public partial class Main : Control
 		await MaybeShowTutorial();
 		// Checks that the saved setting was copied into the new game, not only that a tutorial
 		// appeared.
-		mx(_game.Tutorial.Enabled == enabled, "setting copied into new game");
+		AssertTutorial(_game.Tutorial.Enabled == enabled, "setting copied into new game");
 	}
 
 	async Task Until(GamePhase phase)

@@ -87,7 +87,7 @@ namespace LootGodot
 		/// </summary>
 		private async Task SaveBrowserScreenshot(string name)
 		{
-			await mm();
+			await Frame();
 			if (DisplayServer.GetName() != "headless")
 			{
 				// Waiting for FramePostDraw makes the viewport texture hold the fully drawn frame,
@@ -136,12 +136,12 @@ namespace LootGodot
 
 		/// <summary>
 		/// Presses an enabled button and waits for the action it starts to clear _busy. The frame
-		/// cap (30000) keeps a stuck action from hanging the check forever, and the final lq
-		/// reports that case.
+		/// cap (30000) keeps a stuck action from hanging the check forever, and the final
+		/// AssertEndGame reports that case.
 		/// </summary>
 		private async Task PressAndWait(Button button)
 		{
-			lq(!button.Disabled, "enabled button " + (string)button.Name);
+			AssertEndGame(!button.Disabled, "enabled button " + (string)button.Name);
 			// Emitting Pressed directly skips input handling, so this works even when the button
 			// is covered or off screen. The enabled check is asserted above instead.
 			button.EmitSignal(BaseButton.SignalName.Pressed, Array.Empty<Variant>());
@@ -151,7 +151,7 @@ namespace LootGodot
 			{
 				await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 			}
-			lq(!_busy, "action completed");
+			AssertEndGame(!_busy, "action completed");
 		}
 
 		private async Task SaveTutorialScreenshot(string name)
@@ -202,15 +202,15 @@ namespace LootGodot
 		private async Task VerifyTutorialStep(TutorialStep step)
 		{
 			await MaybeShowTutorial();
-			// my waits until the condition holds, using the step name as the failure message. mx
-			// then asserts the same condition once it has been reached.
-			await my(() => _tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, step.ToString());
-			mx(_tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, "step is interactive");
+			// WaitUntilTutorial waits until the condition holds, using the step name as the failure
+			// message. AssertTutorial then asserts the same condition once it has been reached.
+			await WaitUntilTutorial(() => _tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, step.ToString());
+			AssertTutorial(_tutorial != null && _tutorialStep == step && !_tutorial.ContinueButton.Disabled, "step is interactive");
 			// One more frame lets the panel's layout update before its rect is measured.
 			await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 			// Only the left and bottom edges are checked. A panel at X = 0 with a bottom at
 			// exactly Size.Y passes.
-			mx(_tutorial.Panel.Position.X >= 0.0f && _tutorial.Panel.GetRect().End.Y <= Size.Y, "panel within canvas: " + step.ToString());
+			AssertTutorial(_tutorial.Panel.Position.X >= 0.0f && _tutorial.Panel.GetRect().End.Y <= Size.Y, "panel within canvas: " + step.ToString());
 		}
 
 		/// <summary>

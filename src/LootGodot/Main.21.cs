@@ -10,58 +10,58 @@ namespace LootGodot;
 
 public partial class Main : Control
 {
-    private sealed partial class br
+    private sealed partial class SmokeTestDriver
     {
-        public Main alq = default!;
-        internal async Task alr(string name)
+        public Main main = default!;
+        internal async Task SaveScreenshot(string name)
         {
             // Sixteen frames let layout and tweens settle before the screenshot.
             for (var frame = 0; frame < 16; frame++)
-                await alq.ToSignal(alq.GetTree(), SceneTree.SignalName.ProcessFrame);
+                await main.ToSignal(main.GetTree(), SceneTree.SignalName.ProcessFrame);
             // Headless runs have no rendered frame to capture, so they skip saving.
             if (DisplayServer.GetName() == "headless") return;
             // Waits until drawing has finished so the viewport texture holds the current frame.
-            await alq.ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+            await main.ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
             var directory = ProjectSettings.GlobalizePath("res://../_local/godot-verification/");
             System.IO.Directory.CreateDirectory(directory);
-            ((Texture2D)alq.GetViewport().GetTexture()).GetImage().SavePng(directory + name + ".png");
+            ((Texture2D)main.GetViewport().GetTexture()).GetImage().SavePng(directory + name + ".png");
         }
 
-        internal async Task als(Button button)
+        internal async Task PressAndComplete(Button button)
         {
-            Main.mf(!button.Disabled, "click target is enabled");
+            Main.AssertSmoke(!button.Disabled, "click target is enabled");
             button.EmitSignal(BaseButton.SignalName.Pressed);
             var welcomed = false;
             var briefed = false;
             // Waits for the action to finish, answering the welcome and round briefings as they
             // appear; the cap of 30000 frames keeps a stuck action from looping forever.
-            for (var frames = 0; alq._busy && frames < 30000; frames++)
+            for (var frames = 0; main._busy && frames < 30000; frames++)
             {
-                if (alq._welcomeOverlay != null && !welcomed)
+                if (main._welcomeOverlay != null && !welcomed)
                 {
                     welcomed = true;
-                    Main.mf(alq._introducing && !alq.N<Control>("PhasePanel").Visible && !alq._phaseTrack.MarkerVisible, "welcome shows board before Trade and marker");
-                    Main.mf(alq._displayStorage == 0 && alq._displayFood == 0 && alq._displayAvailableTeams == 0 && alq._introducedSlots.Count == 0, "welcome starts before buildings and supplies");
-                    Main.mf(alq.Player.LootCards.Count == 4 && alq._hiddenDraws.Count == 4, "four starting cards wait for the introduction");
-                    await alr("welcome");
-                    var begin = alq._welcomeOverlay.GetNode<Button>("Panel/Begin");
+                    Main.AssertSmoke(main._introducing && !main.N<Control>("PhasePanel").Visible && !main._phaseTrack.MarkerVisible, "welcome shows board before Trade and marker");
+                    Main.AssertSmoke(main._displayStorage == 0 && main._displayFood == 0 && main._displayAvailableTeams == 0 && main._introducedSlots.Count == 0, "welcome starts before buildings and supplies");
+                    Main.AssertSmoke(main.Player.LootCards.Count == 4 && main._hiddenDraws.Count == 4, "four starting cards wait for the introduction");
+                    await SaveScreenshot("welcome");
+                    var begin = main._welcomeOverlay.GetNode<Button>("Panel/Begin");
                     begin.EmitSignal(BaseButton.SignalName.Pressed);
                     // Begin is pressed twice on purpose, to check that a repeated press is
                     // harmless.
                     begin.EmitSignal(BaseButton.SignalName.Pressed);
                 }
-                if (alq._roundStartOverlay != null && !briefed)
+                if (main._roundStartOverlay != null && !briefed)
                 {
                     briefed = true;
-                    await alq.AcceptRoundBriefingForTest(null);
+                    await main.AcceptRoundBriefingForTest(null);
                 }
-                await alq.ToSignal(alq.GetTree(), SceneTree.SignalName.ProcessFrame);
+                await main.ToSignal(main.GetTree(), SceneTree.SignalName.ProcessFrame);
             }
             // Upkeep can stop at a confirmation, which is pressed the same way, so its own
             // overlays are handled by the nested call.
-            if (alq._game?.CurrentPhase == GamePhase.Upkeep && alq._confirmationOverlay != null)
-                await als(alq._confirmationOverlay.GetNode<Button>("Panel/Yes"));
-            Main.mf(!alq._busy, "UI action completes");
+            if (main._game?.CurrentPhase == GamePhase.Upkeep && main._confirmationOverlay != null)
+                await PressAndComplete(main._confirmationOverlay.GetNode<Button>("Panel/Yes"));
+            Main.AssertSmoke(!main._busy, "UI action completes");
         }
     }
     private sealed class BuildingMatch
@@ -89,10 +89,10 @@ public partial class Main : Control
             var phase = main._game.CurrentPhase;
             main.N<Button>("Next").EmitSignal(BaseButton.SignalName.Pressed);
             // Pressing Next while a sequence runs must leave the phase unchanged.
-            Main.mg(main._game.CurrentPhase == phase, "phase clicks are ignored during a sequence");
+            Main.AssertAnimation(main._game.CurrentPhase == phase, "phase clicks are ignored during a sequence");
             var sample = main.Prop("lootcard_back.png", new Vector2(100, 100), new Vector2(120, 160));
             var size = sample.Size;
-            Main.mg(size.IsEqualApprox(new Vector2(120, 160)), "temporary cards use board size rather than source texture minimum");
+            Main.AssertAnimation(size.IsEqualApprox(new Vector2(120, 160)), "temporary cards use board size rather than source texture minimum");
             sample.QueueFree();
             await main.DrawPresentation(extra);
         }
@@ -248,10 +248,5 @@ public partial class Main : Control
                 main.GetViewport().SetInputAsHandled();
             }
         }
-    }
-    private sealed partial class ck
-    {
-        public Main ant = default!;
-        public string directory = default!;
     }
 }

@@ -82,7 +82,7 @@ public partial class Main : Control
     private async Task ConsentUiSmokeTest()
     {
         int checks = 0;
-        void Check(bool ok, string message) => ks(ok, message, ref checks);
+        void Check(bool ok, string message) => AssertConsentUi(ok, message, ref checks);
         var capture = new StatisticsCaptureHandler();
         string queue = Path.Combine(FileSystem.AppDataDirectory, "consent-queue.json");
         var client = new StatisticsClient(queue, (string)ProjectSettings.GetSetting("application/config/version"),
@@ -214,8 +214,8 @@ public partial class Main : Control
         var result = new Control { Name = "CrisisResult", MouseFilter = MouseFilterEnum.Ignore};
         N<Panel>("PhasePanel").AddChild(result);
         Place(result, 412, 125, 470, 420);
-        Label Text(string name, string text, float x, float y, float w, float h, int size = 23, string color = "302418", bool condensed = false) => ku(name, text, x, y, w, h, result, size, color, condensed);
-        void Image(Texture2D texture, float x, float y, float w, float h) => kv(texture, x, y, w, h, result);
+        Label Text(string name, string text, float x, float y, float w, float h, int size = 23, string color = "302418", bool condensed = false) => AddCenteredLabel(name, text, x, y, w, h, result, size, color, condensed);
+        void Image(Texture2D texture, float x, float y, float w, float h) => AddFittedImage(texture, x, y, w, h, result);
         var help = new Button { Name = "CrisisHelp" }; result.AddChild(help);
         Place(help, 430, -116, 70, 70); ConfigureHelpButton(help, "CrisisCards");
         if (crisis.IsEffectResolution)

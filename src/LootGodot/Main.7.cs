@@ -265,7 +265,7 @@ public partial class Main : Control
     /// </summary>
     private async Task EndGameSmokeTest()
     {
-        void Require(bool condition, string message) => lq(condition, message);
+        void Require(bool condition, string message) => AssertEndGame(condition, message);
         Task Tap(Button button) => PressAndWait(button);
         Task Capture(string name) => SaveEndgameScreenshot(name);
         var started = await _games.StartNewGameAsync(new List<Player>

@@ -100,7 +100,7 @@ public partial class Main
     }
 
     private static Label AddLabel(Control parent, string name, string text, int size, float x, float y, float width, float height, bool condensed = false) =>
-        ku(name, text, x, y, width, height, parent, size, "302418", condensed);
+        AddCenteredLabel(name, text, x, y, width, height, parent, size, "302418", condensed);
 
     private static Label ReferenceHeading(string text, int size)
     {
@@ -187,7 +187,7 @@ public partial class Main
                 var copy = new List<Building>(branch) { building };
                 // Only successors inside this group are followed. A building with none ends a
                 // path, and that path becomes one line of the heading.
-                var forward = group.Where(b => ly(building, b)).Select(b => b.Id).ToList();
+                var forward = group.Where(b => IsUpgradeLink(building, b)).Select(b => b.Id).ToList();
                 if (forward.Count == 0) paths.Add(string.Join(" → ", copy.Select(b => b.Name)));
                 else foreach (var id in forward) Add(group.First(b => b.Id == id), copy);
             }
