@@ -80,22 +80,22 @@ public partial class Main : Control
         var rows = new VBoxContainer { Name = "ProductionRows", SizeFlagsHorizontal = SizeFlags.ExpandFill };
         rows.AddThemeConstantOverride("separation", 10);
         scroll.AddChild(rows);
-        foreach (var production1 in production.Where(p => p.ResourceGains.Any(g => g.Quantity > 0)))
+        foreach (var producer in production.Where(p => p.ResourceGains.Any(g => g.Quantity > 0)))
         {
             var row = Frame();
             row.CustomMinimumSize = new Vector2(0, 98);
             rows.AddChild(row);
-            row.SetMeta("producer_index", production.IndexOf(production1));
+            row.SetMeta("producer_index", production.IndexOf(producer));
             var line = new HBoxContainer();
             line.AddThemeConstantOverride("separation", 18);
             row.AddChild(line);
-            line.AddChild(Icon(production1.BuildingImageSource, 115, 82));
-            var name = HelpLabel(production1.BuildingName, 27);
+            line.AddChild(Icon(producer.BuildingImageSource, 115, 82));
+            var name = HelpLabel(producer.BuildingName, 27);
             name.CustomMinimumSize = new Vector2(200, 0);
             name.VerticalAlignment = VerticalAlignment.Center;
             name.AddThemeFontOverride("font", GD.Load<FontFile>("res://Assets/Fonts/BebasNeue-Regular.ttf"));
             line.AddChild(name);
-            Gains(line, production1.ResourceGains);
+            Gains(line, producer.ResourceGains);
         }
         // When no building produced anything, this label is the only child, so the list is not
         // left empty.

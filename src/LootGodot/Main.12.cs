@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using loot.Services;
-using GameBuilding = loot.Models.Building;
 
 namespace LootGodot;
 
@@ -232,7 +231,7 @@ public partial class Main : Control
         Require(_game.CurrentPhase == GamePhase.Assignments && _confirmationOverlay == null, "cancel idle team warning keeps assignments open");
         // The first basic template with a two-card recipe and victory points is used; its recipe
         // cards are moved from the deck into the hand so it can be afforded.
-        GameBuilding project = _catalog.Basic.First(template => template.RequiredLootCards.Count == 2 && template.Points > 0);
+        Building project = _catalog.Basic.First(template => template.RequiredLootCards.Count == 2 && template.Points > 0);
         foreach (string materialId in project.RequiredLootCards)
         {
             LootCard material = _game.LootDeck.First(c => c.Id == materialId);
@@ -307,7 +306,7 @@ public partial class Main : Control
         await Click(N<GridContainer>("Settlement").GetChild<Card>(0).GetNode<HBoxContainer>("Rings").GetChild<Button>(0));
         Require(Player.Buildings[0].AssignedTeamTokens == 1, "working ring click assigns Team");
         Require(listBefore == N<VBoxContainer>("AvailableBuildings").GetChild(0) && lootBefore == N<Control>("LootCards").GetChild(0), "assignment preserves unrelated card instances and scroll position");
-        foreach (GameBuilding building in Player.Buildings)
+        foreach (Building building in Player.Buildings)
         {
             // Each building is staffed up to its requirement while teams last; failure of any
             // single assignment fails the test.
@@ -392,7 +391,7 @@ public partial class Main : Control
                     "storage compares carried loot against capacity");
             }
         }
-        GameBuilding passiveDefense = Player.Buildings.First(building => building.IsConstructed && building.AssignmentSlots == 0);
+        Building passiveDefense = Player.Buildings.First(building => building.IsConstructed && building.AssignmentSlots == 0);
         int originalDefenseBonus = passiveDefense.DefenseBonus;
         // A constructed passive building's defense is raised to 3 so the strength-2 attack is
         // fully prevented; the old bonus is restored afterwards.
@@ -512,7 +511,7 @@ public partial class Main : Control
             }
             CloseHelp();
             Require(!N<Button>("Next").Visible, "upkeep confirms within its dialog");
-            int beforeRaze = Player.Food;
+            int foodBeforeShortage = Player.Food;
             // Food is set to zero to force the shortage view, then restored with the offer cleared
             // before confirming upkeep.
             Player.Food = 0;
@@ -526,14 +525,14 @@ public partial class Main : Control
                 Require(supply.GetChildren(false).SelectMany(tile => tile.GetChildren(false)).OfType<Label>().Any(label => label.Text == "FED WITH LOOT"), "loot payment updates team status");
                 await Shot("upkeep-payment");
             }
-            _offered.Clear(); Player.Food = beforeRaze; Render();
+            _offered.Clear(); Player.Food = foodBeforeShortage; Render();
             await Click(GetNode<Button>("Board/Center/PhasePanel/UpkeepVisual/ConfirmSupplies"));
             Require(_game.Turn == 2 && _game.CurrentPhase == GamePhase.Caravan, "upkeep begins the next round with Trade");
             Require(Player.Buildings.All(b => b.AssignedTeamTokens == 0), "upkeep returns every assignment");
             Require(_game.ResourceResolvedRound == 1 && _phaseTrack.PhaseIndex == 0, "new round starts before its production");
             await CompleteRoundBriefingForTest(NextPhase());
             Require(_game.CurrentPhase == GamePhase.Assignments, "second round Trade to Assignments");
-            foreach (GameBuilding building in Player.Buildings.Where(b => b.IsConstructed))
+            foreach (Building building in Player.Buildings.Where(b => b.IsConstructed))
             {
                 while (Player.AvailableTeamTokens > 0 && building.AssignedTeamTokens < building.AssignmentSlots)
                     Require(BalanceRules.TryAssign(Player, building, 1), "second round staffing");

@@ -71,7 +71,7 @@ public partial class Main : Control
 		// Seven tokens and zero assignments make the team count predictable for the upgrade timing
 		// below.
 		Player.TotalTeamTokens = 7;
-		foreach (var gathering in Player.Buildings) { gathering.AssignedTeamTokens = 0; }
+		foreach (var building in Player.Buildings) { building.AssignedTeamTokens = 0; }
 		var upgrade = _catalog.GetAllBuildings().Single(b => b.Id == "greenhouse").Clone();
 		// The Greenhouse's required cards are moved from the deck into the hand so the reservation
 		// can be paid without depending on the shuffle.
@@ -172,9 +172,9 @@ public partial class Main : Control
 			{ seen.Add((int)row.GetMeta("producer_index")); }
 			// Any visible row outside the scroll viewport fails the check, and its details are
 			// kept for the message.
-			foreach (var row in rows.Where(r => r.Visible && !r.GetGlobalRect().Intersects(scroll.GetGlobalRect(), true))) { visible = false; rect(row, seen.Count); }
+			foreach (var row in rows.Where(r => r.Visible && !r.GetGlobalRect().Intersects(scroll.GetGlobalRect(), true))) { visible = false; RecordRowFailure(row, seen.Count); }
 		};
-		void rect(Control row, int count) { rowFailure = "row=" + (int)row.GetMeta("producer_index") + " visible=" + row.Visible + " rect=" + row.GetGlobalRect() + " scroll=" + scroll.GetGlobalRect() + " seen=" + count; }
+		void RecordRowFailure(Control row, int count) { rowFailure = "row=" + (int)row.GetMeta("producer_index") + " visible=" + row.Visible + " rect=" + row.GetGlobalRect() + " scroll=" + scroll.GetGlobalRect() + " seen=" + count; }
 		GetTree().ProcessFrame += probe;
 		try { await Present(() => Task.CompletedTask); }
 		finally { GetTree().ProcessFrame -= probe; }
@@ -244,7 +244,7 @@ public partial class Main : Control
 		var panel = overlay.GetNode<Control>("Panel");
 		// The briefing must be pending and the phase panel hidden; otherwise a phase could be
 		// played before the briefing is acknowledged.
-		if (!_roundStartPending || this.N<Control>("PhasePanel").Visible)
+		if (!_roundStartPending || N<Control>("PhasePanel").Visible)
 		{
 			throw new System.Exception("Trade must wait for round briefing");
 		}

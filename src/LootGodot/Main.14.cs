@@ -268,15 +268,15 @@ namespace LootGodot
 			var title = new Label { Name = "Title", Text = "HELP US GET BETTER", FocusMode = FocusModeEnum.All, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 			title.AddThemeFontOverride("font", GD.Load<FontFile>("res://Assets/Fonts/BebasNeue-Regular.ttf")); title.AddThemeStyleboxOverride("focus", new StyleBoxEmpty()); title.AddThemeFontSizeOverride("font_size", 44);
 			panel.AddChild(title); Place(title, 90, 8, 940, 82);
-			Label Paragraph(string n, string t, int sz, float y, float h)
-			{ var l = HelpLabel(t, sz); l.Name = n; l.Position = new Vector2(120, y); l.Size = new Vector2(780, h); panel.AddChild(l); return l; }
+			Label Paragraph(string name, string text, int size, float y, float h)
+			{ var l = HelpLabel(text, size); l.Name = name; l.Position = new Vector2(120, y); l.Size = new Vector2(780, h); panel.AddChild(l); return l; }
 			Paragraph("Introduction", "We're a small indie studio, and we'd love to know if players are enjoying Loot Empire.", 28, 120, 78);
 			Paragraph("Question", "Would you share a few gameplay statistics to help us make the game better?", 28, 218, 78);
 			Paragraph("Explanation", "We collect your game version and platform, approximate playtime, rounds and results (including Victory Points), with random installation, session and run IDs plus start/end times. No account, name, email or location data is requested.", 24, 318, 132);
 			Paragraph("ChoiceHint", "You can change your choice anytime in Settings.\nBasic daily launch counts are separate.", 23, 452, 62);
 			// Pressing a choice, by mouse, keyboard or controller, records it: Share stores true.
-			Button Button(string n, string t, float x, bool primary) { var b = TextButton(t, new Vector2(360, 74)); b.Name = n; ((Control)b).FocusMode = FocusModeEnum.All; panel.AddChild(b); Place(b, x, 526, 360, 74); b.Pressed += () => { SetStatisticsChoice(primary); CloseStatisticsPrivacy(); }; return b; }
-			var no = Button("NoThanks", "NO THANKS", 140, false); var yes = Button("Share", "YES, I'LL HELP!", 590, true);
+			Button AddChoice(string name, string text, float x, bool primary) { var b = TextButton(text, new Vector2(360, 74)); b.Name = name; b.FocusMode = FocusModeEnum.All; panel.AddChild(b); Place(b, x, 526, 360, 74); b.Pressed += () => { SetStatisticsChoice(primary); CloseStatisticsPrivacy(); }; return b; }
+			var no = AddChoice("NoThanks", "NO THANKS", 140, false); var yes = AddChoice("Share", "YES, I'LL HELP!", 590, true);
 			var footer = HelpLabel("", 23); footer.Name = "Footer"; footer.HorizontalAlignment = HorizontalAlignment.Center;
 			panel.AddChild(footer); Place(footer, 110, 658, 900, 38); footer.Text = "Your choice won't affect gameplay.";
 			var controls = new List<Control> { no, yes };

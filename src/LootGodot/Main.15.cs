@@ -76,18 +76,18 @@ public partial class Main : Control
 		// never writes to save or statistics files.
 		var originalFiles = Snapshot();
 		var originalGame = _game;
-		await Present("statistics-menu");
+		await SaveStatisticsScreenshot("statistics-menu");
 		_statisticsButton.EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
 		Assert(_statisticsView != null && _statisticsView.Values["win_rate"].Text == "—", "menu entry and zero denominator");
 		Assert(_statisticsView.Values["fastest_victory"].Text == "No victories yet" && _statisticsView.Values["longest_run"].Text == "No completed games yet", "empty records");
-		await Present("statistics-empty");
+		await SaveStatisticsScreenshot("statistics-empty");
 		_statisticsView.SelectTab("SETTLEMENTS");
 		await Frame();
-		await Present("settlements-empty");
+		await SaveStatisticsScreenshot("settlements-empty");
 		_statisticsView.SelectTab("BUILDINGS");
 		await Frame();
-		await Present("buildings-unused");
+		await SaveStatisticsScreenshot("buildings-unused");
 		GetViewport().PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true }, true);
 		await Frame();
 		Assert(_statisticsView == null && N<Control>("Menu").Visible, "Escape returns to menu");
@@ -133,10 +133,10 @@ public partial class Main : Control
 			foreach (var label in _statisticsView.Values.Values)
 				Assert(label.GetThemeFont("font").GetStringSize(label.Text, HorizontalAlignment.Left, -1, label.GetThemeFontSize("font_size")).X <= label.Size.X + 1, "stat text fits: " + label.Name);
 			GD.Print($"Statistics native window requested {size}; actual {GetWindow().Size}; viewport {GetViewport().GetVisibleRect().Size}.");
-			await Present("statistics-" + size.X + "x" + size.Y);
+			await SaveStatisticsScreenshot("statistics-" + size.X + "x" + size.Y);
 		}
-		var metricsTab = _statisticsView.TabButtons["BUILDINGS"];
-		var tabPoint = metricsTab.GetGlobalRect().GetCenter();
+		var buildingsTab = _statisticsView.TabButtons["BUILDINGS"];
+		var tabPoint = buildingsTab.GetGlobalRect().GetCenter();
 		// A real press and release through the viewport checks that no overlay swallows mouse
 		// input meant for the tabs.
 		GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Position = tabPoint, GlobalPosition = tabPoint, Pressed = true }, true);
@@ -146,15 +146,15 @@ public partial class Main : Control
 		_statisticsView.TabButtons["SETTLEMENTS"].EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
 		Assert(_statisticsView.ActiveTab == "SETTLEMENTS" && _statisticsView.ContentScroll != null, "Settlements tab");
-		await Present("settlements");
+		await SaveStatisticsScreenshot("settlements");
 		var historyScroll = _statisticsView.ContentScroll;
 		Assert(historyScroll.GetVScrollBar().MaxValue > historyScroll.Size.Y, "many history rows scroll");
 		historyScroll.ScrollVertical = 600;
 		await Frame();
-		await Present("settlements-scrolled");
+		await SaveStatisticsScreenshot("settlements-scrolled");
 		historyScroll.ScrollVertical = 5000;
 		await Frame();
-		await Present("settlements-outcomes");
+		await SaveStatisticsScreenshot("settlements-outcomes");
 		historyScroll.ScrollVertical = 0;
 		var historyRows = historyScroll.GetNode<VBoxContainer>("Rows");
 		// Run 23 has the oldest start (23 days back), yet it must come first, so ongoing runs are
@@ -163,17 +163,17 @@ public partial class Main : Control
 		historyRows.GetChildren(false).OfType<Button>().Single(b => b.GetMeta("game_id").AsString() == "overview-0").EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
 		Assert(_statisticsView.DetailId == "overview-0", "open run details");
-		await Present("settlement-detail");
+		await SaveStatisticsScreenshot("settlement-detail");
 		_statisticsView.ContentScroll.ScrollVertical = 5000;
 		await Frame();
-		await Present("settlement-detail-counters");
+		await SaveStatisticsScreenshot("settlement-detail-counters");
 		GetViewport().PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true }, true);
 		await Frame();
 		// The first Escape only leaves the detail view. A second Escape closes the whole overview.
 		Assert(_statisticsView != null && _statisticsView.DetailId == null && _statisticsView.ActiveTab == "SETTLEMENTS", "detail Escape returns to history first");
 		_statisticsView.ContentScroll.GetNode<VBoxContainer>("Rows").GetChildren(false).OfType<Button>().Single(b => b.GetMeta("game_id").AsString() == "overview-8").EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
-		await Present("settlement-detail-partial");
+		await SaveStatisticsScreenshot("settlement-detail-partial");
 		_statisticsView.BackButton.EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
 		Assert(_statisticsView.DetailId == null, "detail Back returns to history first");
@@ -184,7 +184,7 @@ public partial class Main : Control
 		await Frame();
 		_statisticsView.TabButtons["BUILDINGS"].EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
-		await Present("buildings");
+		await SaveStatisticsScreenshot("buildings");
 		Assert(_statisticsView.ContentScroll.GetNode<VBoxContainer>("Rows").GetNode<GridContainer>("BuildingGrid").GetChildCount() == _catalog.GetAllBuildings().Count, "only active catalog, including unused types");
 		_statisticsView.BuildingSort.Select(1);
 		_statisticsView.BuildingSort.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
@@ -193,10 +193,10 @@ public partial class Main : Control
 		// "farmplot" has 186 new builds in the fixture. It must sort first even though upgrades
 		// and starting buildings are counted separately.
 		Assert(firstBuilding.GetMeta("building_id").AsString() == "farmplot", "Most built is new construction only");
-		await Present("buildings-most-built");
+		await SaveStatisticsScreenshot("buildings-most-built");
 		_statisticsView.ContentScroll.ScrollVertical = 5000;
 		await Frame();
-		await Present("buildings-scrolled");
+		await SaveStatisticsScreenshot("buildings-scrolled");
 		Assert(_statisticsView.BackButton.GetThemeStylebox("focus") is StyleBoxTexture, "yellow flat focus border removed");
 		Assert(_statisticsView.Panel.GetNodeOrNull<Button>("Close") == null, "no close cross");
 		GetViewport().PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true }, true);
@@ -234,7 +234,7 @@ public partial class Main : Control
 					preview.SelectTab(tab);
 					await Frame();
 					RenderingServer.ForceDraw();
-					((Texture2D)viewport.GetTexture()).GetImage().SavePng(directory + tab.ToLowerInvariant() + "-render-" + size.X + "x" + size.Y + ".png");
+					viewport.GetTexture().GetImage().SavePng(directory + tab.ToLowerInvariant() + "-render-" + size.X + "x" + size.Y + ".png");
 				}
 				GD.Print($"Render detail at {size}");
 				preview.SelectTab("SETTLEMENTS");
@@ -242,7 +242,7 @@ public partial class Main : Control
 				preview.ContentScroll.GetNode<VBoxContainer>("Rows").GetChildren(false).OfType<Button>().Single(b => b.GetMeta("game_id").AsString() == "overview-0").EmitSignal(BaseButton.SignalName.Pressed);
 				await Frame();
 				RenderingServer.ForceDraw();
-				((Texture2D)viewport.GetTexture()).GetImage().SavePng(directory + "detail-render-" + size.X + "x" + size.Y + ".png");
+				viewport.GetTexture().GetImage().SavePng(directory + "detail-render-" + size.X + "x" + size.Y + ".png");
 				viewport.RemoveChild(preview);
 				preview.QueueFree();
 				RemoveChild(viewport);
@@ -261,7 +261,7 @@ public partial class Main : Control
 		ShowStatistics(new StatisticsOverviewData(new StatisticsSummary { Started = 1, Won = 1 }, new[] { partialOnly }));
 		await Frame();
 		Assert(_statisticsView.Values["fastest_victory"].Text == "No eligible records yet" && _statisticsView.Values["longest_run"].Text == "No eligible records yet", "partial-only records are explained");
-		await Present("partial-only-overview");
+		await SaveStatisticsScreenshot("partial-only-overview");
 		CloseStatistics();
 		var longName = _catalog.GetAllBuildings().Select(b => b.Clone()).ToList();
 		longName[0].Name = "A very long settlement building name that must wrap without clipping its illustration or counters";
@@ -271,7 +271,7 @@ public partial class Main : Control
 		AddChild(_statisticsView);
 		_statisticsView.SelectTab("BUILDINGS");
 		await Frame();
-		await Present("buildings-long-name");
+		await SaveStatisticsScreenshot("buildings-long-name");
 		_statisticsView.BackButton.EmitSignal(BaseButton.SignalName.Pressed);
 		await Frame();
 		Assert(_statisticsView == null, "Back button");
@@ -286,7 +286,7 @@ public partial class Main : Control
 		Assert(_statisticsView.Values["loot"].Text == "9.2 Qi" && _statisticsView.Values["loot"].TooltipText.Contains("9,223,372,036,854,775,807"), "large number retains exact tooltip");
 		foreach (var label in _statisticsView.Values.Values)
 			Assert(label.GetThemeFont("font").GetStringSize(label.Text, HorizontalAlignment.Left, -1, label.GetThemeFontSize("font_size")).X <= label.Size.X + 1, "large statistic fits: " + label.Name);
-		await Present("statistics-large-values");
+		await SaveStatisticsScreenshot("statistics-large-values");
 		CloseStatistics();
 		await Frame();
 		Assert(_game == originalGame && originalFiles.OrderBy(p => p.Key).SequenceEqual(Snapshot().OrderBy(p => p.Key)), "navigation never changes saved game or statistics files");
@@ -298,7 +298,7 @@ public partial class Main : Control
 	/// Saves the drawn frame as a PNG in the statistics follow-up folder; headless runs have no
 	/// drawn frame, so they only wait the frame.
 	/// </summary>
-	private async Task Present(string name)
+	private async Task SaveStatisticsScreenshot(string name)
 	{
 		await Frame();
 		if (DisplayServer.GetName() == "headless") return;

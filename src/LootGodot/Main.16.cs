@@ -96,12 +96,12 @@ public partial class Main : Control
         _tutorialTransition = true;
         try
         {
-            var progress = _game;
+            var game = _game;
             // Skip is stored on this game only; the global setting is left unchanged.
-            if (skip) progress.Tutorial.Skipped = true;
+            if (skip) game.Tutorial.Skipped = true;
             // Only the final Continue on Upkeep turns the guide off in the settings and marks this
             // game completed. Skipping, or continuing on earlier steps, leaves the setting on.
-            if (!skip && step == TutorialStep.Upkeep) { _settings.ShowTutorial = false; _settings.Save(); progress.Tutorial.Completed = true; }
+            if (!skip && step == TutorialStep.Upkeep) { _settings.ShowTutorial = false; _settings.Save(); game.Tutorial.Completed = true; }
             await Save();
             dialog.Closing = true;
             await Motion(0.13, t => { if (GodotObject.IsInstanceValid(dialog)) dialog.Panel.Modulate = new(1, 1, 1, 1 - t); });
@@ -210,8 +210,8 @@ public partial class Main : Control
     private async Task TutorialSmokeTest()
     {
         void Expect(bool ok, string message) => AssertTutorial(ok, message);
-        Task shot(string name) => SaveTutorialScreenshot(name);
-        Task Ready(Control control) => ClickControl(control);
+        Task Shot(string name) => SaveTutorialScreenshot(name);
+        Task Click(Control control) => ClickControl(control);
         Directory.CreateDirectory(ProjectSettings.GlobalizePath("res://../_local/tutorial-verification/"));
         Expect(_settings.ShowTutorial, "default enabled with no settings file");
         // An unknown field is seeded here to check that loading keeps it and that a missing
@@ -222,34 +222,34 @@ public partial class Main : Control
         ShowSettings(); var checkbox = _settingsOverlay.GetNode<CheckBox>("Panel/ShowTutorial"); checkbox.ButtonPressed = false;
         Expect(!GameSettings.Load().ShowTutorial && GameSettings.Load().Other.ContainsKey("futureOption"), "settings save preserves unknown fields");
         checkbox.ButtonPressed = true; Expect(GameSettings.Load().ShowTutorial, "checkbox can be re-enabled");
-        await shot("settings"); CloseSettings();
+        await Shot("settings"); CloseSettings();
         await Start(false); Expect(_tutorial == null, "disabled new game has no tutorial");
         await Start(true); await Until(TutorialStep.Goal);
-        Expect(!N<Control>("PhasePanel").Visible, "goal before Trade"); await shot("goal");
+        Expect(!N<Control>("PhasePanel").Visible, "goal before Trade"); await Shot("goal");
         var vp = _modernHeader.GetNode<Control>("VP"); var previousTarget = _tutorial.HighlightRects[0]; vp.Position += new Vector2(30, 0);
         // Two frames are awaited so the layout and the highlight can both update before the
         // rectangle is read.
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         var moved = _tutorial.HighlightRects[0]; Expect(Mathf.IsEqualApprox(moved.Position.X, previousTarget.Position.X + 30), "highlight follows target layout"); vp.Position -= new Vector2(30, 0);
-        await Ready(N<Button>("SkipTrade")); N<Button>("SkipTrade").EmitSignal(BaseButton.SignalName.Pressed);
+        await Click(N<Button>("SkipTrade")); N<Button>("SkipTrade").EmitSignal(BaseButton.SignalName.Pressed);
         Expect(_game.CurrentPhase == GamePhase.Caravan, "background action blocked"); await Finish(false); await Until(TutorialStep.Trade);
-        await shot("trade"); await Ready(N<Button>("BuildingsToggle")); await Until(TutorialStep.Buildings);
-        Expect(_buildingBrowser != null, "Buildings opens directly from Trade guide"); await shot("buildings"); await Finish(false);
+        await Shot("trade"); await Click(N<Button>("BuildingsToggle")); await Until(TutorialStep.Buildings);
+        Expect(_buildingBrowser != null, "Buildings opens directly from Trade guide"); await Shot("buildings"); await Finish(false);
         CloseBuildingBrowser(true); Expect(_game.CurrentPhase == GamePhase.Caravan && N<Control>("PhasePanel").Visible, "normal return to Trade");
         OpenBuildingBrowser(null); await MaybeShowTutorial(); Expect(_tutorial == null, "Buildings guide only once");
         CloseBuildingBrowser(true); await Save(); await ShowMenu(); _games = new(_data, new()); await ContinueGame();
         await MaybeShowTutorial(); Expect(_tutorial == null && _game.Tutorial.Shown.Contains(TutorialStep.Trade), "shown steps survive disk reload");
         Expect(GameSettings.Load().ShowTutorial, "aborting before final Continue keeps setting enabled");
         await Until(GamePhase.Assignments); await Until(TutorialStep.Assignments);
-        await shot("assignments"); Expect(TutorialTargets(TutorialStep.Assignments).Any(), "available assignment targets");
+        await Shot("assignments"); Expect(TutorialTargets(TutorialStep.Assignments).Any(), "available assignment targets");
         await Save(); await ShowMenu(); _games = new(_data, new()); await ContinueGame(); await Until(TutorialStep.Construction);
         Expect(GetChildren(false).OfType<TutorialDialog>().Count() == 1 && _game.Tutorial.Shown.Contains(TutorialStep.Assignments), "active guide reload keeps progress and no duplicate overlay");
-        Expect(TutorialTargets(TutorialStep.Construction).Any(), "empty-slot Build target"); await shot("construction"); await Finish(false); Expect(_tutorial == null, "Assignments starts after two explanations");
+        Expect(TutorialTargets(TutorialStep.Construction).Any(), "empty-slot Build target"); await Shot("construction"); await Finish(false); Expect(_tutorial == null, "Assignments starts after two explanations");
         await Until(GamePhase.Crisis); Expect(_tutorial == null, "no guide before crisis presentation"); await RevealCrisis();
-        await MaybeShowTutorial(); await Until(TutorialStep.Crisis); await shot("crisis"); Expect(_crisisRevealStage == 3 && N<Control>("PhasePanel").Visible, "normal result visible with guide");
-        await Finish(false); await Until(GamePhase.Upkeep); await Until(TutorialStep.Upkeep); await shot("upkeep");
+        await MaybeShowTutorial(); await Until(TutorialStep.Crisis); await Shot("crisis"); Expect(_crisisRevealStage == 3 && N<Control>("PhasePanel").Visible, "normal result visible with guide");
+        await Finish(false); await Until(GamePhase.Upkeep); await Until(TutorialStep.Upkeep); await Shot("upkeep");
         foreach (var size in new[] { new Vector2I(1024, 768), new Vector2I(1280, 720), new Vector2I(1920, 1080) })
-        { GetWindow().Size = size; await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); Expect(_tutorial.Panel.GetRect().End.X <= Size.X && _tutorial.Panel.GetRect().End.Y <= Size.Y, "scaled layout " + size); await shot("upkeep-" + size.X + "x" + size.Y); }
+        { GetWindow().Size = size; await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); Expect(_tutorial.Panel.GetRect().End.X <= Size.X && _tutorial.Panel.GetRect().End.Y <= Size.Y, "scaled layout " + size); await Shot("upkeep-" + size.X + "x" + size.Y); }
         await Finish(false); Expect(_game.Tutorial.Completed && !GameSettings.Load().ShowTutorial, "final Continue persists checkbox off");
         await Start(true); await Until(TutorialStep.Goal); await Finish(true);
         Expect(_game.Tutorial.Skipped && GameSettings.Load().ShowTutorial && _tutorial == null, "Skip affects current game only");

@@ -167,8 +167,8 @@ public partial class Main : Godot.Control
         // Loot already promised to buildings under construction is not free. With 3 "wood" cards
         // and two projects needing 1 each, FreeLoot("wood") is 1; the result never drops below
         // zero.
-        var usedSlots = Player.Buildings.Where(b => b.IsUnderConstruction).Sum(b => b.RequiredLootCards.Count(material => material == id));
-        return Math.Max(0, Player.LootCards.Count(c => c.Id == id) - usedSlots);
+        var reserved = Player.Buildings.Where(b => b.IsUnderConstruction).Sum(b => b.RequiredLootCards.Count(material => material == id));
+        return Math.Max(0, Player.LootCards.Count(c => c.Id == id) - reserved);
     }
 
     private string BuildIssue(Building b, Building? source, int? slot)

@@ -97,7 +97,7 @@ namespace LootGodot
 				// fine. The endgame and tutorial savers do not create their folders, so those must
 				// exist before they run.
 				Directory.CreateDirectory(ProjectSettings.GlobalizePath("res://../_local/loot-building-browser/"));
-				((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/loot-building-browser/") + name + ".png");
+				GetViewport().GetTexture().GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/loot-building-browser/") + name + ".png");
 			}
 		}
 
@@ -130,7 +130,7 @@ namespace LootGodot
 			if (DisplayServer.GetName() != "headless")
 			{
 				await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-				((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/endgame-fixes/") + name + ".png");
+				GetViewport().GetTexture().GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/endgame-fixes/") + name + ".png");
 			}
 		}
 
@@ -141,10 +141,10 @@ namespace LootGodot
 		/// </summary>
 		private async Task PressAndWait(Button button)
 		{
-			AssertEndGame(!button.Disabled, "enabled button " + (string)button.Name);
+			AssertEndGame(!button.Disabled, "enabled button " + button.Name);
 			// Emitting Pressed directly skips input handling, so this works even when the button
 			// is covered or off screen. The enabled check is asserted above instead.
-			button.EmitSignal(BaseButton.SignalName.Pressed, Array.Empty<Variant>());
+			button.EmitSignal(BaseButton.SignalName.Pressed);
 			// The loop checks _busy before each wait. If the press finishes synchronously, no
 			// frame is awaited.
 			for (int frame = 0; _busy && frame < 30000; frame += 1)
@@ -159,7 +159,7 @@ namespace LootGodot
 			if (DisplayServer.GetName() != "headless")
 			{
 				await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-				((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/tutorial-verification/") + name + ".png");
+				GetViewport().GetTexture().GetImage().SavePng(ProjectSettings.GlobalizePath("res://../_local/tutorial-verification/") + name + ".png");
 			}
 		}
 

@@ -24,7 +24,7 @@ public partial class Main : Control
             await main.ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
             var directory = ProjectSettings.GlobalizePath("res://../_local/godot-verification/");
             System.IO.Directory.CreateDirectory(directory);
-            ((Texture2D)main.GetViewport().GetTexture()).GetImage().SavePng(directory + name + ".png");
+            main.GetViewport().GetTexture().GetImage().SavePng(directory + name + ".png");
         }
 
         internal async Task PressAndComplete(Button button)

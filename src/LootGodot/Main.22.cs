@@ -48,7 +48,7 @@ public partial class Main : Control
                 await AnimatePayment(paid);
                 // The token count is read before completion, because completion may change the
                 // building's state.
-                int slot = b.SettlementSlotIndex!.Value, token = b.AssignedTeamTokens;
+                int slot = b.SettlementSlotIndex!.Value, tokens = b.AssignedTeamTokens;
                 var card = N<GridContainer>("Settlement").GetChild<Control>(slot);
                 var source = OnLayer(card);
                 card.PivotOffset = card.Size / 2;
@@ -70,15 +70,15 @@ public partial class Main : Control
                 finished.PivotOffset = finished.Size / 2; finished.Scale = new Vector2(0, 1);
                 await Motion(Tempo.Reaction, t => finished.Scale = new Vector2(t, 1));
                 Play("playcard");
-                for (int i = 0; i < token; i++)
+                for (int i = 0; i < tokens; i++)
                 {
                     // Token art cycles through ten images; for example, the twelfth token uses
                     // team_2.png.
-                    var source_token = Prop("team_" + (i % 10 + 1) + ".png", source + new Vector2(70, 65), new Vector2(55, 70));
+                    var tokenProp = Prop("team_" + (i % 10 + 1) + ".png", source + new Vector2(70, 65), new Vector2(55, 70));
                     // Each token lands in the next header slot, 78 pixels apart, counted from the
                     // first free slot.
-                    await Fly(source_token, new Vector2(1155 + (first + i) * 78, 89), Tempo.Move);
-                    source_token.QueueFree(); _displayAvailableTeams = first + i + 1; RenderModernHeader();
+                    await Fly(tokenProp, new Vector2(1155 + (first + i) * 78, 89), Tempo.Move);
+                    tokenProp.QueueFree(); _displayAvailableTeams = first + i + 1; RenderModernHeader();
                 }
                 await CaptureAnimation("construction-flip");
             }

@@ -45,7 +45,7 @@ public partial class Main {
     _browserBuilding = building.Id;
     // The source is overwritten by the building the target would replace, so the team count and
     // Replaces line refer to the selected building.
-    var target = BrowserTarget(building); source = target.Item1;
+    var target = BrowserTarget(building); source = target.source;
     var overlay = new Control { Name = "BuildingBrowser", ZIndex = 400 };
     AddChild(overlay); overlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
     // The field is set before the tutorial check is queued so that check can find the open
@@ -86,7 +86,7 @@ public partial class Main {
     var list = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }; list.AddThemeConstantOverride("separation", 8); sidebar.AddChild(list);
     foreach (var candidate in candidates) {
       var choice = new Button { Name = "Choose_" + candidate.Id, CustomMinimumSize = new Vector2(310, 125), TooltipText = candidate.Description };
-      var card = BrowserOutline(candidate.Id == building.Id); foreach (var state in new[] { "normal", "hover", "pressed", "disabled" }) choice.AddThemeStyleboxOverride(state, card);
+      var outline = BrowserOutline(candidate.Id == building.Id); foreach (var state in new[] { "normal", "hover", "pressed", "disabled" }) choice.AddThemeStyleboxOverride(state, outline);
       choice.AddThemeStyleboxOverride("focus", new StyleBoxEmpty()); list.AddChild(choice);
       var img = HelpImage(candidate.ImageFileName, 95, 95); choice.AddChild(img); Place(img, 7, 12, 95, 95);
       var name = new Label { Text = candidate.Name, MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -113,12 +113,12 @@ public partial class Main {
       choice.Pressed += () => OpenBuildingBrowser(candidate.Id);
     }
     if (list.GetChildCount() == 0) list.AddChild(HelpLabel(_browserReadyOnly ? "Nothing is ready to build. Collect more loot or free working Teams. Choose All to plan ahead." : "No buildings match these resource filters. Clear the checkboxes to browse all buildings.", 22));
-    var scroll = list.GetNodeOrNull<Button>("Choose_" + building.Id);
-    if (scroll != null) {
+    var selectedChoice = list.GetNodeOrNull<Button>("Choose_" + building.Id);
+    if (selectedChoice != null) {
       // Each card is 125 high plus 8 separation, so card n starts at n*133; the offset is moved
       // only as far as needed to bring that card inside the 551-high viewport. Card 5 spans 665 to
       // 790, giving offset 239 when scrolled above it.
-      int top = scroll.GetIndex() * 133, bottom = top + 125;
+      int top = selectedChoice.GetIndex() * 133, bottom = top + 125;
       if (top < _browserScroll) _browserScroll = top; else if (bottom > _browserScroll + 551) _browserScroll = bottom - 551;
     }
     // Deferred because the new container has no laid-out content yet; setting it immediately would
@@ -151,20 +151,20 @@ public partial class Main {
     if (building.AssignmentSlots>0) BrowserStat(outputs,"team_1.png",$"Requires {building.AssignmentSlots} assigned Team(s)",true); else outputs.AddChild(HelpLabel("Passive · no assigned Teams",21));
     // Available teams count the player's free tokens plus those already assigned to the replaced
     // building, since an upgrade frees them.
-    var building_cost = BrowserSection("CONSTRUCTION"); BrowserStat(building_cost,"team_2.png",$"{building.BuildSlots} Team(s) required · {Player.AvailableTeamTokens + (source?.AssignedTeamTokens??0)} available",true);
-    if (source is not null) building_cost.AddChild(HelpLabel($"Replaces {source.Name}", 21));
+    var buildingCost = BrowserSection("CONSTRUCTION"); BrowserStat(buildingCost,"team_2.png",$"{building.BuildSlots} Team(s) required · {Player.AvailableTeamTokens + (source?.AssignedTeamTokens??0)} available",true);
+    if (source is not null) buildingCost.AddChild(HelpLabel($"Replaces {source.Name}", 21));
     detail.AddChild(ReferenceHeading("REQUIRED LOOT",27));
-    var loot_body = new HFlowContainer { SizeFlagsHorizontal=Control.SizeFlags.ExpandFill }; loot_body.AddThemeConstantOverride("h_separation",8); loot_body.AddThemeConstantOverride("v_separation",8); detail.AddChild(loot_body);
+    var lootBody = new HFlowContainer { SizeFlagsHorizontal=Control.SizeFlags.ExpandFill }; lootBody.AddThemeConstantOverride("h_separation",8); lootBody.AddThemeConstantOverride("v_separation",8); detail.AddChild(lootBody);
     // Duplicate card ids are grouped so each loot type shows once with its required count, e.g.
     // two of the same id needs 2.
     foreach (var group in building.RequiredLootCards.GroupBy(id=>id)) {
       // Free loot is compared per type; the panel border, the check and the "free/needed" text all
       // follow that one comparison.
       var free = FreeLoot(group.Key); int needed = group.Count(); bool enough=free>=needed;
-      var needed_panel = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
+      var neededPanel = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
       var box = new StyleBoxFlat { BgColor = new Color(.55f,.40f,.22f,.025f), BorderColor = new Color(enough?"6b8252":"a85642") }; box.ContentMarginLeft=10; box.ContentMarginRight=10; box.ContentMarginTop=8; box.ContentMarginBottom=8;
-      box.SetBorderWidthAll(1); box.SetCornerRadiusAll(4); needed_panel.AddThemeStyleboxOverride("panel", box); loot_body.AddChild(needed_panel);
-      var container=new VBoxContainer { CustomMinimumSize=new Vector2(145,0) }; needed_panel.AddChild(container);
+      box.SetBorderWidthAll(1); box.SetCornerRadiusAll(4); neededPanel.AddThemeStyleboxOverride("panel", box); lootBody.AddChild(neededPanel);
+      var container=new VBoxContainer { CustomMinimumSize=new Vector2(145,0) }; neededPanel.AddChild(container);
       // Hyphens become spaces in the label and underscores in the image file name.
       var name=ReferenceHeading(group.Key.Replace('-',' '),19); name.HorizontalAlignment=HorizontalAlignment.Center; container.AddChild(name); container.AddChild(HelpImage($"loot_{group.Key.Replace('-','_')}.png",110,45));
       var row=new HBoxContainer(); row.AddThemeConstantOverride("separation",5); container.AddChild(row);

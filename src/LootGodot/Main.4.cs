@@ -226,7 +226,7 @@ public partial class Main : Control
         }
         else
         {
-            if (crisis.RequiresDefense) { var l = new CrisisGlyph(); result.AddChild(l); Place(l, 10, 15, 62, 62); }
+            if (crisis.RequiresDefense) { var glyph = new CrisisGlyph(); result.AddChild(glyph); Place(glyph, 10, 15, 62, 62); }
             else Image(Card.LoadImage("icon_loot.png"), 10, 15, 62, 62);
             // In this mode a defence crisis compares attack with the player's defence, and any
             // other crisis compares loot carried with storage.

@@ -102,7 +102,7 @@ public partial class Main : Control
                 _slot = _slot == slot ? null : slot;
                 _message = _slot.HasValue ? "Choose a blueprint from the building list." : "Choose a settlement ring to build.";
                 Render();
-            } : (Action)null, _slot == slot);
+            } : null, _slot == slot);
             else
             {
                 Action select = chooseBuilding && b.IsConstructed ? () =>
@@ -110,7 +110,7 @@ public partial class Main : Control
                     if (_busy || _presenting || _roundStartPending || TutorialBlocksActions) return;
                     _selectedLoss = ReferenceEquals(_selectedLoss, b) ? null : b;
                     Render();
-                } : (Action)null;
+                } : null;
                 Action<int> pips = assignments ? idx => Run(async () =>
                 {
                     // Pip indexes below the current count remove a team, and higher ones add a
@@ -126,14 +126,14 @@ public partial class Main : Control
                     Play("placetoken");
                     await Save();
                     Render();
-                }) : (Action<int>)null;
+                }) : null;
                 Action raze = assignments && b.IsConstructed ? () => Confirm($"Raze {b.Name}? This removes the building without a refund.", () => Run(async () =>
                 {
                     if (!BalanceRules.Raze(Player, b, _game)) throw new InvalidOperationException("This building is reserved for an upgrade.");
                     _slot = null;
                     await Save();
                     Render();
-                })) : (Action)null;
+                })) : null;
                 c.ConfigureBuilding(b, b.IsUnderConstruction, Player, select, pips, null, raze, _slot == slot);
                 c.ApplySettlementStyle();
                 if (chooseBuilding && ReferenceEquals(_selectedLoss, b)) c.ShowRazeSelection();
@@ -183,7 +183,7 @@ public partial class Main : Control
             Card c = AddCard(hand); c.CustomMinimumSize = new Vector2(150, 200); c.Size = new Vector2(150, 200);
             c.SetMeta("loot_instance", loot.InstanceId);
             if (previousPositions.TryGetValue(loot.InstanceId, out Vector2 previousPosition)) c.Position = previousPosition;
-            c.ConfigureLoot(loot, select ? () => Toggle(_offered, loot.InstanceId) : (Action)null, _offered.Contains(loot.InstanceId), relevant);
+            c.ConfigureLoot(loot, select ? () => Toggle(_offered, loot.InstanceId) : null, _offered.Contains(loot.InstanceId), relevant);
         }
     }
     private static void Place(Control control, float x, float y, float width, float height)

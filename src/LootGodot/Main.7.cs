@@ -14,8 +14,8 @@ public partial class Main : Control
         var art = N<TextureRect>("PhaseArt");
         var caravan = N<HBoxContainer>("CaravanCards");
         Clear(caravan);
-        var blue = N<HBoxContainer>("OfferedCards");
-        Clear(blue);
+        var offeredCards = N<HBoxContainer>("OfferedCards");
+        Clear(offeredCards);
         var resources = N<GridContainer>("UpkeepSummary");
         Clear(resources);
         var phaseBackground = N<TextureRect>("PhaseBackground");
@@ -56,8 +56,8 @@ public partial class Main : Control
         var resourceDecor = GetNodeOrNull<Control>("Board/Center/PhasePanel/ResourcesVisual");
         if (resourceDecor is not null) { resourceDecor.GetParent().RemoveChild(resourceDecor); resourceDecor.QueueFree(); }
         label.Show();
-        var crisisImage = GetNodeOrNull<Control>("Board/Center/PhasePanel/CrisisResult");
-        if (crisisImage is not null) { crisisImage.GetParent().RemoveChild(crisisImage); crisisImage.QueueFree(); }
+        var crisisResult = GetNodeOrNull<Control>("Board/Center/PhasePanel/CrisisResult");
+        if (crisisResult is not null) { crisisResult.GetParent().RemoveChild(crisisResult); crisisResult.QueueFree(); }
         // Everything phase-specific is hidden first, and each case below shows only what it needs.
         heading.Hide(); art.Hide(); N<Label>("CrisisDescription").Hide(); N<Control>("OfferedScroll").Hide(); resources.Hide();
         GetNode<Control>("Board/Center/PhasePanel/CaravanScroll").Hide();
@@ -72,7 +72,7 @@ public partial class Main : Control
                 heading.Show();
                 RenderTradeDecor();
                 label.AddThemeColorOverride("font_color", new Color("302418"));
-                caravan.AddThemeConstantOverride("separation", 27); blue.AddThemeConstantOverride("separation", 27);
+                caravan.AddThemeConstantOverride("separation", 27); offeredCards.AddThemeConstantOverride("separation", 27);
                 Place(label, 80, 520, 790, 30); label.HorizontalAlignment = HorizontalAlignment.Center;
                 label.Text = $"Offered value {Player.LootCards.Where(c => _offered.Contains(c.InstanceId)).Sum(c => c.Value)}"
                     + $"  ·  Requested value {game.Caravan.Where(c => _requested.Contains(c.InstanceId)).Sum(c => c.Value)}";
@@ -83,7 +83,7 @@ public partial class Main : Control
                 // therefore keep a stable card order regardless of the collection's order or the
                 // culture.
                 foreach (var loot in game.Caravan.OrderBy(card => card.Id, StringComparer.Ordinal).ThenBy(card => card.InstanceId)) { var c = AddCard(caravan); c.CustomMinimumSize = new Vector2(112, 150); c.ConfigureLoot(loot, () => Toggle(_requested, loot.InstanceId), _requested.Contains(loot.InstanceId), false); }
-                foreach (var loot in Player.LootCards.Where(c => _offered.Contains(c.InstanceId)).OrderBy(card => card.Id, StringComparer.Ordinal).ThenBy(card => card.InstanceId)) { var c = AddCard(blue); c.CustomMinimumSize = new Vector2(112, 150); c.ConfigureLoot(loot, () => Toggle(_offered, loot.InstanceId), false, false); }
+                foreach (var loot in Player.LootCards.Where(c => _offered.Contains(c.InstanceId)).OrderBy(card => card.Id, StringComparer.Ordinal).ThenBy(card => card.InstanceId)) { var c = AddCard(offeredCards); c.CustomMinimumSize = new Vector2(112, 150); c.ConfigureLoot(loot, () => Toggle(_offered, loot.InstanceId), false, false); }
                 break;
             case GamePhase.Assignments:
                 if (_message.Length == 0) N<Label>("Message").Text = "Tap a ring to assign a Team; tap a miniature to return it. Empty settlement rings start construction.";
@@ -126,7 +126,7 @@ public partial class Main : Control
                 label.Hide();
                 N<Button>("Next").Hide();
                 RenderUpkeepPanel(BalanceRules.PreviewUpkeep(Player, _offered, game.Turn));
-                blue.AddThemeConstantOverride("separation", 10);
+                offeredCards.AddThemeConstantOverride("separation", 10);
                 Place(N<Control>("OfferedScroll"), 95, 445, 510, 122);
                 N<Control>("OfferedScroll").Show();
                 foreach (var loot in Player.LootCards.Where(c => _offered.Contains(c.InstanceId))
@@ -135,7 +135,7 @@ public partial class Main : Control
                     // The wrapper reserves 81x108, which is 150x200 scaled by 0.54. The card keeps
                     // its full layout size but occupies the shrunken slot.
                     var wrap = new Control { CustomMinimumSize = new Vector2(81, 108), SizeFlagsVertical = SizeFlags.ShrinkBegin };
-                    blue.AddChild(wrap);
+                    offeredCards.AddChild(wrap);
                     var c = AddCard(wrap);
                     c.CustomMinimumSize = new Vector2(150, 200); c.Size = new Vector2(150, 200);
                     c.Scale = new Vector2(.54f, .54f);
@@ -199,13 +199,12 @@ public partial class Main : Control
         float animationDelta = (float)delta;
         Vector2 mouse = GetLocalMousePosition();
         bool insideWindow = !_presenting && _pointerInsideWindow && GetWindow().HasFocus() && GetGlobalRect().HasPoint(mouse);
-        bool desktopHover = insideWindow;
         N<Control>("Sidebar").Hide();
         N<Button>("BuildingsToggle").Visible = !_introducing;
         var scroll = N<ScrollContainer>("LootScroll");
         // The 40-px strip along the bottom edge catches the pointer while the hand is parked
         // mostly off-screen at y 180.
-        bool overHand = desktopHover && ((new Rect2(260, 1040, 1400, 40).HasPoint(mouse)) || scroll.GetGlobalRect().HasPoint(mouse));
+        bool overHand = insideWindow && ((new Rect2(260, 1040, 1400, 40).HasPoint(mouse)) || scroll.GetGlobalRect().HasPoint(mouse));
         // After the pointer leaves the hand, it stays revealed for a grace period of 0.35 s,
         // counting down by frame time and never going below 0.
         _handLeave = overHand ? .35f : Mathf.Max(0, _handLeave - animationDelta);
@@ -268,11 +267,10 @@ public partial class Main : Control
         void Require(bool condition, string message) => AssertEndGame(condition, message);
         Task Tap(Button button) => PressAndWait(button);
         Task Capture(string name) => SaveEndgameScreenshot(name);
-        var started = await _games.StartNewGameAsync(new List<Player>
+        _game = await _games.StartNewGameAsync(new List<Player>
         {
             new() { Id = Guid.NewGuid().ToString(), Name = "End test" }
         });
-        _game = started;
         _game.LastRoundBriefingRound = _game.Turn;
         _game.CurrentPhase = GamePhase.Assignments;
         // With zero team tokens, tapping a ring must raise the standard confirmation dialog rather
@@ -327,11 +325,10 @@ public partial class Main : Control
         Require(_endOverlay is not null, "pending ending resumes from save");
         await Tap(_endOverlay.GetNode<Button>("Panel/Finish"));
         Require(!N<Button>("Continue").Visible, "finished defeat cannot continue");
-        started = await _games.StartNewGameAsync(new List<Player>
+        _game = await _games.StartNewGameAsync(new List<Player>
         {
             new() { Id = Guid.NewGuid().ToString(), Name = "Abandon test" }
         });
-        _game = started;
         _game.LastRoundBriefingRound = _game.Turn;
         OpenBoard();
         UpdateAbandonButton();
@@ -349,8 +346,7 @@ public partial class Main : Control
         await Tap(_endOverlay.GetNode<Button>("Panel/Finish"));
         Require(!N<Button>("Continue").Visible, "acknowledged abandon cannot continue");
 
-        started = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "Exhaustion test" } });
-        _game = started;
+        _game = await _games.StartNewGameAsync(new List<Player> { new() { Id = Guid.NewGuid().ToString(), Name = "Exhaustion test" } });
         _game.Turn = 4;
         _game.LastRoundBriefingRound = 4;
         _game.CurrentPhase = GamePhase.Upkeep;

@@ -74,8 +74,8 @@ public partial class Main : Control
 				var marker = Prop("plupp.png",OnLayer(_phaseTrack) - new Vector2(0,90),new(26,26));
 				// Aims at the first of twelve equal columns of the phase track (Size.X/12), 27 px
 				// below its top edge.
-				var target2 = OnLayer(_phaseTrack)-_phaseTrack.Size/2+new Vector2(_phaseTrack.Size.X/12,27);
-				await Fly(marker,target2,.38);marker.QueueFree();_introMarker=true;_phaseTrack.MarkerVisible=true;_phaseTrack.QueueRedraw();
+				var markerTarget = OnLayer(_phaseTrack)-_phaseTrack.Size/2+new Vector2(_phaseTrack.Size.X/12,27);
+				await Fly(marker,markerTarget,.38);marker.QueueFree();_introMarker=true;_phaseTrack.MarkerVisible=true;_phaseTrack.QueueRedraw();
 				await CaptureAnimation("starting-marker");await Pause(.2);
 			},false);
 		}
