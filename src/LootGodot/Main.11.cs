@@ -146,10 +146,10 @@ public partial class Main : Control
                 // row at Y 400 with height 98 in a 316-high view gives 400 - (316 - 98) / 2 = 291,
                 // capped at MaxValue - Page so it never overshoots the last row.
                 float target = Mathf.Clamp(row.Position.Y - (scroll.Size.Y - row.Size.Y) / 2f, 0f, (float)Math.Max(0, scroll.GetVScrollBar().MaxValue - scroll.GetVScrollBar().Page));
-                await Motion(.20, t => scroll.ScrollVertical = Mathf.RoundToInt(Mathf.Lerp(start, target, t)));
+                await Motion(Tempo.Reaction, t => scroll.ScrollVertical = Mathf.RoundToInt(Mathf.Lerp(start, target, t)));
                 // Runs after the eased scroll so the row is fully in view even if the clamped
                 // target falls short of it.
-                scroll.EnsureControlVisible(row); await Pause(.20);
+                scroll.EnsureControlVisible(row); await Pause(Tempo.Reaction);
                 row.SetMeta("presenting", true);
                 // The style is duplicated before it is changed so the shared frame style is left
                 // alone; the saved original is restored once the row is done.
@@ -157,7 +157,7 @@ public partial class Main : Control
                 focus.BorderColor = new Color("9b7b42"); focus.SetBorderWidthAll(2); focus.BgColor = new Color(.76f, .67f, .39f, .3f); focus.ShadowSize = 0; row.AddThemeStyleboxOverride("panel", focus);
                 // Sin(t·π) rises from 0 to 1 and back to 0, so the tint pulses once and ends on
                 // plain white.
-                await Motion(.20, t => row.Modulate = Colors.White.Lerp(new Color(1.08f, 1.04f, .91f), Mathf.Sin(t * Mathf.Pi)));
+                await Motion(Tempo.Reaction, t => row.Modulate = Colors.White.Lerp(new Color(1.08f, 1.04f, .91f), Mathf.Sin(t * Mathf.Pi)));
                 await CaptureAnimation("production-row");
                 // Loot gains do not fly to the header; they are dealt as cards below. All other
                 // gains fly at the same time.
@@ -165,7 +165,7 @@ public partial class Main : Control
                 {
                     var token = Prop(gain.ResourceIconSource, OnLayer(row), new Vector2(54, 54));
                     var destination = gain.ResourceIconSource == "icon_food.png" ? new Vector2(980, 80) : new Vector2(1370, 80);
-                    await Fly(token, destination, .38);
+                    await Fly(token, destination, Tempo.Move);
                     token.QueueFree();
                     // A null display count stays null; the gain is only added to a value that is
                     // already known.

@@ -586,7 +586,7 @@ public partial class Main : Control
         await InteractionSmokeTest();
         // Ten points on one building and a forced Victory outcome show the victory dialog without
         // playing to the end.
-        Player.Buildings.First(building => building.IsConstructed).Points = 10;
+        Player.Buildings.First(building => building.IsConstructed).Points = GameConstants.WINNING_POINTS;
         _game.Outcome = GameOutcome.Victory;
         Render();
         Require(_victoryOverlay != null && !N<Control>("PhasePanel").Visible, "victory has a dedicated dialog instead of phase result");

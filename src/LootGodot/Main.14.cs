@@ -326,7 +326,7 @@ namespace LootGodot
 			AssertStatistics(service.Statistics.ReadSummary().Started == 1, "one start");
 			// A new run begins with four physical Loot cards, counted under counter keys that
 			// start with loot.starting/.
-			AssertStatistics(game.Statistics.Counters.Where(p => p.Key.StartsWith("loot.starting/")).Sum(p => p.Value) == 4, "four initial physical cards");
+			AssertStatistics(game.Statistics.Counters.Where(p => p.Key.StartsWith("loot.starting/")).Sum(p => p.Value) == GameConstants.STARTING_LOOT_CARDS, "four initial physical cards");
 			game.Statistics.ActiveSeconds = 12;
 			await service.UpdateGameStateAsync(game);
 			// A new service reads back the saved state, so the checks show that identity and play

@@ -164,7 +164,7 @@ public partial class Main : Control
             try { await CompleteRoundBriefingForTest(NextPhase()); } finally { GetTree().ProcessFrame -= Sample; }
             // Three teams are dealt, so upkeep eats up to 3 food and never goes below zero.
             // Example: food 5 gives 2, food 2 gives 0, food 0 stays 0.
-            int expected = Math.Max(0, food - 3);
+            int expected = Math.Max(0, food - GameConstants.STARTING_TEAM_TOKENS);
             Check(monotonic && Player.Food == expected && previous == expected && !_displayFood.HasValue,
                 $"food stash never restores its pre-payment value: {food}");
             // Any sampled value other than the start or end total means an in-between or

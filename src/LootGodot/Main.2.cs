@@ -111,7 +111,7 @@ public partial class Main : Godot.Control
         _phaseTrack.PhaseIndex = RoundFlow.Index(_game.CurrentPhase);
         _phaseTrack.QueueRedraw();
         ModernTile("icon_defense.png", "DEFENSE", Player.Defense.ToString(), 285, null);
-        ModernTile("icon_points.png", "VP", Player.Points + " / 10", 490, null);
+        ModernTile("icon_points.png", "VP", Player.Points + " / " + GameConstants.WINNING_POINTS, 490, null);
         // Hidden draws are subtracted so the carried count omits cards not yet revealed.
         ModernTile("icon_storage.png", "STORAGE", (_displayStorage ?? Player.LootStorage).ToString(), 695, Player.LootCards.Count - _hiddenDraws.Count + " loot carried");
         ModernTile("icon_food.png", "FOOD", (_displayFood ?? Player.Food).ToString(), 900, null);
@@ -238,7 +238,7 @@ public partial class Main : Godot.Control
         // Prefer the selected slot when nothing occupies it; otherwise take the lowest free index
         // in 0..14. Null means all fifteen slots are taken, which BrowseIssue reports as no empty
         // slots.
-        var requested = _slot is not null && !Player.Buildings.Any(owned => owned.SettlementSlotIndex == _slot) ? _slot : Enumerable.Range(0, 15).Select(index => (int?)index).FirstOrDefault(index => !Player.Buildings.Any(owned => owned.SettlementSlotIndex == index));
+        var requested = _slot is not null && !Player.Buildings.Any(owned => owned.SettlementSlotIndex == _slot) ? _slot : Enumerable.Range(0, GameConstants.SETTLEMENT_SLOTS).Select(index => (int?)index).FirstOrDefault(index => !Player.Buildings.Any(owned => owned.SettlementSlotIndex == index));
         return (null, requested);
     }
 

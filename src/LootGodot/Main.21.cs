@@ -42,7 +42,7 @@ public partial class Main : Control
                     welcomed = true;
                     Main.AssertSmoke(main._introducing && !main.N<Control>("PhasePanel").Visible && !main._phaseTrack.MarkerVisible, "welcome shows board before Trade and marker");
                     Main.AssertSmoke(main._displayStorage == 0 && main._displayFood == 0 && main._displayAvailableTeams == 0 && main._introducedSlots.Count == 0, "welcome starts before buildings and supplies");
-                    Main.AssertSmoke(main.Player.LootCards.Count == 4 && main._hiddenDraws.Count == 4, "four starting cards wait for the introduction");
+                    Main.AssertSmoke(main.Player.LootCards.Count == GameConstants.STARTING_LOOT_CARDS && main._hiddenDraws.Count == GameConstants.STARTING_LOOT_CARDS, "four starting cards wait for the introduction");
                     await SaveScreenshot("welcome");
                     var begin = main._welcomeOverlay.GetNode<Button>("Panel/Begin");
                     begin.EmitSignal(BaseButton.SignalName.Pressed);

@@ -88,7 +88,7 @@ public partial class Main : Control
         bool assignments = _game.CurrentPhase == GamePhase.Assignments;
         // The settlement always draws fifteen slots, indexed 0 to 14, whether or not a building
         // occupies them.
-        for (int index = 0; index < 15; index++)
+        for (int index = 0; index < GameConstants.SETTLEMENT_SLOTS; index++)
         {
             int slot = index;
             // A slot can hold two buildings while an upgrade is in progress; the one under

@@ -35,14 +35,14 @@ public partial class Main : Control
 			await Pause(.5);await Welcome();
 			await Present(async () =>
 			{
-				await Pause(.2);
+				await Pause(Tempo.Reaction);
 				foreach (var building in Player.Buildings.OrderBy(b => b.SettlementSlotIndex))
 				if (building.SettlementSlotIndex is int slot)
 				{
 					var card = N<GridContainer>("Settlement").GetChild<Control>(slot);
 					var target = OnLayer(card);
 					var prop = Prop(building.ImageFileName, target - new Vector2(0,50), new(220,185));
-					await Fly(prop,target,.38);prop.QueueFree();
+					await Fly(prop,target,Tempo.Move);prop.QueueFree();
 					// Recording the slot before the next render keeps this card visible;
 					// RenderIntroduction makes every slot not yet in _introducedSlots transparent.
 					_introducedSlots.Add(slot);card.Modulate = Colors.White;
@@ -63,7 +63,7 @@ public partial class Main : Control
 					var prop = Prop($"team_{i%10+1}.png",new(960,410),new(55,70));
 					// Each token lands 78 px to the right of the previous one, starting at x 1155
 					// in the header row.
-					await Fly(prop,new(1155+i*78,89),.38);prop.QueueFree();
+					await Fly(prop,new(1155+i*78,89),Tempo.Move);prop.QueueFree();
 					_displayAvailableTeams = i + 1;RenderModernHeader();
 					Play("placetoken");
 				}
@@ -75,8 +75,8 @@ public partial class Main : Control
 				// Aims at the first of twelve equal columns of the phase track (Size.X/12), 27 px
 				// below its top edge.
 				var markerTarget = OnLayer(_phaseTrack)-_phaseTrack.Size/2+new Vector2(_phaseTrack.Size.X/12,27);
-				await Fly(marker,markerTarget,.38);marker.QueueFree();_introMarker=true;_phaseTrack.MarkerVisible=true;_phaseTrack.QueueRedraw();
-				await CaptureAnimation("starting-marker");await Pause(.2);
+				await Fly(marker,markerTarget,Tempo.Move);marker.QueueFree();_introMarker=true;_phaseTrack.MarkerVisible=true;_phaseTrack.QueueRedraw();
+				await CaptureAnimation("starting-marker");await Pause(Tempo.Reaction);
 			},false);
 		}
 		finally

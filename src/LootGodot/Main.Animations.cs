@@ -104,7 +104,7 @@ public partial class Main
         update(1);
     }
 
-    private Task Pause(double seconds = 0.5) => Motion(seconds, _ => { });
+    private Task Pause(double seconds = Tempo.Consequence) => Motion(seconds, _ => { });
 
     /// <summary>
     /// Runs one animation sequence at a time on a temporary overlay layer; a call made while
@@ -201,7 +201,7 @@ public partial class Main
         return prop;
     }
 
-    private async Task Fly(Control prop, Vector2 destination, double duration = 0.38)
+    private async Task Fly(Control prop, Vector2 destination, double duration = Tempo.Move)
     {
         var from = prop.Position;
         var to = destination - prop.Size / 2;
@@ -220,7 +220,7 @@ public partial class Main
         {
             var previous = _phaseTrack.PhaseIndex;
             var target = RoundFlow.Index(phase);
-            await Motion(0.38, t =>
+            await Motion(Tempo.Move, t =>
             {
                 _phaseTrack.MarkerIndex = Mathf.Lerp(previous, target, t);
                 // Lifts the marker on a half-sine arc: 0 at both ends, 24 at t = 0.5.
@@ -229,7 +229,7 @@ public partial class Main
             });
             _phaseTrack.MarkerLift = 0;
             _phaseTrack.PhaseIndex = target;
-            await Pause(0.2);
+            await Pause(Tempo.Reaction);
         });
     }
 
@@ -261,7 +261,7 @@ public partial class Main
         RenderLoot();
         ApplyDrawVisibility();
         _handAuto = true;
-        await Pause(0.2);
+        await Pause(Tempo.Reaction);
 
         var pileCenter = new Vector2(Size.X - 130, Size.Y * 0.55f);
         var pile = Prop("lootcard_back.png", pileCenter + new Vector2(300, 0),
@@ -287,7 +287,7 @@ public partial class Main
                 }
             }
 
-            await Pause(0.2);
+            await Pause(Tempo.Reaction);
             var destinations = handNodes.ToDictionary(
                 node => (string)node.GetMeta("loot_instance", default),
                 OnLayer
@@ -298,7 +298,7 @@ public partial class Main
                     new Vector2(112, 150));
                 return (card, prop, i);
             }).ToList();
-            await Motion(0.38 + 0.07 * (batchProps.Count - 1), t =>
+            await Motion(Tempo.Move + Tempo.Stagger * (batchProps.Count - 1), t =>
             {
                 foreach (var (card, prop, i) in batchProps)
                 {
@@ -315,7 +315,7 @@ public partial class Main
                 prop.Texture = Card.LoadImage(
                     "loot_" + card.Id.Replace('-', '_') + ".png");
             }
-            await Pause(0.2);
+            await Pause(Tempo.Reaction);
             foreach (var (card, prop, _) in batchProps)
             {
                 prop.QueueFree();
@@ -362,9 +362,9 @@ public partial class Main
                 await Fly(top, OnLayer(art));
                 await CaptureAnimation("crisis-draw");
                 // Flip: squash horizontally to zero, swap to the crisis art, then expand back.
-                await Motion(0.2, t => top.Scale = new Vector2(1 - t, 1));
+                await Motion(Tempo.Reaction, t => top.Scale = new Vector2(1 - t, 1));
                 top.Texture = art.Texture;
-                await Motion(0.2, t => top.Scale = new Vector2(t, 1));
+                await Motion(Tempo.Reaction, t => top.Scale = new Vector2(t, 1));
                 await Fly(pile, center + new Vector2(300, 0));
                 pile.QueueFree();
                 top.QueueFree();
@@ -417,14 +417,14 @@ public partial class Main
             {
                 await AnimatePayment(_offered);
             }
-            await Pause(0.2);
+            await Pause(Tempo.Reaction);
         }, retainFoodDisplay);
     }
 
     private async Task AnimatePayment(IEnumerable<string> ids)
     {
         _handAuto = true;
-        await Pause(0.2);
+        await Pause(Tempo.Reaction);
         var selected = ids.ToHashSet();
         var cards = Player.LootCards.OrderBy(c => c.Id, StringComparer.Ordinal)
             .ThenBy(c => c.InstanceId).ToList();
@@ -438,7 +438,7 @@ public partial class Main
                 nodes[index].Modulate = new Color(0.65f, 0.55f, 0.4f, 0.7f);
             }
         }
-        await Pause(0.2);
+        await Pause(Tempo.Reaction);
         var props = cards.Select((card, i) => (card, i))
             .Where(x => selected.Contains(x.card.InstanceId) && x.i < nodes.Count)
             .Select(x => Prop("loot_" + x.card.Id.Replace('-', '_') + ".png",
@@ -452,7 +452,7 @@ public partial class Main
         }
         // Selected cards rise 45 pixels while fading out.
         var starts = props.Select(prop => prop.Position).ToArray();
-        await Motion(0.38, t =>
+        await Motion(Tempo.Move, t =>
         {
             for (var i = 0; i < props.Count; i++)
             {
