@@ -1,7 +1,5 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;

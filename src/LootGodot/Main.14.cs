@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using loot.Models;
 using loot.Services;
-using loot.Rules;
-using LootGodot.Statistics;
 
 namespace LootGodot
 {

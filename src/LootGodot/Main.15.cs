@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.IO;
 using Godot;
 using loot.Models;
-using loot.Services;
 using loot.Rules;
 
 namespace LootGodot;

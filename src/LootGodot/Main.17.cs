@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Godot;
 using loot.Models;
 using loot.Rules;
-using loot.Services;
 
 namespace LootGodot;
 

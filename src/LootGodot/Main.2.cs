@@ -1,6 +1,5 @@
 using loot.Models;
 using loot.Rules;
-using static loot.Rules.BalanceRules;
 
 namespace LootGodot;
 

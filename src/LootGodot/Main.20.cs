@@ -1,19 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Text.Json;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Net.Http;
-using System.Net.Security;
-using System.Reflection.Emit;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Godot;
-using loot;
 using loot.Models;
-using loot.Services;
-using SystemEnvironment = System.Environment;
 
 namespace LootGodot
 {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using loot.Services;
 using loot.Models;
 
 namespace LootGodot;

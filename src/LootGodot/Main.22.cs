@@ -1,12 +1,9 @@
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime;
 using System;
 using System.Threading.Tasks;
 using loot.Models;
 using loot.Rules;
-using loot.Services;
 using Godot;
 
 namespace LootGodot;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Godot;
-using Godot.Collections;
-using loot;
 using loot.Models;
 using loot.Services;
 using LootGodot.Statistics;

@@ -1,7 +1,6 @@
 using Godot;
 using loot.Models;
 using loot.Rules;
-using loot.Services;
 
 namespace LootGodot;
 

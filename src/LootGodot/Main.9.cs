@@ -3,8 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using loot;
-using loot.Models;
 using loot.Rules;
 
 namespace LootGodot;

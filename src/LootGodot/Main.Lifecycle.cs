@@ -1,7 +1,4 @@
 using Godot;
-using LootGodot.Statistics;
-using loot.Models;
-using loot.Services;
 
 namespace LootGodot;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using loot.Models;
-using loot.Rules;
 
 namespace LootGodot;
 

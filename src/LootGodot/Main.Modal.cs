@@ -1,6 +1,5 @@
 using Godot;
 using LootGodot.Statistics;
-using loot.Models;
 
 namespace LootGodot;
 

@@ -1,5 +1,4 @@
 using Godot;
-using LootGodot.Statistics;
 
 namespace LootGodot;
 

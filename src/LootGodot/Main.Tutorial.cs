@@ -1,4 +1,3 @@
-using Godot;
 using loot.Models;
 
 namespace LootGodot;

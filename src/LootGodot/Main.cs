@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using loot.Models;
-using loot.Rules;
-using loot.Services;
 
 namespace LootGodot;
 

@@ -1,12 +1,7 @@
-using System.Security.Cryptography;
 using System.Linq;
-using System.Runtime;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using loot.Models;
-using loot.Services;
-using Godot;
 
 namespace LootGodot;
 

@@ -1,6 +1,4 @@
 using Godot;
-using loot.Models;
-using loot.Rules;
 
 namespace LootGodot;
 

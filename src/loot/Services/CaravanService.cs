@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Godot;
 using loot.Models;
 
 namespace loot.Services;
