@@ -177,7 +177,7 @@ public partial class Main : Control
                 }
                 break;
             case TutorialStep.Crisis: foreach (var id in new[] { "FOOD", "DEFENSE", "STORAGE" }) { var target = MetricTarget(id); if (target != null) yield return target; } break;
-            case TutorialStep.Upkeep: { var target = MetricTarget("FOOD"); if (target != null) yield return target; var target2 = MetricTarget("TeamPool"); if (target2 != null) yield return target2; break; }
+            case TutorialStep.Upkeep: { var target = MetricTarget("FOOD"); if (target != null) yield return target; var teamPool = MetricTarget("TeamPool"); if (teamPool != null) yield return teamPool; break; }
         }
     }
 

@@ -87,7 +87,7 @@ public static class BalanceRules {
   player.Food -= result.FoodUsed;
   foreach (var card in cards) { player.LootCards.Remove(card); game.LootDiscardPile.Add(card); }
   player.ExhaustedTeamTokens = result.Exhausted;
-  foreach (var player2 in game.PlayerStates) foreach (var building in player2.Buildings) building.AssignedTeamTokens = 0;
+  foreach (var playerState in game.PlayerStates) foreach (var building in playerState.Buildings) building.AssignedTeamTokens = 0;
   Reconcile(player);
   game.LastUpkeepResult = result;
   Statistics.Cards(game, "loot.upkeep", cards);
